@@ -1,0 +1,28 @@
+namespace BeldaLin.Core.Abstractions;
+
+/// <summary>
+/// Zero is NotStarted, so a default value reads as no capture yet.
+/// </summary>
+public enum CaptureStatus
+{
+    NotStarted = 0,
+    Recording = 1,
+    NoFramesSeen = 2,
+    NeedsElevation = 3,
+    SessionFailed = 4,
+    ReportTurnedOff = 5,
+    TooShort = 6,
+}
+
+/// <summary>
+/// Free space (MB) on a drive. `Available` is false when the drive cannot be read.
+/// </summary>
+public readonly record struct DriveSpaceStatus(bool Available, long FreeMb);
+
+/// <summary>
+/// Callers must check Available before trusting FreeMb; an unreadable drive is not zero free space.
+/// </summary>
+public interface IDriveSpaceQuery
+{
+    DriveSpaceStatus GetDriveSpace(string path);
+}

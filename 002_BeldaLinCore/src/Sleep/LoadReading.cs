@@ -1,0 +1,4 @@
+using System.Management;
+using BeldaLin.Core.Logging;
+
+namespace BeldaLin.Core.Sleep;

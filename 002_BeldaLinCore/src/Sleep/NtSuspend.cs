@@ -1,0 +1,1 @@
+namespace BeldaLin.Core.Sleep;

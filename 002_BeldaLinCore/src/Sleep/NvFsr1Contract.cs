@@ -1,0 +1,4 @@
+using System.Security.Cryptography;
+using Microsoft.Win32;
+
+namespace BeldaLin.Core.Sleep;

@@ -1,0 +1,4 @@
+using System.Security.Principal;
+using BeldaLin.Core.GameLaunching;
+
+namespace BeldaLin.Core.Sleep;

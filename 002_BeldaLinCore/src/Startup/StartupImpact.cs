@@ -1,0 +1,6 @@
+namespace BeldaLin.Core.Startup;
+
+/// <summary>
+/// Unknown comes last, so the zero default is Low, not Unknown.
+/// </summary>
+public enum StartupImpact { Low, Medium, High, Unknown }
