@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using BeldaLin.Core.Theming;
+using ThemeMode = BeldaLin.Core.Theming.ThemeMode;
 
 namespace BeldaLin.App.Themes;
 

@@ -1,21 +1,6 @@
 namespace BeldaLin.Core.Abstractions;
 
 /// <summary>
-/// Peak level and mute state of an audio endpoint.
-/// </summary>
-public readonly record struct AudioLevel(float PeakLevel, bool Muted);
-
-/// <summary>
-/// One active session on an audio endpoint.
-/// </summary>
-public readonly record struct AudioSessionInfo(
-    string Key,
-    string Name,
-    float Volume,
-    bool Muted,
-    bool IsSystemSounds);
-
-/// <summary>
 /// Per-endpoint levels plus a parallel list of per-app audio sessions.
 /// </summary>
 public interface IAudioLevels

@@ -3,7 +3,7 @@ namespace BeldaLin.Core.Abstractions;
 /// <summary>
 /// Per-monitor cover bounds the blackout model decides should be covered.
 /// </summary>
-public readonly record struct MonitorBounds(
+public readonly record struct CoverBounds(
     int DisplayIndex,
     string DeviceName,
     int Left,
@@ -21,7 +21,7 @@ public interface IBlackoutOverlayHost
     /// Cover the given Off-state monitors with overlay windows at the
     /// given opacity.
     /// </summary>
-    void Cover(IReadOnlyList<MonitorBounds> monitors, double opacity);
+    void Cover(IReadOnlyList<CoverBounds> monitors, double opacity);
 
     /// <summary>Force opacity on already-covered overlays.</summary>
     void SetOpacity(double opacity);

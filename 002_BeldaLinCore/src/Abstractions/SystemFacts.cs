@@ -15,11 +15,6 @@ public enum CaptureStatus
 }
 
 /// <summary>
-/// Free space (MB) on a drive. `Available` is false when the drive cannot be read.
-/// </summary>
-public readonly record struct DriveSpaceStatus(bool Available, long FreeMb);
-
-/// <summary>
 /// Callers must check Available before trusting FreeMb; an unreadable drive is not zero free space.
 /// </summary>
 public interface IDriveSpaceQuery

@@ -1,15 +1,5 @@
 namespace BeldaLin.Core.Sleep;
 
-/// <summary>Why the sleep state changed.</summary>
-public enum SleepReason
-{
-    Init,
-    Confirmed,
-    GameExited,
-    WindowedOrAux,
-    MemberExpired
-}
-
 /// <summary>A sleep state snapshot. Seq orders snapshots: a higher Seq is newer.</summary>
 public readonly record struct SleepState(
     bool Asleep,

@@ -6,18 +6,6 @@ public interface IForegroundProbe
     bool HasVisibleWindow(int pid);
 }
 
-public interface IHubProcessTuning
-{
-    void SetRestPriority(bool rest);
-    void TrimMemory();
-}
-
-public interface ILoadProbe
-{
-    LoadSample Read(int pid, string processName);
-    void Release();
-}
-
 /// <summary>
 /// These are flags, so reasons combine: KnownGame | Fullscreen is 3. None (0) means there is no
 /// reason to sleep.
