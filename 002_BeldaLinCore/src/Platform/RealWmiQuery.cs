@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Threading;
 using System.Threading.Tasks;
 using BeldaLin.Core.Abstractions;

@@ -1,4 +1,3 @@
 using System.Management;
-using BeldaLin.Core.Logging;
 
 namespace BeldaLin.Core.Sleep;

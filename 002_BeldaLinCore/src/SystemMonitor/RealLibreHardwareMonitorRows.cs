@@ -1,4 +1,5 @@
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 
 namespace BeldaLin.Core.SystemMonitor;
 
