@@ -690,10 +690,10 @@ public partial class MainViewModel : ViewModelBase
             PreGameSummaryText = result.SummaryText;
 
             PreGameRamText = result.RamSummary;
-            IsPreGameRamWarning = result.RamStatus == CheckStatus.Warn;
+            IsPreGameRamWarning = result.RamStatus == CheckStatus.Warning;
 
             PreGameVramText = result.VramSummary;
-            IsPreGameVramWarning = result.VramStatus == CheckStatus.Warn;
+            IsPreGameVramWarning = result.VramStatus == CheckStatus.Warning;
 
             PreGameCpuTempText = result.CpuTempSummary;
             // The CPU warning uses a fixed limit of 90 °C here rather than a status from the

@@ -165,7 +165,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     MsiDevices.Clear();
                     foreach (var item in items)
-                        MsiDevices.Add(item);
+                        MsiDevices.Add(new MsiDeviceItemVm(item));
                     HasMsiBackup = backupExists;
                 });
             }
@@ -173,7 +173,7 @@ public partial class MainViewModel : ViewModelBase
             {
                 MsiDevices.Clear();
                 foreach (var item in items)
-                    MsiDevices.Add(item);
+                    MsiDevices.Add(new MsiDeviceItemVm(item));
                 HasMsiBackup = backupExists;
             }
         }

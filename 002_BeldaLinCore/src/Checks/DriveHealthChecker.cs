@@ -123,7 +123,7 @@ public class DriveHealthChecker
         try
         {
             const string partitionWql = "SELECT DriveLetter, DiskNumber FROM MSFT_Partition";
-            var partitions = await _wmiQuery.QueryAsync(StorageScope, partitionWql, cancelToken: cancellationToken);
+            var partitions = await _wmiQuery.QueryAsync(StorageScope, partitionWql, cancellationToken: cancellationToken);
             foreach (var part in partitions)
             {
                 if (part.TryGetValue("DriveLetter", out var dl) && dl != null &&
@@ -163,7 +163,7 @@ public class DriveHealthChecker
         try
         {
             const string physicalWql = "SELECT DeviceId, FriendlyName, MediaType, HealthStatus, OperationalStatus FROM MSFT_PhysicalDisk";
-            var physDisks = await _wmiQuery.QueryAsync(StorageScope, physicalWql, cancelToken: cancellationToken);
+            var physDisks = await _wmiQuery.QueryAsync(StorageScope, physicalWql, cancellationToken: cancellationToken);
             physicalDisks.AddRange(physDisks);
         }
         catch
@@ -176,7 +176,7 @@ public class DriveHealthChecker
         try
         {
             const string reliabilityWql = "SELECT DeviceId, Temperature, Wear, ReadErrorsUncorrected, PowerOnHours FROM MSFT_StorageReliabilityCounter";
-            var counters = await _wmiQuery.QueryAsync(StorageScope, reliabilityWql, cancelToken: cancellationToken);
+            var counters = await _wmiQuery.QueryAsync(StorageScope, reliabilityWql, cancellationToken: cancellationToken);
             foreach (var count in counters)
             {
                 if (count.TryGetValue("DeviceId", out var did) && did != null)

@@ -24,7 +24,7 @@ public class RealWmiQuery : IWmiQuery
     private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// True when <paramref name="scope"/> is one of the two allowed WMI scopes.
+    /// True when <paramref name="scope"/> is one of the allowed WMI scopes.
     /// Comparison is case-insensitive and tolerates a leading backslash, because a
     /// catalog entry may legitimately omit either.
     /// </summary>
@@ -37,7 +37,8 @@ public class RealWmiQuery : IWmiQuery
         // "\\root\cimv2" and "ROOT\CIMV2" all match.
         string normalized = scope.Trim().Replace('/', '\\').TrimStart('\\');
         return string.Equals(normalized, @"root\cimv2", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(normalized, @"root\wmi", StringComparison.OrdinalIgnoreCase);
+            || string.Equals(normalized, @"root\wmi", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(normalized, @"root\Microsoft\Windows\Storage", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
