@@ -109,7 +109,7 @@ public class OverlayItemVm : System.ComponentModel.INotifyPropertyChanged
         {
             // A state of Off wins even when IsRunning is true, so an overlay that is turned off
             // but still running shows as not running.
-            if (_info.EnabledState == OverlayEnabledState.Off) return OverlayChip.NotRunning;
+            if (_info.EnabledState == OverlayEnabledState.No) return OverlayChip.NotRunning;
             if (_info.IsRunning) return OverlayChip.RunningNow;
             return HasStatusNote ? OverlayChip.CantTell : OverlayChip.NotRunning;
         }
@@ -132,8 +132,8 @@ public class OverlayItemVm : System.ComponentModel.INotifyPropertyChanged
     public string RunningText => _info.IsRunning ? "Running" : (HasStatusNote ? "Check app" : "Not running");
     public string EnabledText => _info.EnabledState switch
     {
-        OverlayEnabledState.On => "Yes",
-        OverlayEnabledState.Off => "No",
+        OverlayEnabledState.Yes => "Yes",
+        OverlayEnabledState.No => "No",
         _ => "Unknown"
     };
 
