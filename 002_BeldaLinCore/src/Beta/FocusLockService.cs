@@ -203,7 +203,7 @@ public sealed class FocusLockService : IDisposable
         {
             // Any lister failure or unknown pid yields null, which makes the window count as
             // unprotected with an "(unknown)" name.
-            return _lister.List(isForeground: (_, _) => false, null)
+            return _lister.List(canOpen: (_, _) => false, null)
                 .FirstOrDefault(p => p.Pid == pid);
         }
         catch { return null; }

@@ -59,7 +59,7 @@ public sealed class MasterProfile
 }
 
 /// <summary>Status of one comparison line in the Master results panel.</summary>
-public enum MasterItemStatus { Current, Changed, Unavailable }
+public enum MasterItemStatus { Current, Changed, Unavailable, Locked = Current, Drift = Changed, Unknown = Unavailable }
 
 /// <summary>One comparison line in the Master results panel (baseline/current detail).</summary>
 public sealed record MasterItemCheck(MasterItemKind Kind, MasterItemStatus Status, string Description);

@@ -47,14 +47,14 @@ namespace BeldaLin.App.ViewModels.Beta
 
             var telemetry = new TelemetryEngineService(
                 new RealTelemetryCounters(), new RealProcessCpuSampler(), pinger, sensor, clock, mono,
-                TelemetryExclusions.FromPolicy(policy), enablePolling: true);
+                TelemetryExclusions.FromPolicy(policy), useTimers: true);
 
             var focus = new FocusLockService(
                 new RealForegroundHook(), new RealFocusWindowApi(), processLister, policy, clock,
-                System.Environment.ProcessId, log, dwellMs: 40, limiter: null);
+                System.Environment.ProcessId, log, sampleIntervalMs: 40, limiter: null);
 
             var blackout = new BlackoutController(new RealMonitorEnumerator(), overlayHost);
-            var lobby = new LobbyPowerCoordinator(new RealGpuLoadReader(), powerControl, mono, enablePolling: true);
+            var lobby = new LobbyPowerCoordinator(new RealGpuLoadReader(), powerControl, mono, useTimer: true);
             var master = new MasterProfileService(store, new RealMouseSettings(), displayControl, new RealAudioDefaults(), powerSettings);
             var shader = new ShaderCachePurgeService(driverQuery, store, cleanerFs, log);
             var usb = new UsbTopologyAuditorService(new RealUsbTopologyQuery(), log);

@@ -829,7 +829,7 @@ public sealed class BetaLabViewModel : ViewModelBase, IDisposable
 
     public static string SummariseEnforce(IReadOnlyList<MasterItemResult> results)
     {
-        int applied = results.Count(r => r.Outcome == MasterEnforceOutcome.Applied);
+        int applied = results.Count(r => r.Outcome == MasterEnforceOutcome.Fixed);
         int locked = results.Count(r => r.Outcome == MasterEnforceOutcome.AlreadyLocked);
         int skipped = results.Count(r => r.Outcome == MasterEnforceOutcome.Skipped);
         int failed = results.Count(r => r.Outcome == MasterEnforceOutcome.Failed);
