@@ -636,7 +636,7 @@ public partial class MainViewModel : ViewModelBase
         // Auto-select GPU shader cache jobs
         foreach (var vm in CleanerItems)
         {
-            if (vm.Job.Group == CleanerGroup.GpuShaderCache)
+            if (vm.Job.Group == CleanerGroup.ShaderCache)
             {
                 // Ticks the shader cache jobs before the empty check, so the ticks stay and are
                 // saved together with any other selection.
@@ -644,7 +644,7 @@ public partial class MainViewModel : ViewModelBase
             }
         }
 
-        var gpuJobVms = CleanerItems.Where(i => i.Job.Group == CleanerGroup.GpuShaderCache).ToList();
+        var gpuJobVms = CleanerItems.Where(i => i.Job.Group == CleanerGroup.ShaderCache).ToList();
         if (gpuJobVms.Count == 0) return;
 
         IsCleanerBusy = true;

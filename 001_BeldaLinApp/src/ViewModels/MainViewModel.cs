@@ -860,7 +860,7 @@ namespace BeldaLin.App.ViewModels
                 _startupBusy = true;
                 var setting = _startupSetting;
                 // The setting is applied off the UI thread. The stored flag is taken from the
-                // result's Applied value, not from the requested value, so a refused change shows
+                // result's Ok value, not from the requested value, so a refused change shows
                 // the real state.
                 Task.Run(() => setting.Set(value)).ContinueWith(t =>
                 {
@@ -870,8 +870,8 @@ namespace BeldaLin.App.ViewModels
                     {
                         if (t.IsCompletedSuccessfully)
                         {
-                            _startWithWindows = t.Result.Applied;
-                            StartWithWindowsText = t.Result.Description;
+                            _startWithWindows = t.Result.Ok;
+                            StartWithWindowsText = t.Result.Message;
                         }
                         // The busy flag is cleared and a change is raised even when the task
                         // failed. The raised change lets a bound checkbox snap back to the
@@ -894,8 +894,8 @@ namespace BeldaLin.App.ViewModels
                     // cannot overwrite the newer write.
                     if (t.IsCompletedSuccessfully && !_startupBusy)
                     {
-                        _startWithWindows = t.Result.Applied;
-                        StartWithWindowsText = t.Result.Description;
+                        _startWithWindows = t.Result.Readable;
+                        StartWithWindowsText = t.Result.Message;
                         OnPropertyChanged(nameof(StartWithWindows));
                     }
                 }));

@@ -11,5 +11,5 @@ public interface ICleanerFileSystem
     bool TryDeleteFile(string root, string path);
 }
 
-/// <summary>A file found for cleaning.</summary>
-public sealed record CleanerFileInfo(string FullPath, long SizeBytes);
+/// <summary>A file found for cleaning; its last write time gives its age.</summary>
+public sealed record CleanerFileInfo(string FullPath, long SizeBytes, DateTime LastWriteTimeUtc = default);

@@ -123,7 +123,7 @@ namespace BeldaLin.Core.Startup
             var jobsToRun = allJobs
                 .Where(j => selectedIds.Contains(j.Id))
                 .Where(j => !j.IsRecycleBin) // Scheduled maintenance NEVER touches the Recycle Bin
-                .Where(j => settings.IncludeBrowserCache || j.Group != CleanerGroup.Browser) // Respect browser settings
+                .Where(j => settings.IncludeBrowserCache || j.Group != CleanerGroup.BrowserCache) // Respect browser settings
                 .ToList();
 
             var cleanResult = await _cleanerService.CleanAsync(jobsToRun, ct);

@@ -36,6 +36,7 @@ public class StartupUndoRecord
 public class StartupUndoData
 {
     /// <summary>Map from item ID (hive\subkey\valuename) to undo record.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, StartupUndoRecord> Records { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

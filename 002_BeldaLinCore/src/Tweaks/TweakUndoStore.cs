@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using BeldaLin.Core.Abstractions;
 
 namespace BeldaLin.Core.Tweaks
@@ -38,10 +39,10 @@ namespace BeldaLin.Core.Tweaks
     public class TweakUndoData
     {
         /// <summary>
-        /// Ids are keyed without regard to case, but a deserialised file builds a new dictionary
-        /// with the default comparer, so case-insensitive lookup only holds for stores created
-        /// here.
+        /// Ids are keyed without regard to case; a deserialised file fills this dictionary rather
+        /// than replacing it, so the comparer holds after a reload too.
         /// </summary>
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
         public Dictionary<string, TweakUndoRecord> Records { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
