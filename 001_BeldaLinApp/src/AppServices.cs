@@ -15,6 +15,7 @@ using BeldaLin.Core.Companion.Updates;
 using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Games;
 using BeldaLin.Core.Health;
+using BeldaLin.Core.Models;
 using BeldaLin.Core.Overlays;
 using BeldaLin.Core.Performance;
 using BeldaLin.Core.Platform;
@@ -406,12 +407,12 @@ namespace BeldaLin.App
             // Ground truth for the settings export: power plan, OS build, refresh rates, etc.
             SystemFactsCollector = new SystemFactsCollector(new RealSystemHealthProbe(Registry, PowerSettingsQuery),
                 new RealMonitorEnumerator(), WmiQuery, Registry, AppDataStore,
-                libraryGames: () => LibraryService.AllGames);
+                games: () => LibraryService.AllGames);
 
             SignInFlow = new SignInFlow(SiteApi, CompanionSettingsStore, ProcessStarter, GameActivity, Clock);
             AccountActions = new AccountActions(CompanionSettingsStore);
             ImportFromCompanion = new ImportFromCompanion(new RealCompanionConfigSource(), SecretProtector,
-                CompanionSettingsStore, refreshLibrary: () => LibraryService.ScanAsync(forceBroadScan: true));
+                CompanionSettingsStore, onImported: () => LibraryService.ScanAsync(force: true));
 
             SyncService = new SyncService(SiteApi, CompanionSettingsStore,
                 () => LibraryService.GetDetectedGames(), GameActivity, Clock);
@@ -426,7 +427,7 @@ namespace BeldaLin.App
             PhoneQrService = new PhoneQrService(SiteApi, CompanionSettingsStore);
 
             ProtocolRegistration = new ProtocolRegistration(Registry, CompanionSettingsStore,
-                getServerExePath: () => Environment.ProcessPath ?? string.Empty);
+                exePath: () => Environment.ProcessPath ?? string.Empty);
             PlayLinkHandler = new PlayLinkHandler(() => LibraryService.AllGames, ProcessStarter);
 
             CompanionProcessDetector = new CompanionProcessDetector(ProcessLister);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion;
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Games;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion;
 
@@ -243,6 +244,14 @@ public class NewsRefresher : IDisposable
         // Calendar stays null if skipped or failed; BuildSnapshot then keeps Releases at its
         // default and may flag the snapshot Offline.
         var snapshot = NewsStore.BuildSnapshot(library, newsMap, patchMap, calendarEntries, settings);
+        // Offline: the last snapshot stays, flagged, with its own refresh time ("Last cached").
+        if (snapshot.Offline)
+        {
+            _snapshot.Offline = true;
+            Changed?.Invoke();
+            return _snapshot;
+        }
+
         _snapshot = snapshot;
         SaveCachedSnapshot(snapshot);
         // Raised on the refreshing thread (timer or caller), not on any UI thread.

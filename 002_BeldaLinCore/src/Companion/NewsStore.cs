@@ -1,3 +1,5 @@
+using BeldaLin.Core.Models;
+
 namespace BeldaLin.Core.Companion;
 
 public static class NewsStore

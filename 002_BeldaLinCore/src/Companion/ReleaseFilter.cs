@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion;
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Companion.Account;
 using BeldaLin.Core.Companion.Library;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion;
 

@@ -481,8 +481,8 @@ public class LibraryPageVm : ViewModelBase
 
         switch (r.Status)
         {
-            // Ok without an item falls through to the default not-found message.
-            case PatchNotesStatus.Ok when r.Item != null:
+            // Found without an item falls through to the default not-found message.
+            case PatchNotesStatus.Found when r.Item != null:
                 PatchPanelTitle = r.Item.Title;
                 PatchPanelDate = FormatPatchDate(r.Item.Date, now);
                 PatchPanelExcerpt = r.Item.Excerpt;
@@ -492,7 +492,7 @@ public class LibraryPageVm : ViewModelBase
             case PatchNotesStatus.Offline:
                 PatchPanelMessage = "Could not reach Steam right now. Check your connection and try again.";
                 break;
-            case PatchNotesStatus.Unsupported:
+            case PatchNotesStatus.NotSteam:
                 PatchPanelMessage = r.FallbackUrl != null
                     ? "Patch notes for this launcher are on its official news page."
                     : "No official news page is known for this launcher.";
@@ -531,7 +531,7 @@ public class LibraryPageVm : ViewModelBase
         if (_patchNotes == null || row == null)
         {
             IsPatchLoading = false;
-            ApplyPatchResult(new PatchNotesResult(PatchNotesStatus.NotFound, null, null), DateTimeOffset.UtcNow);
+            ApplyPatchResult(new PatchNotesResult(PatchNotesStatus.NoneFound, null, null), DateTimeOffset.UtcNow);
             return;
         }
 

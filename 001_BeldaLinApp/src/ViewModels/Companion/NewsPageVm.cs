@@ -1,6 +1,7 @@
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Companion;
 using BeldaLin.Core.Games;
+using BeldaLin.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

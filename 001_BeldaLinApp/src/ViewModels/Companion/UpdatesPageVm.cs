@@ -2,6 +2,7 @@ using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Companion;
 using BeldaLin.Core.Companion.Updates;
 using BeldaLin.Core.Games;
+using BeldaLin.Core.Models;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Games;
-using BeldaLin.Core.Telemetry;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion.Library
 {

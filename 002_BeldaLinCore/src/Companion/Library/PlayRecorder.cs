@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BeldaLin.Core.Companion.PlayLinks;
-using BeldaLin.Core.Telemetry;
+using BeldaLin.Core.Models;
 
 namespace BeldaLin.Core.Companion.Library
 {
