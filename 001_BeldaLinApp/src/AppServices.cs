@@ -218,7 +218,7 @@ namespace BeldaLin.App
 
             Engine = new GameModeEngine(ProcessLister, ServiceQuery, ServiceControl, ProcessControl,
                 PowerControl, ProcessStarter, AppDataStore, Clock, LogSink,
-                policySource: () =>
+                policyFactory: () =>
                 {
                     // A fresh policy is built on every call so that library folders and game exe
                     // names added after startup are seen by the engine, not the snapshot taken at

@@ -4,7 +4,6 @@ using BeldaLin.Core.Display;
 using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Platform;
 using BeldaLin.Core.Protection;
-using BeldaLin.Core.Wallpaper;
 
 namespace BeldaLin.App;
 
@@ -66,7 +65,7 @@ internal static class RestoreOnlyHost
             new RealLogSink(),
             policy,
             displayControl: new RealDisplayControl(),
-            procSnapshot: new RealProcessSnapshot(),
+            processSnapshot: new RealProcessSnapshot(),
             timerResolution: new RealTimerResolution(),
             registry: new RealRegistry(),
             powerSettings: new RealPowerSettings());

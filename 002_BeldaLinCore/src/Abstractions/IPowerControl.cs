@@ -1,9 +1,9 @@
 namespace BeldaLin.Core.Abstractions;
 
 /// <summary>
-/// The active power scheme, by GUID.
+/// The active power scheme, by GUID, and its setting values.
 /// </summary>
-public interface IPowerControl
+public interface IPowerControl : IPowerValues
 {
     string? GetActiveSchemeGuid();
     void SetActiveScheme(string schemeGuid);

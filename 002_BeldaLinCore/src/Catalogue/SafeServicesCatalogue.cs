@@ -166,9 +166,12 @@ public class SafeServicesCatalogue
 
         using StreamReader reader = new(stream);
         string json = reader.ReadToEnd();
-        // The comparer on this result is irrelevant; the constructor rebuilds both dictionaries
-        // case-insensitively.
-        return JsonSerializer.Deserialize<Dictionary<string, string>>(json, JsonOptions)
-            ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // The file is the service presets document (ServicePresetsDocument); each entry under
+        // "services" carries its reason. The comparer on this result is irrelevant; the
+        // constructor rebuilds both dictionaries case-insensitively.
+        using JsonDocument doc = JsonDocument.Parse(json);
+        return doc.RootElement.GetProperty("services").EnumerateObject()
+            .Where(p => p.Value.TryGetProperty("reason", out JsonElement r) && r.ValueKind == JsonValueKind.String)
+            .ToDictionary(p => p.Name, p => p.Value.GetProperty("reason").GetString()!);
     }
 }

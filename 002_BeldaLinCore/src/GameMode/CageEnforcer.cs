@@ -76,9 +76,9 @@ namespace BeldaLin.Core.GameMode
                             : null);
         }
 
-        /// <remarks>Takes the cage apps and mask from the config.</remarks>
+        /// <remarks>Takes the cage apps and mask from the config; with caging off the mask is 0 and nothing is caged.</remarks>
         public CageEnforcer(GameModeConfig config, IProcessLister processLister, ProtectionPolicy policy, IProcessControl processControl, RestoreState state, RestoreStore restoreStore, ILogSink log, TimeSpan? interval = null, GameGuard gameGuard = null, GameExeIndex gameExeIndex = null, IProcessSnapshot processSnapshot = null, GameWatcher gameWatcher = null)
-            : this((config ?? throw new ArgumentNullException(nameof(config))).Selections.CageApps, processLister, policy, processControl, config.CageMask, state, restoreStore, log, interval, gameGuard, gameExeIndex, processSnapshot, gameWatcher)
+            : this((config ?? throw new ArgumentNullException(nameof(config))).Selections.CageApps, processLister, policy, processControl, config.CageEnabled ? config.CageMask : 0, state, restoreStore, log, interval, gameGuard, gameExeIndex, processSnapshot, gameWatcher)
         { }
 
         public void Start()

@@ -145,8 +145,9 @@ public static class DisplayStep
     }
 
     /// <summary>
-    /// Returns labels for displays that could not be found or only partly restored, so the caller
-    /// can report them; an empty list means everything was put back.
+    /// Returns the saved DeviceName of each display that could not be found or only partly
+    /// restored (the log names it by its label), so the caller can keep those entries for a retry;
+    /// an empty list means everything was put back.
     /// </summary>
     public static List<string> Restore(RestoreState state, IDisplayControl displayControl, ILogSink log)
     {
@@ -169,7 +170,7 @@ public static class DisplayStep
                 if (deviceName is null)
                 {
                     log.Log("Warn", $"{LabelFor(saved, displays, state.DisplayModes)} is not connected or can't be told apart from an identical one; display not restored.");
-                    unresolved.Add(LabelFor(saved, displays, state.DisplayModes));
+                    unresolved.Add(saved.DeviceName);
                     continue;
                 }
                 if (saved.Mode is { Width: > 0, Height: > 0 })
@@ -184,7 +185,7 @@ public static class DisplayStep
                 }
             }
             catch (Exception ex) { log.Log("Warn", $"Exception restoring display {saved.DeviceName}: " + ex.Message); display_ok = false; }
-            if (!display_ok) unresolved.Add(LabelFor(saved, displays, state.DisplayModes));
+            if (!display_ok) unresolved.Add(saved.DeviceName);
         }
         return unresolved;
     }

@@ -13,7 +13,6 @@ using BeldaLin.Core.Models;
 using BeldaLin.Core.Platform;
 using BeldaLin.Core.Protection;
 using Microsoft.Win32;
-using static BeldaLin.Core.Logging.Log;
 namespace BeldaLin.Core.GameMode
 {
     public class GameModeEngine : IDisposable, IRestoreStateOwner
@@ -235,7 +234,7 @@ namespace BeldaLin.Core.GameMode
                 // from this snapshot, so a process started later is not handled here.
                 IReadOnlyList<RunningProcess> runningProcesses = _processLister.List(
                     canOpen: canOpen,
-                    pidsNeverToOpen: policy.PidsNeverToOpen);
+                    neverOpen: policy.PidsNeverToOpen);
                 // Service paths must be found while the services are still running. After
                 // ServiceStep stops them, their processes no longer show up in the running list.
                 HashSet<string> serviceProcessPaths = ComputeServiceProcessPaths(config.Selections?.Services, runningProcesses);
@@ -260,7 +259,7 @@ namespace BeldaLin.Core.GameMode
                 _restoreStore.Save(state);
                 try
                 {
-                    var closePlan = config.Selections?.CloseApps ?? Array.Empty<CloseAppSelection>();
+                    var closePlan = config.Selections?.CloseApps ?? [];
                     CloseStep.Close(
                         closePlan,
                         runningProcesses, policy, _processControl, serviceProcessPaths, state, _log,
@@ -276,8 +275,8 @@ namespace BeldaLin.Core.GameMode
 
                 try
                 {
-                    var freezePlan = config.Selections?.FreezeApps ?? Array.Empty<FreezeAppSelection>();
-                    FreezeStep.Freeze(freezePlan, runningProcesses, policy, _processControl, state, _log, saveOnChange: () => _restoreStore.Save(state));
+                    var freezePlan = config.Selections?.FreezeApps ?? [];
+                    FreezeStep.Freeze(freezePlan, runningProcesses, policy, _processControl, state, _log, persist: () => _restoreStore.Save(state));
                 }
                 catch (Exception ex)
                 {
@@ -291,7 +290,7 @@ namespace BeldaLin.Core.GameMode
                 {
                     try
                     {
-                        var cagePlan = config.Selections?.CageApps ?? Array.Empty<CageAppSelection>();
+                        var cagePlan = config.Selections?.CageApps ?? [];
                         CageStep.Apply(
                             cagePlan,
                             runningProcesses, policy, _processControl, config.CageMask, state, _log,
@@ -366,7 +365,7 @@ namespace BeldaLin.Core.GameMode
 
                 try
                 {
-                    DisplayStep.Apply(config.DisplayProfile, _displayControl, state, _log, saveOnChange: () => _restoreStore.Save(state));
+                    DisplayStep.Apply(config.DisplayProfile, _displayControl, state, _log, persist: () => _restoreStore.Save(state));
                 }
                 catch (Exception ex)
                 {

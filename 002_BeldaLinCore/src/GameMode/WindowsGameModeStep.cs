@@ -38,7 +38,7 @@ public static class WindowsGameModeStep
             return;
         }
 
-        if (record.Original is uint original)
+        if (record.Original is int original)
         {
             registry.SetDword(Hive, Key, ValueName, original);
             log.Log("Info", $"Restored Windows Game Mode setting ({original}).");

@@ -1,0 +1,16 @@
+namespace BeldaLin.Core.Audio;
+
+/// <summary>
+/// Audio devices and levels to switch to, e.g. for gaming. A null field leaves that device or
+/// level as it is; levels are 0 to 1.
+/// </summary>
+public class AudioProfile
+{
+    public string Name { get; set; } = string.Empty;
+    public string? OutputId { get; set; }
+    public string? MicId { get; set; }
+    public float? MasterVolume { get; set; }
+    public bool? Muted { get; set; }
+    public float? MicLevel { get; set; }
+    public bool? MicMuted { get; set; }
+}
