@@ -95,10 +95,10 @@ internal static class PowerSchemes
         return name.Length > 0 ? name : schemeGuid;
     }
 
-    /// <summary>Null when there is no active scheme or the scheme lacks the setting.</summary>
-    public static uint? ReadValue(string subgroupGuid, string settingGuid, bool ac)
+    /// <summary>A value of the given scheme (null: the active one); null when there is no such scheme or it lacks the setting.</summary>
+    public static uint? ReadValue(string? schemeGuid, string subgroupGuid, string settingGuid, bool ac)
     {
-        var active = ActiveGuid();
+        var active = schemeGuid ?? ActiveGuid();
         if (active == null) return null;
         var scheme = Guid.Parse(active);
         var subgroup = Guid.Parse(subgroupGuid);
@@ -111,18 +111,19 @@ internal static class PowerSchemes
         return value;
     }
 
-    /// <summary>Writes into the active scheme, then sets it active again so the value is in force.</summary>
-    public static void WriteValue(string subgroupGuid, string settingGuid, bool ac, uint value)
+    /// <summary>Writes into the given scheme (null: the active one), then sets the active scheme again so the value is in force.</summary>
+    public static void WriteValue(string? schemeGuid, string subgroupGuid, string settingGuid, bool ac, uint value)
     {
-        var active = ActiveGuid() ?? throw new InvalidOperationException("Windows reports no active power scheme.");
-        var scheme = Guid.Parse(active);
+        var active = ActiveGuid();
+        var scheme = Guid.Parse(schemeGuid ?? active ?? throw new InvalidOperationException("Windows reports no active power scheme."));
         var subgroup = Guid.Parse(subgroupGuid);
         var setting = Guid.Parse(settingGuid);
         uint result = ac
             ? PowerWriteACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value)
             : PowerWriteDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value);
         Check(result, ac ? "PowerWriteACValueIndex" : "PowerWriteDCValueIndex");
-        Check(PowerSetActiveScheme(IntPtr.Zero, ref scheme), "PowerSetActiveScheme");
+        if (active != null && Guid.Parse(active) == scheme)
+            Check(PowerSetActiveScheme(IntPtr.Zero, ref scheme), "PowerSetActiveScheme");
     }
 
     private static void Check(uint result, string call)

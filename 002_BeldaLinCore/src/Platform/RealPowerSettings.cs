@@ -13,9 +13,9 @@ public sealed class RealPowerSettings : IPowerSettings
 
     public void SetActive(string schemeGuid) => PowerSchemes.SetActive(schemeGuid);
 
-    public uint? ReadValue(string subgroupGuid, string settingGuid, bool ac) =>
-        PowerSchemes.ReadValue(subgroupGuid, settingGuid, ac);
+    public uint? GetValue(string schemeGuid, string subgroupGuid, string settingGuid, bool ac) =>
+        PowerSchemes.ReadValue(schemeGuid, subgroupGuid, settingGuid, ac);
 
-    public void WriteValue(string subgroupGuid, string settingGuid, bool ac, uint value) =>
-        PowerSchemes.WriteValue(subgroupGuid, settingGuid, ac, value);
+    public void SetValue(string schemeGuid, string subgroupGuid, string settingGuid, bool ac, uint value) =>
+        PowerSchemes.WriteValue(schemeGuid, subgroupGuid, settingGuid, ac, value);
 }

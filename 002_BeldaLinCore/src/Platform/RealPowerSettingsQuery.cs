@@ -16,5 +16,5 @@ public sealed class RealPowerSettingsQuery : IPowerSettingsQuery
     }
 
     public uint? ReadValue(string subgroupGuid, string settingGuid, bool ac) =>
-        PowerSchemes.ReadValue(subgroupGuid, settingGuid, ac);
+        PowerSchemes.ReadValue(null, subgroupGuid, settingGuid, ac);
 }

@@ -1,6 +1,5 @@
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Beta;
-using BeldaLin.Core.Models;
 using BeldaLin.Core.Protection;
 using BeldaLin.Tests.Fakes;
 using Xunit;
@@ -20,16 +19,14 @@ public class FocusLockTests
     {
         _api.Windows[Game] = (GamePid, "UnityWndClass");
         _api.Windows[Updater] = (UpdaterPid, "#32770");
-        var lister = new FakeProcessLister();
-        lister.Processes.Add(Process(GamePid, "game.exe"));
-        lister.Processes.Add(Process(UpdaterPid, "updater.exe"));
+        var processes = new FakeProcessControl();
+        processes.Add(GamePid, @"C:\Apps\game.exe");
+        processes.Add(UpdaterPid, @"C:\Apps\updater.exe");
+        var lister = new FakeProcessLister(processes);
         _focus = new FocusLockService(_hook, _api, lister, new ProtectionPolicy(Array.Empty<string>(), OwnPid, 0),
             new FakeClock(), OwnPid, new FakeLogSink(), sampleIntervalMs: 0, limiter: new SnapBackLimiter(maxSnaps: 1));
         Assert.True(_focus.Enable(Game));
     }
-
-    private static RunningProcess Process(int pid, string name) =>
-        new(pid, 1, name, @"C:\Apps\" + name, null, 0, 1, 0, string.Empty, string.Empty);
 
     [Fact]
     public void Snaps_a_stray_window_back_once_then_gives_up_on_it()

@@ -11,7 +11,7 @@ public class MasterProfileTests
     private readonly FakeMouseSettings _mouse = new() { State = new MouseState(0, 0, 0) };
     private readonly FakeDisplayControl _display = new();
     private readonly FakeAudioDefaults _audio = new();
-    private readonly FakePowerSettings _power = new() { Active = "plan-a" };
+    private readonly FakePowerSettings _power = new(new FakePowerControl { Active = "plan-a" });
     private readonly MasterProfileService _master;
 
     public MasterProfileTests()

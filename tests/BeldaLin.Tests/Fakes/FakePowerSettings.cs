@@ -2,15 +2,11 @@ using BeldaLin.Core.Abstractions;
 
 namespace BeldaLin.Tests.Fakes;
 
-public sealed class FakePowerSettings : IPowerSettings
+/// <summary>The same power state as a FakePowerControl, seen through IPowerSettings.</summary>
+public sealed class FakePowerSettings(FakePowerControl power) : IPowerSettings
 {
-    public string? Active { get; set; }
-    public string? GetActiveScheme() => Active;
-    public void SetActive(string schemeGuid) => Active = schemeGuid;
-    /// <summary>Setting values by "subgroup/setting/ac|dc".</summary>
-    public Dictionary<string, uint> Values { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public uint? ReadValue(string subgroupGuid, string settingGuid, bool ac) =>
-        Values.TryGetValue($"{subgroupGuid}/{settingGuid}/{(ac ? "ac" : "dc")}", out var v) ? v : null;
-    public void WriteValue(string subgroupGuid, string settingGuid, bool ac, uint value) =>
-        Values[$"{subgroupGuid}/{settingGuid}/{(ac ? "ac" : "dc")}"] = value;
+    public string? GetActiveScheme() => power.Active;
+    public void SetActive(string schemeGuid) => power.Active = schemeGuid;
+    public uint? GetValue(string schemeGuid, string subgroupGuid, string settingGuid, bool ac) => power.GetValue(schemeGuid, subgroupGuid, settingGuid, ac);
+    public void SetValue(string schemeGuid, string subgroupGuid, string settingGuid, bool ac, uint value) => power.SetValue(schemeGuid, subgroupGuid, settingGuid, ac, value);
 }
