@@ -307,7 +307,7 @@ namespace BeldaLin.App
             // supplies frames.
             SessionRecorder = new SessionRecorder(AppDataStore, FrameTimeSource, ThermalSampler,
                 GameWatcher, Clock, () => ReadSavedConfig(), () => Engine.IsActive,
-                isWindowsGameModeOn: IsWindowsGameModeOn, log: LogSink);
+                isWindowsGameModeOnProvider: IsWindowsGameModeOn, log: LogSink);
 
             // The watcher is started only while a game is running and has at least one known PID.
             WatcherLauncher = new WatcherLauncher(

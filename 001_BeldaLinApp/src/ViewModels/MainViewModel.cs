@@ -703,7 +703,7 @@ namespace BeldaLin.App.ViewModels
         /// <summary>What each mode actually does, in plain English.</summary>
         public string FpsSourceHelp => BeldaLin.Core.SystemMonitor.FpsSourceSetting.Parse(_fpsSource) switch
         {
-            BeldaLin.Core.SystemMonitor.FpsSourceMode.YourSoftware =>
+            BeldaLin.Core.SystemMonitor.FpsSourceMode.MyToolsOnly =>
                 "FPS is read only from tools you already run (RivaTuner/MSI Afterburner). The Hub never starts its own PresentMon.",
             BeldaLin.Core.SystemMonitor.FpsSourceMode.Off =>
                 "No FPS at all: the Hub reads nothing and starts nothing for frame rates.",

@@ -66,9 +66,9 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
             // Each Start clears any earlier block, so a blocked source can recover by being
             // started again.
             _blocked = false; _blockedReason = null;
-            var decision = Gate?.Invoke() ?? GateDecision.Allowed;
+            var decision = Gate?.Invoke() ?? GateDecision.Allow;
             _lastGateCheck = DateTime.UtcNow;
-            if (decision != GateDecision.Allowed)
+            if (decision != GateDecision.Allow)
             {
                 // FR-PM-03: bloqueado — contrato inerte (cero trazas, IsAvailable false).
                 StopActive();
@@ -118,7 +118,7 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
                 _lastGateCheck = DateTime.UtcNow;
                 // A refusal here stops capture but does not set _blocked, so IsAvailable and
                 // Status keep reporting the active source.
-                if (Gate() != GateDecision.Allowed)
+                if (Gate() != GateDecision.Allow)
                 {
                     try { _active.Stop(); } catch { }
                     _running = false;

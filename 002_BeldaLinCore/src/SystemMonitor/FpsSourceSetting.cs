@@ -10,6 +10,9 @@ public static class FpsSourceSetting
 
     public static readonly string[] Labels = { "Auto", "My tools only", "Off" };
 
+    /// <summary>The label of the mode a fresh install starts in.</summary>
+    public const string Default = "Auto";
+
     public static string ToLabel(FpsSourceMode m) => m switch
     {
         FpsSourceMode.MyToolsOnly => "My tools only",
