@@ -199,11 +199,11 @@ namespace BeldaLin.App
             OnlineSafeList = new OnlineSafeList(AppDataStore, HttpFetcher, Clock);
 
             ScanService = new ScanService(CpuTopologyReader, ProcessLister, ServiceQuery, PowerQuery,
-                PowerSettingsQuery, Registry, FileSystem, knownApps: null, safeServices: null,
+                PowerSettingsQuery, Registry, FileSystem, knownAppsCatalogue: null, safeServicesCatalogue: null,
                 gameLibraryLocator: GameLibraryLocator, ownPid: ownPid, parentPid: parentPid,
                 gameExeIndex: GameExeIndex, processSnapshot: ProcessSnapshot,
                 gameWatcher: GameWatcher, gameGuard: GameGuard, onlineSafeList: OnlineSafeList,
-                systemHealthProbe: new RealSystemHealthProbe(Registry, PowerSettingsQuery));
+                healthProbe: new RealSystemHealthProbe(Registry, PowerSettingsQuery));
 
             ConfigStore = new ConfigStore(AppDataStore);
             // The engine and everything after it receive LogSink, so the factory has to run before
@@ -253,7 +253,7 @@ namespace BeldaLin.App
                 new RealLoadProbe(),
                 new RealMonotonicClock(),
                 () => new KnownGameState(GameWatcher.IsGameRunning, GameWatcher.CurrentGameExe),
-                ownPid: Environment.ProcessId);
+                hubPid: Environment.ProcessId);
 
             // Engine.IsActive is read lazily, so activity follows the engine state at each query.
             GameActivity = new GameActivity(GameWatcher, () => Engine.IsActive);

@@ -517,6 +517,22 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Starts one part of the scan and awaits it; the label names the part in the log.</summary>
+    private async Task RunScanAsync(string label, Func<Task> start)
+    {
+        var clock = Stopwatch.StartNew();
+        await start();
+        Log("Info", $"{label} done in {clock.ElapsedMilliseconds} ms.");
+    }
+
+    /// <summary>The part that yields the scan result, which is applied on the UI thread.</summary>
+    private async Task RunScanAsync(string label, Func<Task<ScanResult>> start)
+    {
+        ScanResult result = null!;
+        await RunScanAsync(label, async () => { result = await start(); });
+        OnUiSync(() => ApplyScanResult(result));
+    }
+
     private static void OnUiSync(Action action)
     {
         var dispatcher = System.Windows.Application.Current?.Dispatcher;

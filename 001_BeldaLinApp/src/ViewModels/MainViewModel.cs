@@ -1036,7 +1036,7 @@ namespace BeldaLin.App.ViewModels
         private string _maintenanceLastSummaryText;
         private bool _isMaintenanceBusy;
         private const string HidusbfGitHubUrl = "https://github.com/LordOfMice/hidusbf";
-        private readonly ScanRunGate _scanGate;
+        private readonly ScanRunGate _scanGate = new();
         private bool _isScanning;
         private bool _startupScanActive;
         private string _scanStepText;

@@ -11,4 +11,9 @@ public interface ISystemHealthProbe
     HagsProbeResult? GetHagsState();
     PowerPlanProbeResult? GetActivePowerPlan();
     StorageSpaceAndTrimProbeResult? GetStorageSpaceAndTrim();
+    PendingRebootProbeResult? GetPendingReboot();
+    DiskReliabilityProbeResult? GetDiskReliability();
+    SecurityProbeResult? GetSecurity();
+    NetworkProbeResult? GetNetwork();
+    PowerSourceProbeResult? GetPowerSource();
 }

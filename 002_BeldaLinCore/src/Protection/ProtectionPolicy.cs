@@ -443,7 +443,7 @@ public class ProtectionPolicy
     /// plus a map from each descendant to the process it was reached from. Roots themselves are not
     /// in the returned set.
     /// </summary>
-    public static (ISet<int>, IReadOnlyDictionary<int, RunningProcess>) ExpandToDescendantsWithParents(IReadOnlyList<RunningProcess> all, ISet<int> protectedPids)
+    public static (ISet<int> Pids, IReadOnlyDictionary<int, RunningProcess> ParentMap) ExpandToDescendantsWithParents(IReadOnlyList<RunningProcess> all, ISet<int> protectedPids)
     {
         var descendants = new HashSet<int>();
         var parentMap = new Dictionary<int, RunningProcess>();

@@ -106,10 +106,40 @@ public class ScanService
         _safeServicesCatalogue = _builtInServicesCatalogue.WithOnline(onlineData);
     }
 
+    private readonly object _passGate = new();
+    private Task<ScanResult>? _pass;
+
+    /// <summary>
+    /// Starts <see cref="Run"/> on the thread pool, reporting to <paramref name="progress"/>, or
+    /// joins the scan already running; its result is the scan's.
+    /// </summary>
+    public Task<ScanResult> BeginScan(ScanProgress progress) => Pass(progress);
+
+    /// <summary>
+    /// The apps, the launchers' library folders and the services are read in the same pass as the
+    /// games, so this joins it (or starts it).
+    /// </summary>
+    public Task BeginStartupScan(ScanProgress progress) => Pass(progress);
+
+    /// <summary>
+    /// The CPU topology, power plans and health checks are read in the same pass, so this joins it
+    /// (or starts it).
+    /// </summary>
+    public Task BeginDevicesScan() => Pass(null);
+
+    private Task<ScanResult> Pass(ScanProgress? progress)
+    {
+        lock (_passGate)
+        {
+            if (_pass is { IsCompleted: false }) return _pass;
+            return _pass = Task.Run(() => Run(progress));
+        }
+    }
+
     /// <summary>
     /// Run a read-only scan of the system.
     /// </summary>
-    public ScanResult Run()
+    public ScanResult Run(ScanProgress? progress = null)
     {
         // 1. CPU Topology & BackgroundCage
         var topo = _cpuTopologyReader.Read();
@@ -125,6 +155,8 @@ public class ScanService
         {
             policy.SetGameExeNames(_gameExeIndex.ExeNames);
         }
+
+        progress?.Complete(ScanProgress.FindingGames);
 
         // 3. List processes with a predicate deciding which may be opened
         Func<string, int, bool> canOpenPredicate;
@@ -427,7 +459,7 @@ public class ScanService
                     else if (progPath != null && !IsWindowsDirectory(progPath))
                     {
                         // Does the service program belong to a protected app?
-                        var fakeP = new RunningProcess(int.MaxValue, 0, Path.GetFileName(progPath), progPath);
+                        var fakeP = new RunningProcess(int.MaxValue, 0, Path.GetFileName(progPath), progPath, null, 0, 0, 0, string.Empty, string.Empty);
                         if (policy.IsProtected(fakeP, out var protectedPromptReason))
                         {
                             isNoCheck = true;
@@ -477,6 +509,7 @@ public class ScanService
 
         // Sort services alphabetically by DisplayName
         serviceStops = serviceStops.OrderBy(s => s.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
+        progress?.Complete(ScanProgress.CheckingApps);
 
         // 10. Power Plans
         var plans = _powerQuery.GetPlans();
@@ -488,6 +521,7 @@ public class ScanService
         // 11. Health Checks
         var healthChecker = new HealthChecker(_registry, _powerSettingsQuery, _healthProbe);
         var healthChecks = healthChecker.CheckAll();
+        progress?.Complete(ScanProgress.ReadingHardware);
 
         // 12. Result Model
         return new ScanResult(

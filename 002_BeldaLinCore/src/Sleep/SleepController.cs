@@ -1,4 +1,3 @@
 using System.Security.Principal;
-using BeldaLin.Core.GameLaunching;
 
 namespace BeldaLin.Core.Sleep;

@@ -7,6 +7,9 @@ public readonly record struct SleepThresholds(
     double CpuCore,
     double SustainSeconds)
 {
+    /// <summary>The sensitivity a new install starts from.</summary>
+    public const string Default = nameof(SleepSensitivity.Normal);
+
     /// <summary>
     /// Low (70, 40, 120, 15) needs more load held longer than High (40, 20, 70, 6); CpuCore can
     /// pass 100 because process CPU is counted across cores.
