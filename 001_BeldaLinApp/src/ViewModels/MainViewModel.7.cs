@@ -712,7 +712,7 @@ namespace BeldaLin.App.ViewModels
 
         private void EnableBetaLabAb()
         {
-            SelectedAbSetting = BeldaLin.Core.Lab.AbSetting.Gpu;
+            SelectedAbSetting = BeldaLin.Core.Lab.AbSetting.CpuFullSpeed;
             IsLabAbEnabled = true;
         }
 

@@ -6,6 +6,8 @@ namespace BeldaLin.Core.Audio;
 /// </summary>
 public class AudioProfile
 {
+    /// <summary>Stable id; the gaming choice carries this, never the name.</summary>
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = string.Empty;
     public string? OutputId { get; set; }
     public string? MicId { get; set; }
