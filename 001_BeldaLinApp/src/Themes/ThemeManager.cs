@@ -11,6 +11,9 @@ namespace BeldaLin.App.Themes;
 /// </summary>
 public static class ThemeManager
 {
+    /// <summary>The preset used when none is saved.</summary>
+    public const string DefaultId = ThemePalette.DefaultPresetId;
+
     public static string CurrentPresetId { get; private set; } = "cyber-blue";
     public static ThemeMode CurrentMode { get; private set; } = ThemeMode.Dark;
 

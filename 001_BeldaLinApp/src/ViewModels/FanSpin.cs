@@ -1,7 +1,6 @@
 namespace BeldaLin.App.ViewModels;
 
 using System;
-using BeldaLin.Core.Services;
 /// <summary>
 /// Each fan's nameplate spin rate, driven by the source it reads.
 /// </summary>

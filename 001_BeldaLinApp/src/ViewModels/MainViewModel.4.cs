@@ -3,9 +3,6 @@ using System.IO;
 using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Models;
 using BeldaLin.Core.Scan;
-using BeldaLin.Core.Pipeline;
-using BeldaLin.Core.Microsoft;
-using BeldaLin.Core.Cloud;
 using BeldaLin.Core.Games;
 using BeldaLin.Core.Protection;
 using BeldaLin.Core.Platform;
@@ -533,7 +530,7 @@ public partial class MainViewModel : ViewModelBase
             IsSelected: !string.Equals(a.Mode, "Ignore", StringComparison.OrdinalIgnoreCase),
             Name: a.Name,
             Path: a.Path,
-            Mode: a.Mode,
+            Bucket: a.Mode,
             ReopenAfter: a.ReopenAfter,
             Priority: a.Priority,
             EcoQoS: a.EcoQoS,
@@ -542,7 +539,7 @@ public partial class MainViewModel : ViewModelBase
         var services = Services.Select(s => new ServiceRowInput(
             IsSelected: s.IsSelected,
             Name: s.Name,
-            AlreadyOff: s.IsAlreadyOff));
+            IsAlreadyOff: s.IsAlreadyOff));
 
         var config = ConfigBuilder.Build(null, null, null, otherApps, services, settings, Policy);
 

@@ -10,6 +10,7 @@ using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Checks;
 using BeldaLin.Core.Startup;
 using BeldaLin.Core.Display;
+using BeldaLin.App.Tray;
 
 namespace BeldaLin.App.ViewModels;
 

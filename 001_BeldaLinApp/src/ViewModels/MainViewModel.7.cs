@@ -167,7 +167,7 @@ namespace BeldaLin.App.ViewModels
                 _selectionProfiles = new BeldaLin.Core.GameMode.SelectionProfileStore(
                     _services.AppDataStore, _services.ConfigStore, _services.LogSink);
                 _selectionProfiles.EnsureInitialised(
-                    appHasConfig: _services.AppDataStore.Exists("config.json"));
+                    configJsonExists: _services.AppDataStore.Exists("config.json"));
                 RefreshProfileList();
             }
             catch (Exception ex)
@@ -260,7 +260,7 @@ namespace BeldaLin.App.ViewModels
                 saved,
                 Programs.Select(p => p.Path).Where(p => !string.IsNullOrWhiteSpace(p)).ToList(),
                 Services.Select(s => s.Name).ToList(),
-                displayProfileArmed: Displays.Count > 0);
+                displaysLoaded: Displays.Count > 0);
         }
 
         // ── Autosave timing ──────────────────────────────────────────────
@@ -337,7 +337,7 @@ namespace BeldaLin.App.ViewModels
                     existing,
                     Programs.Select(p => p.Path).Where(p => !string.IsNullOrWhiteSpace(p)).ToList(),
                     Services.Select(s => s.Name).ToList(),
-                    displayProfileArmed: Displays.Count > 0);
+                    displaysLoaded: Displays.Count > 0);
                 _selectionProfiles.SaveActive(merged);
 
                 SaveShortcuts();
@@ -411,9 +411,9 @@ namespace BeldaLin.App.ViewModels
             // Locked service rows keep their tick; only unlocked ones are cleared before the
             // profile's own ticks are applied, so nothing carries over from the previous profile.
             foreach (var s in Services.Where(s => !s.IsLocked)) s.IsTicked = false;
-            // redetectDisabled re-reads live state instead of trusting the previous profile's view
-            // of which items are already disabled.
-            ApplySelection(cfg, redetectDisabled: true);
+            // resetMissing resets what the profile lacks (Smart Lock, displays), as switching
+            // profiles needs, so nothing carries over from the previous one.
+            ApplySelection(cfg, resetMissing: true);
 
             foreach (var sc in Shortcuts)
                 sc.OpenWithGameMode = cfg.ShortcutsToOpen.Any(t => string.Equals(t, sc.Target, StringComparison.OrdinalIgnoreCase));
@@ -546,10 +546,9 @@ namespace BeldaLin.App.ViewModels
         }
 
         /// <summary>
-        /// Turning off is only offered when Game Mode reads off, so this command cannot end an
-        /// active session; the toggle handles that case.
+        /// Turning off is offered while Game Mode is on, as the tray and the room's sign offer it.
         /// </summary>
-        private bool CanTurnGameModeOff() => !IsBusy && !IsGameModeOn;
+        private bool CanTurnGameModeOff() => !IsBusy && IsGameModeOn;
 
         private async Task TurnGameModeOffAsync()
         {

@@ -1,18 +1,10 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using BeldaLin.Core.Boost;
 using BeldaLin.Core.Display;
-using BeldaLin.Core.Fans;
 using BeldaLin.Core.GameMode;
-using BeldaLin.Core.Infrastructure;
-using BeldaLin.Core.Licensing;
 using BeldaLin.Core.Lab;
 using BeldaLin.Core.Models;
-using BeldaLin.Core.Battery;
-using BeldaLin.Core.ExternalTools;
-using BeldaLin.Core.Rgb;
-using BeldaLin.Core.Updates;
 using BeldaLin.Core.Scan;
 using BeldaLin.Core.Shortcuts;
 using BeldaLin.Core.Startup;
@@ -21,13 +13,9 @@ using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Checks;
 using BeldaLin.Core.Cleaner;
 using BeldaLin.Core.Companion;
-using BeldaLin.Core.Overview;
 using BeldaLin.Core.Platform;
 using BeldaLin.App.Tray;
 using BeldaLin.App.Views;
-using BeldaLin.App.Windows;
-using BeldaLin.Core.Inventory;
-using BeldaLin.Core.System;
 
 namespace BeldaLin.App.ViewModels;
 

@@ -1,8 +1,10 @@
+using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using BeldaLin.App.ViewModels.Companion;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Catalogue;
 using BeldaLin.Core.Display;
+using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Performance;
 using BeldaLin.Core.Platform;
 using BeldaLin.Core.Protection;
@@ -43,6 +45,151 @@ namespace BeldaLin.App.ViewModels
         /// The service policy wins. The fallback is used only when no services were supplied.
         /// </summary>
         private ProtectionPolicy Policy => _services?.Policy ?? _fallbackPolicy;
+
+        /// <summary>
+        /// A preview instance (design time) gets no services. Otherwise the given services are
+        /// used, or the real ones are built with a log sink that also fills the action log.
+        /// </summary>
+        public MainViewModel(bool preview, AppServices? services)
+        {
+            ActionLog = new ObservableCollection<LogEntry>();
+            _services = preview ? null : services ?? new AppServices(MakeLogSink);
+            _fallbackPolicy = new ProtectionPolicy(Array.Empty<string>(), Environment.ProcessId, 0);
+            _powerPlanGuids = new Dictionary<string, string>();
+            AppVersion = typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+            _statusText = "STATUS: NORMAL DESKTOP";
+            _saveButtonText = "Saved";
+            _closeDelayMs = new GameModeConfig().CloseDelayMs;
+
+            PowerPlans = new ObservableCollection<string>();
+            Programs = new ObservableCollection<ProcessItemVm>();
+            CageApps = new ObservableCollection<ProcessItemVm>();
+            CloseApps = new ObservableCollection<ProcessItemVm>();
+            FreezeApps = new ObservableCollection<ProcessItemVm>();
+            Services = new ObservableCollection<ServiceItemVm>();
+            HealthChecks = new ObservableCollection<HealthCheckVm>();
+            HealthCategories = new ObservableCollection<HealthCategoryVm>();
+            ProtectedApps = new ObservableCollection<ProtectedAppVm>();
+            Shortcuts = new ObservableCollection<ShortcutItemVm>();
+            ShortcutGroups = new ObservableCollection<ShortcutGroupVm>();
+            Displays = new ObservableCollection<DisplayItemVm>();
+            CleanerItems = new ObservableCollection<CleanerItemVm>();
+            GameItems = new ObservableCollection<GameItemVm>();
+            CloseDelayOptions = new ObservableCollection<int> { 0, 250, 500, 1000, 2000, 5000 };
+            PreGameDrives = new ObservableCollection<PreGameDriveVm>();
+            DriveHealthItems = new ObservableCollection<DriveHealthItemVm>();
+            DetectedDrivers = new ObservableCollection<BeldaLin.Core.Checks.GpuDriverSeen>();
+            MsiDevices = new ObservableCollection<MsiDeviceItemVm>();
+            LabAbSettingChoices = new ObservableCollection<LabAbSettingChoice>(
+                Enum.GetValues<BeldaLin.Core.Lab.AbSetting>().Select(s => new LabAbSettingChoice(s, BeldaLin.Core.Lab.AbSettings.Label(s))));
+            LabAbIntervalMinutesChoices = new ObservableCollection<int> { 1, 2, 5, 10 };
+            _selectedLabAbSetting = LabAbSettingChoices[0];
+            _labAbIntervalMinutes = 2;
+            ThemePresets = ThemePalette.Presets.Select(p => new ThemePresetViewModel(p)).ToList();
+
+            // Child view models. The companion pages get their services; a preview gets empty
+            // pages, and none of the account or drivers pages, which need services.
+            var s = _services;
+            Monitor = s == null
+                ? new PerformanceMonitorVm(new BeldaLin.Core.SystemMonitor.EmptySampler(), live: false)
+                : new PerformanceMonitorVm(new BeldaLin.Core.SystemMonitor.RealSystemSampler(), live: true, s.Monitoring.Sources);
+            Monitor.PropertyChanged += OnMonitorPropertyChanged;
+            Controller = new ControllerPageVm(new BeldaLin.Core.Controller.RealGamepadReader(), live: s != null);
+            Welcome = new WelcomeVm(this);
+            Tutorial = new TutorialVm(this);
+            NewsVm = new NewsPageVm(s?.NewsRefresher, s?.CompanionSettingsStore, s?.GameActivity, s?.ProcessStarter,
+                s == null ? null : s.CompanionProcessDetector.IsRunning);
+            LibraryVm = new LibraryPageVm(s?.LibraryService, s?.CompanionSettingsStore, s?.GameActivity, s?.ProcessStarter,
+                NewsVm, s?.SteamArt, s?.PatchNotes);
+            UpdatesVm = new UpdatesPageVm(s?.UpdateDetector, s?.NewsRefresher, s?.CompanionSettingsStore, s?.GameActivity, s?.ProcessStarter);
+            DriversVm = s == null ? null! : new DriversPageVm(s.HardwareScanner, s.CompanionSettingsStore, s.ProcessStarter);
+            AccountVm = s == null ? null! : new AccountPageVm(s.CompanionSettingsStore, s.SignInFlow, s.AccountActions,
+                s.ImportFromCompanion, s.SyncService, s.PhoneQrService, s.ProtocolRegistration);
+            BetaLabVm = s == null
+                ? new BeldaLin.App.ViewModels.Beta.BetaLabViewModel()
+                : new BeldaLin.App.ViewModels.Beta.BetaLabViewModel(s.BetaLab, IsGameOrGameModeActive, CurrentGamePids);
+            ShortcutsView = new ViewModeToggleVm(s?.CompanionSettingsStore.Load().ShortcutsViewMode, SaveShortcutsViewMode, "grid");
+
+            GameModeOnCommand = new RelayCommand(TurnGameModeOnAsync, CanTurnGameModeOn);
+            GameModeOffCommand = new RelayCommand(TurnGameModeOffAsync, CanTurnGameModeOff);
+            ToggleGameModeCommand = new RelayCommand(ToggleGameModeAsync, CanToggleGameMode);
+            ScanCommand = new RelayCommand(StartScanAsync, CanStart);
+            SaveCommand = new RelayCommand(ExecuteSave);
+            ApplySuggestionsCommand = new RelayCommand(ApplySuggestions);
+            AddFileShortcutCommand = new RelayCommand(AddFileShortcut);
+            AddUriShortcutCommand = new RelayCommand(AddUriShortcut);
+            RestoreDefaultShortcutsCommand = new RelayCommand(RestoreDefaultShortcuts);
+            UseCurrentDisplaySetupCommand = new RelayCommand(ExecuteUseCurrentDisplaySetup);
+            ApplyPresetSafeCommand = new RelayCommand(ApplyPresetSafe);
+            ApplyPresetBalancedCommand = new RelayCommand(ApplyPresetBalanced);
+            ApplyPresetExtremeCommand = new RelayCommand(ApplyPresetExtreme);
+            ClearServiceSelectionCommand = new RelayCommand(ClearServiceSelection);
+            ResetThemeCommand = new RelayCommand(ResetAppearance);
+            OpenUrlCommand = new RelayCommand(OpenPrivacyPage);
+            CleanDriverShadersCommand = new RelayCommand(CleanDriverShadersAsync, CanCleanDriverShaders);
+            DismissDriverUpdateBannerCommand = new RelayCommand(ExecuteDismissDriverUpdateBanner);
+            RunPreGameCheckCommand = new RelayCommand(RunPreGameCheckAsync, CanRunPreGameCheck);
+            CheckDriveHealthCommand = new RelayCommand(CheckDriveHealthAsync, CanCheckDriveHealth);
+            CheckDriversNowCommand = new RelayCommand(CheckDriverUpdatesManuallyAsync, CanCheckDriverUpdates);
+            StartNetworkTestCommand = new RelayCommand(StartNetworkTestAsync, CanStartNetworkTest);
+            CancelNetworkTestCommand = new RelayCommand(ExecuteCancelNetworkTest, CanStopNetworkTest);
+            ApplyMsiCommand = new RelayCommand(ApplyMsiAsync, CanApplyMsi);
+            UndoMsiCommand = new RelayCommand(UndoMsiAsync, CanUndoMsi);
+            MeasureCleanerCommand = new RelayCommand(MeasureCleanerAsync, CanMeasureCleaner);
+            CleanSelectedCommand = new RelayCommand(CleanSelectedAsync, CanCleanSelected);
+            CleanAfterDriverUpdateCommand = new RelayCommand(CleanAfterDriverUpdateAsync, CanCleanAfterDriverUpdate);
+            AddGameExeCommand = new RelayCommand(ExecuteAddGameExe);
+            RescanGamesCommand = new RelayCommand(ExecuteRescanGames);
+            RefreshStartupCommand = new RelayCommand(RefreshStartupAsync, CanRefreshStartup);
+            ToggleStartupItemCommand = new RelayCommand(ToggleStartupItem, CanToggleStartupItem);
+            ScanTweaksAndOverlaysCommand = new RelayCommand(ScanTweaksAndOverlaysAsync, CanScanTweaksAndOverlays);
+            RestoreTweakDefaultCommand = new RelayCommand(RestoreTweakDefault, CanRestoreTweakDefault);
+            PutBackTweakCommand = new RelayCommand(PutBackTweak, CanPutBackTweak);
+            OpenTweakSourceCommand = new RelayCommand(OpenTweakSource);
+            RunMaintenanceNowCommand = new RelayCommand(RunMaintenanceNowAsync, CanRunMaintenanceNow);
+            OpenHidusbfCommand = new RelayCommand(OpenHidusbf);
+            ShowWelcomeAgainCommand = new RelayCommand(ShowWelcome);
+            PreviewSoundCommand = new RelayCommand(PreviewSound);
+            ReplayTourCommand = new RelayCommand(StartTutorial);
+
+            // First loads; autosave is hooked afterwards so they queue no save.
+            LoadShortcuts();
+            LoadCleanerJobs();
+            PopulateAllCatalogueTweaks();
+            LoadUiSettings();
+            InitSelectionProfiles();
+            UpdateLabAbStatusText();
+            if (s == null)
+            {
+                return;
+            }
+
+            _explanationShown = s.ProfileStore.Load().AutoGameModeExplanationShown;
+            LoadDisplays(s.ConfigStore.Load());
+            RevertStaleDisplayChange();
+            LoadGames();
+            LoadMaintenanceSettings();
+            _ = LoadPcPartsAsync();
+            HookAutoSave();
+
+            s.GameWatcher.GameStarted += OnGameStarted;
+            s.GameWatcher.GameStarted += OnLabGameStarted;
+            s.GameWatcher.GameStopped += OnGameEnded;
+            s.GameWatcher.GameStopped += OnLabGameStopped;
+            s.SessionRecorder.FrameTimesSink = OnFrametimesReceived;
+
+            // The game poll every 2 s, scheduled maintenance hourly, and the hero ring's live frames
+            // (slow until the window shows; see SetWindowVisible and RestRing).
+            var watcherTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            watcherTimer.Tick += OnWatcherTimerTick;
+            watcherTimer.Start();
+            var maintenanceTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+            maintenanceTimer.Tick += OnMaintenanceTimerTick;
+            maintenanceTimer.Start();
+            _ringTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2000) };
+            _ringTimer.Tick += OnFrameTimerTick;
+            _ringTimer.Start();
+        }
 
         public AppServices? AppServices => _services;
 

@@ -92,6 +92,16 @@ public class LibraryTests
     }
 
     [Fact]
+    public void A_later_start_hands_on_its_play_link_and_a_plain_start_only_shows_the_hub()
+    {
+        var link = InstanceMessageParser.Parse(InstanceMessageParser.Compose(new[] { "--minimized", "--play", "aldabexnews://play/steam-570" }));
+
+        Assert.Equal(new InstanceCommand(InstanceCommandKind.PlayLink, "aldabexnews://play/steam-570"), link);
+        Assert.Equal(InstanceCommandKind.Show, InstanceMessageParser.Parse(InstanceMessageParser.Compose(new[] { "--minimized" })).Kind);
+        Assert.Equal(InstanceCommandKind.Show, InstanceMessageParser.Parse("--play").Kind);
+    }
+
+    [Fact]
     public async Task Lists_a_steam_update_waiting_in_its_manifest_but_not_an_up_to_date_game()
     {
         await _library.ScanAsync(force: true);
