@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Windows.Markup;
 using BeldaLin.App.ViewModels;
 using BeldaLin.Core;
-using BeldaLin.App.Services;
 using BeldaLin.App.Views;
 
 namespace BeldaLin.App.Views;

@@ -11,13 +11,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using BeldaLin.App.Controls;
 using BeldaLin.App.ViewModels;
 using BeldaLin.App.ViewModels.Companion;
-using BeldaLin.App.ViewModels.Extras;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Platform;
-using BeldaLin.Core.Scanning;
 
 namespace BeldaLin.App.Views;
 

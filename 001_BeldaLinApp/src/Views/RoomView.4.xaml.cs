@@ -497,16 +497,16 @@ namespace BeldaLin.App.Views
             }
         }
 
-        private static DoubleAnimation Loop(double from, double to, double seconds, bool reverse)
+        private static DoubleAnimation Loop(double from, double to, double seconds, bool autoReverse = false)
         {
             var anim = new DoubleAnimation(from, to, TimeSpan.FromSeconds(seconds))
             {
-                AutoReverse = reverse,
+                AutoReverse = autoReverse,
                 RepeatBehavior = RepeatBehavior.Forever
             };
             // Easing only when reversing gives a smooth ping-pong. A one-way loop stays linear so
             // the repeat has no pause.
-            anim.EasingFunction = reverse ? new SineEase() : null;
+            anim.EasingFunction = autoReverse ? new SineEase() : null;
             return anim;
         }
     }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using BeldaLin.App.Services;
 using BeldaLin.Core;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;

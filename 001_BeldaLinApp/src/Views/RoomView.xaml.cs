@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,17 +10,17 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using QRCoder;
 using Microsoft.Web.WebView2.Core;
 using BeldaLin.Core.Abstractions;
-using BeldaLin.Core.Companion.Fans;
 using BeldaLin.Core.Companion.Library;
-using BeldaLin.Core.Companion.Rgb;
 using BeldaLin.Core.Platform;
 using BeldaLin.App.ViewModels;
+using BeldaLin.App.ViewModels.Companion;
 
 namespace BeldaLin.App.Views;
 
@@ -521,6 +524,262 @@ public partial class RoomView : UserControl
             _audioView = null;
             _audioPanel = null;
             _audioOpen = false;
+        }
+    }
+
+    // ------------------------------------------------------------ shared state
+    const double PanelW = 480;   // the monitor panel's size in RoomView.xaml
+    const double PanelH = 270;
+    const double IdleBase = 1.02;   // rests slightly zoomed, so the parallax never shows an edge
+    const double IdlePeak = 1.035;
+    const double ParallaxX = 10;
+    const string MonitorLabel = "Scan and suggestions";
+    const string NewsPageName = "AldaBex News";
+
+    Button?[] _buttons;
+    Button? _monitorButton, _pcButton, _audioButton, _origin;
+    Rect _pcBounds;
+    Point _caseCentre;
+    bool _pressing, _audioTipForced, _pcTipForced, _cueForced, _cueShown, _cueAnimating;
+    int _clickTile, _hoverTile, _barGen, _restToken, _hueVersion;
+    bool _busy, _zoomed, _uncover, _loaded, _started, _resting, _introFlicker, _newsOnly, _newsScreen;
+    bool _breathing, _bulbsRunning, _lightsRunning, _fansRunning, _chaseRunning, _termRunning, _tilesRunning;
+    bool _caseHueRunning, _hueRunning;
+    DispatcherOperation? _dashRefresh, _posterRefresh;
+    DateTime _introStart;
+    int? _completeShownAtMs;
+    double _parX, _parY, _roomHue;
+    Color[]? _caseHuesShifted;
+    AnimationClock[]? _fanClocks;
+    DoubleAnimationUsingKeyFrames? _hueA, _hueB;
+    DispatcherTimer? _hueDebounce;
+    UIElement? _sidebar, _main;
+    Grid? _pages;
+    Thickness _pagesMargin;
+    INotifyPropertyChanged? _vm;
+    ObservableCollection<LogEntry>? _log;
+    ObservableCollection<LibraryGameRowVm>? _library;
+    LibraryService? _libraryService;
+
+    static double Dist((double X, double Y) a, (double X, double Y) b) =>
+        Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+
+    /// <summary>Sets a layer's opacity, fading to it when animated.</summary>
+    static void Fade(UIElement element, double to, bool animate, int ms)
+    {
+        double from = element.Opacity;
+        element.BeginAnimation(OpacityProperty, null);
+        element.Opacity = to;
+        if (animate && from != to)
+            element.BeginAnimation(OpacityProperty,
+                new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(ms)) { FillBehavior = FillBehavior.Stop });
+    }
+
+    /// <summary>
+    /// Shows a lighting stage: the PC photo and the monitor from PcOn, the warm photo and its lamps
+    /// from Warm, the RGB photo (with its own monitor quad) at Rgb; the ambient loops follow.
+    /// </summary>
+    void ShowStage(RoomStage stage, bool animate, int swapMs)
+    {
+        _shown = stage;
+        ApplyQuad(stage == RoomStage.Rgb ? QuadRgb : QuadLit);
+        Fade(Stage2, stage >= RoomStage.PcOn ? 1 : 0, animate, swapMs);
+        Fade(MonitorPanel, stage >= RoomStage.PcOn ? 1 : 0, animate, swapMs);
+        Fade(Stage3, stage >= RoomStage.Warm ? 1 : 0, animate, swapMs);
+        Fade(Ambient, stage >= RoomStage.Warm ? 1 : 0, animate, swapMs);
+        Fade(Stage4, stage == RoomStage.Rgb ? 1 : 0, animate, swapMs);
+        SyncAmbient();
+    }
+
+    /// <summary>The audio panel has landed: the layer shows and takes input, and its refresh runs.</summary>
+    void RevealScreen()
+    {
+        _busy = false;
+        // Snap to the current pose first, so the panel never appears over a camera still moving.
+        SetTransform(CurrentPose());
+        AudioLayer.IsHitTestVisible = true;
+        AudioLayer.Visibility = Visibility.Visible;
+        BackButton.Visibility = Visibility.Visible;
+        AudioLayer.BeginAnimation(OpacityProperty, null);
+        AudioLayer.Opacity = 1;
+        if (AnimationsAllowed)
+            AudioLayer.BeginAnimation(OpacityProperty,
+                new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)) { FillBehavior = FillBehavior.Stop });
+        _audioPanel?.Start();
+        BackButton.Focus();
+    }
+
+    // ------------------------------------------------------------ toasts
+    void ShowToast(string message)
+    {
+        ToastText.Text = message;
+        Toast.Visibility = Visibility.Visible;
+        _toastTimer.Stop();
+        _toastTimer.Start();
+    }
+
+    void HideToast() => Toast.Visibility = Visibility.Collapsed;
+
+    /// <summary>Warnings and errors of the action log show as toasts; the rest is shed.</summary>
+    void OnLogChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (e.Action != NotifyCollectionChangedAction.Add || e.NewItems is null)
+            return;
+        foreach (var entry in e.NewItems.OfType<LogEntry>())
+            if (RoomToast.ShouldShow(entry.Level))
+                ShowToast(RoomToast.Format(entry.Level, entry.Message));
+    }
+
+    // ------------------------------------------------------------ dashboard and PC tip
+    /// <summary>Runs work once at background priority, however often it is queued before it runs.</summary>
+    DispatcherOperation Coalesce(DispatcherOperation? pending, Action work) =>
+        pending is { Status: DispatcherOperationStatus.Pending }
+            ? pending
+            : Dispatcher.BeginInvoke(DispatcherPriority.Background, work);
+
+    void QueueDashboardRefresh() => _dashRefresh = Coalesce(_dashRefresh, RefreshDashboard);
+
+    /// <summary>The monitor's tiles, the status note and the PC tip, from the view model's scan state.</summary>
+    void RefreshDashboard()
+    {
+        var vm = DataContext as MainViewModel;
+        bool on = vm is { IsGameModeOn: true }, scanned = vm is { HasScan: true };
+        var ticked = vm is null
+            ? new List<string>()
+            : vm.Programs.Where(p => p.IsSelected).Select(p => p.Name)
+                .Concat(vm.Services.Where(s => s.IsTicked).Select(s => s.DisplayName)).ToList();
+        HubReady.Text = RoomDashboard.ReadyText(scanned);
+        NoteDot.Fill = scanned ? DotReady : DotNeeded;
+        NoteStatus.Text = RoomDashboard.MonitorStatusLine(on, scanned, ticked.Count);
+        NoteStatus.Foreground = on ? StateOn : StateOff;
+        NoteScan.Text = RoomDashboard.RelativeScanTime(vm?.LastScanAt, DateTime.Now) + " · "
+            + RoomDashboard.TickedText(ticked.Count);
+        var top = RoomDashboard.TopSuggestions(ticked, 3);
+        NoteSuggestions.Text = top.Count == 0 ? "No suggestions ticked" : string.Join(", ", top);
+        PcSpecText.Text = RoomDashboard.SpecLine(vm?.CpuSummary, vm?.PcParts?.Memory, vm?.PcParts?.GraphicsCard);
+    }
+
+    /// <summary>The PC's specs hang above the case while it is hovered or focused, or held for a preview.</summary>
+    void UpdatePcTip()
+    {
+        bool show = _pcTipForced
+            || (!_zoomed && _pcButton is { IsEnabled: true } b && (b.IsMouseOver || b.IsKeyboardFocused));
+        PcSpecTip.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        if (!show)
+            return;
+        PcSpecTip.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        Canvas.SetLeft(PcSpecTip, _caseCentre.X - PcSpecTip.DesiredSize.Width / 2);
+        Canvas.SetTop(PcSpecTip, _pcBounds.Y - PcSpecTip.DesiredSize.Height - 12);
+    }
+
+    void ShowPcTipForPreview(bool show)
+    {
+        _pcTipForced = show;
+        UpdatePcTip();
+    }
+
+    void HueReset_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm)
+            vm.RgbHueShift = 0;
+    }
+
+    // ------------------------------------------------------------ posters
+    /// <summary>One tile per poster frame of the wall, fitted onto its quad.</summary>
+    void BuildPosterTiles()
+    {
+        foreach (var frame in _wall.Posters.Take(_posterToken.Length))
+        {
+            var corners = frame.ToPhoto(_wall.PhotoWidth, _wall.PhotoHeight);
+            double width = (Dist(corners[0], corners[1]) + Dist(corners[3], corners[2])) / 2;
+            double height = (Dist(corners[0], corners[3]) + Dist(corners[1], corners[2])) / 2;
+            var fit = QuadFit.Fit(width, height, corners);
+            var tile = new Grid
+            {
+                Width = width,
+                Height = height,
+                ClipToBounds = true,
+                RenderTransform = new MatrixTransform(fit.M11, fit.M12, fit.M21, fit.M22, fit.OffsetX, fit.OffsetY),
+            };
+            tile.Children.Add(new Image { Stretch = Stretch.UniformToFill });
+            PosterLayer.Children.Add(tile);
+            _posterTiles.Add(tile);
+            _posterPortrait.Add(height >= width);
+        }
+    }
+
+    void QueuePosterRefresh() => _posterRefresh = Coalesce(_posterRefresh, RefreshPosters);
+
+    void OnLibraryChanged(object? sender, NotifyCollectionChangedEventArgs e) => QueuePosterRefresh();
+
+    // The library service may report from a worker thread; the queue hands over to the UI thread.
+    void OnLibraryServiceChanged() => QueuePosterRefresh();
+
+    void OnPosterRowChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(LibraryGameRowVm.HeaderImageUrl))
+            QueuePosterRefresh();
+    }
+
+    void UnhookRows()
+    {
+        foreach (var row in _hookedRows)
+            row.PropertyChanged -= OnPosterRowChanged;
+        _hookedRows.Clear();
+    }
+
+    /// <summary>
+    /// Puts the user's games on the posters: PosterPicker chooses them (a Steam game's cached
+    /// portrait first), and each tile walks its chain of images until one loads.
+    /// </summary>
+    void RefreshPosters()
+    {
+        UnhookRows();
+        if (_library is null)
+            return;
+        foreach (var row in _library)
+        {
+            row.PropertyChanged += OnPosterRowChanged;
+            _hookedRows.Add(row);
+        }
+        var svc = (DataContext as MainViewModel)?.AppServices;
+        string? steam = svc is null ? null : new SteamScanner(svc.Registry, svc.FileSystem).GetSteamPath();
+        var picks = PosterPicker.Pick(
+            _library.Select(r => new PosterCandidate(r.Title, r.Game.LastPlayed, r.Launcher, r.AppId, r.HeaderImageUrl)),
+            _posterTiles.Count,
+            id => svc is null || string.IsNullOrEmpty(steam) ? null : SteamPortraitArt.FindLocal(steam, id, svc.FileSystem),
+            _posterPortrait);
+        for (int i = 0; i < _posterTiles.Count; i++)
+            LoadPoster(i, i < picks.Count ? picks[i].Chain : Array.Empty<string>(), 0, ++_posterToken[i]);
+    }
+
+    /// <summary>Loads the chain's image at <paramref name="at"/>, or the next one when it fails; a newer refresh's token drops the rest.</summary>
+    void LoadPoster(int tile, IReadOnlyList<string> chain, int at, int token)
+    {
+        if (token != _posterToken[tile])
+            return;
+        var image = (Image)_posterTiles[tile].Children[0];
+        if (at >= chain.Count)
+        {
+            image.Source = null;
+            return;
+        }
+        void Next() => Dispatcher.BeginInvoke(new Action(() => LoadPoster(tile, chain, at + 1, token)));
+        try
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.UriSource = new Uri(chain[at]);
+            bitmap.DecodePixelWidth = 400;
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.DownloadFailed += (_, _) => Next();
+            bitmap.DecodeFailed += (_, _) => Next();
+            bitmap.EndInit();
+            image.Source = bitmap;
+        }
+        catch (Exception)
+        {
+            Next();
         }
     }
 }
