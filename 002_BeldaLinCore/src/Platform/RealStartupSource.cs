@@ -1,6 +1,7 @@
 using System.Runtime.Versioning;
 using System.Xml.Linq;
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.Protection;
 
 namespace BeldaLin.Core.Platform;
 
@@ -116,20 +117,6 @@ public sealed class RealStartupSource : IStartupSource
     }
 
     /// <summary>The program part of a command line, with environment variables expanded.</summary>
-    private static string ExePath(string command)
-    {
-        string c = command.Trim();
-        if (c.StartsWith('"'))
-        {
-            int close = c.IndexOf('"', 1);
-            c = close > 0 ? c[1..close] : c.Trim('"');
-        }
-        else
-        {
-            int exe = c.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            if (exe > 0) c = c[..(exe + 4)];
-            else if (c.IndexOf(' ') is var space and > 0) c = c[..space];
-        }
-        return Environment.ExpandEnvironmentVariables(c);
-    }
+    private static string ExePath(string command) =>
+        Environment.ExpandEnvironmentVariables(ProtectionPolicy.ExtractPath(command));
 }

@@ -744,7 +744,7 @@ public class ProtectionPolicy
     /// keeping paths with spaces. Example: C:\Program Files\App\app.exe -min gives C:\Program
     /// Files\App\app.exe.
     /// </summary>
-    private static string ExtractPath(string commandLine)
+    internal static string ExtractPath(string commandLine)
     {
         var trimmed = commandLine.Trim();
         if (trimmed.StartsWith("\""))
