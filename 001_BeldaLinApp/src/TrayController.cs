@@ -75,7 +75,8 @@ public sealed class TrayController : IDisposable
     }
 
     /// <summary>V1.5: the profiles submenu (valid set, active one checked, click applies
-    /// the profile and brings the window to the front).</summary>
+    /// the profile and brings the window to the front on the Display page, whose Keep/Revert
+    /// prompt holds the change).</summary>
     private void RebuildDisplayMenu(Forms.ToolStripMenuItem root)
     {
         // Cleared first so a failure below leaves an empty, disabled submenu, never stale entries.
@@ -98,7 +99,7 @@ public sealed class TrayController : IDisposable
                     mi.Click += (_, _) =>
                     {
                         // A failed apply is swallowed so a menu click never crashes the tray.
-                        try { _vm.ApplyProfileById(id); _window.ShowAndFront(); } catch { }
+                        try { _vm.ApplyProfileById(id); _window.GoTo("Display"); _window.ShowAndFront(); } catch { }
                     };
                 root.DropDownItems.Add(mi);
             }
