@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Windows;
@@ -79,6 +80,9 @@ public partial class App : Application
         {
             using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
             client.Connect(3000);
+            // Windows gives the foreground to this start, not to the running hub: pass it on, so the
+            // hub's Activate brings its window forward instead of flashing its taskbar button.
+            if (GetNamedPipeServerProcessId(client.SafePipeHandle, out var hubProcessId)) AllowSetForegroundWindow(hubProcessId);
             client.Write(Encoding.UTF8.GetBytes(message));
         }
         catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
@@ -86,6 +90,12 @@ public partial class App : Application
             // The running hub is not listening (yet); this start just ends.
         }
     }
+
+    [DllImport("kernel32.dll")]
+    private static extern bool GetNamedPipeServerProcessId(Microsoft.Win32.SafeHandles.SafePipeHandle pipe, out uint processId);
+
+    [DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(uint processId);
 
     private static async Task ListenAsync(string pipeName, App app, CancellationToken token)
     {
