@@ -500,6 +500,7 @@ public partial class RoomView : UserControl
                 AudioLayer.Opacity = 0;
                 AudioLayer.BeginAnimation(OpacityProperty, null);
                 Idle.Opacity = 1;
+                IdleHome(true);
                 AnimateTo(CameraPose.Home, () =>
                 {
                     // The viewport is removed only after the camera has reached home, so the panel
@@ -507,6 +508,7 @@ public partial class RoomView : UserControl
                     ReleaseAudio3D();
                     SetTransform(CameraPose.Home);
                     _busy = false;
+                    Arrived();
                 });
             };
             AudioLayer.Opacity = 0;
@@ -515,15 +517,34 @@ public partial class RoomView : UserControl
         }
 
         ReleaseAudio3D();
+        IdleHome(false);
         SetTransform(CameraPose.Home);
+        Arrived();
 
         void ReleaseAudio3D()
         {
+            _audioPanel?.Stop();
             if (_audioView != null)
                 AudioLayer.Children.Remove(_audioView);
             _audioView = null;
             _audioPanel = null;
+            // Drop any running fade first, or a held animation value would outlive the collapse.
+            AudioLayer.BeginAnimation(OpacityProperty, null);
+            AudioLayer.Visibility = Visibility.Collapsed;
             _audioOpen = false;
+        }
+
+        // Undoes what CommitAudio3D set: hotspots back on, dashboard and ambient refreshed, focus
+        // returned to the opener or the first button.
+        void Arrived()
+        {
+            _zoomed = false;
+            SyncHueSlider();
+            _uncover = false;
+            SetHotspotsEnabled(true);
+            RefreshDashboard();
+            SyncAmbient();
+            (_origin ?? _buttons[0]).Focus();
         }
     }
 
