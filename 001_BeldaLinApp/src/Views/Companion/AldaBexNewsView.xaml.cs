@@ -52,7 +52,10 @@ public partial class AldaBexNewsView : UserControl
         bool live = NewsWebViewPolicy.ShouldBeLive(IsVisible && !_hold, _gameModeOn, _windowHidden);
         if (live && _web == null)
         {
-            _web = new WebView2();
+            // Its browser data goes under the program's data folder: beside the exe, under Program
+            // Files, a standard user can't write it and the page stays blank.
+            _web = new WebView2 { CreationProperties = new CoreWebView2CreationProperties
+                { UserDataFolder = System.IO.Path.Combine(RealAppDataStore.DefaultFolder(), "WebView2") } };
             _web.NavigationStarting += OnNavigationStarting;
             _web.CoreWebView2InitializationCompleted += OnCoreReady;
             Host.Children.Add(_web);
