@@ -71,6 +71,8 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         MainVm?.FlushPendingSettings();
+        // The Beta Lab's view model owns its services: the lobby puts back the plan it downshifted.
+        MainVm?.BetaLabVm.Dispose();
         base.OnExit(e);
     }
 
