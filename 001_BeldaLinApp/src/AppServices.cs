@@ -240,6 +240,10 @@ namespace BeldaLin.App
             // profile saved at that moment.
             Engine.ConfigureAudio(AudioDefaults, AudioLevels, () => AudioProfiles.GetGamingProfile());
 
+            // At a game's end the Beta Lab's lobby stops before Auto Game Mode turns off: it puts
+            // back the plan it saw at its downshift (Game Mode's), and then Game Mode restores the
+            // player's. Its own handler, subscribed later, finds it stopped.
+            GameWatcher.GameStopped += () => BetaLab.Lobby.Stop();
             // The config is loaded through ReadSavedConfig on every call so that BeforeConfigRead
             // fires before each read, not once at startup.
             AutoGameMode = new AutoGameMode(GameWatcher, Engine, ProfileStore,
