@@ -498,9 +498,9 @@ public partial class RoomView : UserControl
             Grid.SetRowSpan(_pages, 4);
             _pages.Margin = new Thickness(0);
             Panel.SetZIndex(_pages, 10);
-            // SetCurrentValue keeps any binding or style value, so ClearValue on exit brings back
-            // the original background.
-            _pages.SetCurrentValue(Panel.BackgroundProperty, FindResource("Bg.Base"));
+            // A resource reference follows a theme switch made meanwhile; ClearValue on exit brings
+            // back the original background.
+            _pages.SetResourceReference(Panel.BackgroundProperty, "Bg.Base");
         }
         else if (_pages is not null)
         {

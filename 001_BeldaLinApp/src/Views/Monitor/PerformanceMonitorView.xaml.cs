@@ -142,9 +142,9 @@ namespace BeldaLin.App.Views.Monitor
             }
         }
 
-        // Accent.Success (sampling) / Accent.Warn (otherwise).
+        // Accent.Success (sampling) / Accent.Warn (otherwise), as references that follow a theme switch.
         private void UpdateStateDot() =>
-            StateDot.Fill = (Brush)FindResource(
+            StateDot.SetResourceReference(Shape.FillProperty,
                 _vm?.IsSampling == true ? "Accent.Success" : "Accent.Warn");
 
         // ------------------------------------------------------------------
@@ -668,8 +668,6 @@ namespace BeldaLin.App.Views.Monitor
         /// <summary>Wires one sensor card to its rig marker and builds its packet.</summary>
         private void AddLink(string marker, ReadoutCard card, bool left)
         {
-            var cyan = (Brush)FindResource("Accent.On");
-
             var l = new Link
             {
                 MarkerName = marker,
@@ -677,14 +675,12 @@ namespace BeldaLin.App.Views.Monitor
                 CardOnLeft = left,
                 Base = new Path
                 {
-                    Stroke = cyan,
                     StrokeThickness = 1.5,
                     Opacity = 0.65,
                     StrokeLineJoin = PenLineJoin.Round,
                 },
                 Hot = new Path
                 {
-                    Stroke = (Brush)FindResource("Accent.Text"), // highlight
                     StrokeThickness = 2.5,
                     Opacity = 0,
                     StrokeLineJoin = PenLineJoin.Round,
@@ -706,13 +702,12 @@ namespace BeldaLin.App.Views.Monitor
                         Color.FromArgb(0xB0, 0x38, 0xBD, 0xF8),
                         Color.FromArgb(0x00, 0x38, 0xBD, 0xF8)),
                 },
-                Node = new Ellipse { Width = 8, Height = 8, Fill = (Brush)FindResource("Accent.Text") },
+                Node = new Ellipse { Width = 8, Height = 8 },
                 PulseScale = new ScaleTransform(1, 1),
                 Pulse = new Ellipse
                 {
                     Width = 8,
                     Height = 8,
-                    Stroke = (Brush)FindResource("Accent.Text"),
                     StrokeThickness = 1.2,
                     Opacity = 0,
                     RenderTransformOrigin = new Point(0.5, 0.5),
@@ -730,6 +725,12 @@ namespace BeldaLin.App.Views.Monitor
             };
             l.Pulse.RenderTransform = l.PulseScale;
             l.Packet.RenderTransform = l.PacketMatrix;
+            // The wire in the accent, the highlight, node and pulse in the accent text colour, as
+            // references that follow a theme switch.
+            l.Base.SetResourceReference(Shape.StrokeProperty, "Accent.On");
+            l.Hot.SetResourceReference(Shape.StrokeProperty, "Accent.Text");
+            l.Node.SetResourceReference(Shape.FillProperty, "Accent.Text");
+            l.Pulse.SetResourceReference(Shape.StrokeProperty, "Accent.Text");
 
             // The overlay never takes the mouse; hover comes from the card and the marker.
             foreach (UIElement e in new UIElement[] { l.Glow, l.Base, l.Hot, l.Pulse, l.Node, l.Packet })
