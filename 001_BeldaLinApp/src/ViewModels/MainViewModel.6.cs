@@ -177,6 +177,7 @@ public partial class MainViewModel : ViewModelBase
                     MsiDevices.Add(new MsiDeviceItemVm(item));
                 HasMsiBackup = backupExists;
             }
+            IsMsiListEmpty = items.Count == 0;
         }
         catch (Exception ex)
         {
