@@ -62,6 +62,19 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// Shows the cached system facts at once, then collects them afresh. The collector keeps the
+    /// snapshot that knows more in its cache, so re-reading it after the collection shows the last
+    /// fuller facts when parts timed out ("as of the last time"), and the new ones otherwise.
+    /// </summary>
+    private async Task LoadSystemFactsAsync()
+    {
+        var collector = _services!.SystemFactsCollector;
+        SystemFacts = collector.LoadCached();
+        var facts = await collector.CollectAsync();
+        OnUi(() => SystemFacts = collector.LoadCached() ?? facts);
+    }
+
     private void OnLabGameStarted(string gameName, int processId)
     {
         BetaLabVm.OnGameStarted();

@@ -170,6 +170,7 @@ namespace BeldaLin.App.ViewModels
             LoadGames();
             LoadMaintenanceSettings();
             _ = LoadPcPartsAsync();
+            _ = LoadSystemFactsAsync();
             HookAutoSave();
 
             s.GameWatcher.GameStarted += OnGameStarted;
