@@ -51,6 +51,7 @@ public class TweakCatalogue
         {
             Id = "spectre-meltdown-off", Title = "FeatureSettingsOverride (Spectre and Meltdown protections off)", Kind = "RegistryDword",
             Hive = "HKLM", SubKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", ValueName = "FeatureSettingsOverride",
+            IsTweakedValue = v => (v & 3) != 0, // only bits 0 and 1 turn protections off; 8 or 72 add some
             Location = @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management\FeatureSettingsOverride",
             WindowsDefault = "Not set (protections on)",
             WhyPlacebo = "It turns off the CPU side-channel protections. Current CPUs lose little to them, and without them a program can read other programs' memory.",

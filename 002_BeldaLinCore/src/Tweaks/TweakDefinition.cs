@@ -18,6 +18,8 @@ public sealed class TweakDefinition
     public string? ValueName { get; init; }
     /// <summary>The value Windows ships; null when Windows ships no value at all.</summary>
     public int? ExpectedDefaultDword { get; init; }
+    /// <summary>Whether a present value counts as the tweak; null: any value but the default.</summary>
+    public Func<int, bool>? IsTweakedValue { get; init; }
     public string Location { get; init; } = string.Empty;
     public string WindowsDefault { get; init; } = string.Empty;
     public string WhyPlacebo { get; init; } = string.Empty;

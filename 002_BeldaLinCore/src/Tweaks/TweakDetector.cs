@@ -48,11 +48,11 @@ public class TweakDetector
         return (count > 0, count == 0 ? NotSet : $"Set on {count} network adapter(s)");
     }
 
-    /// <summary>Found when the value is there and is not the default; an absent value is the default.</summary>
+    /// <summary>Found when the value is there and is not the default (or fits the tweak's rule); an absent value is the default.</summary>
     private (bool, string) DetectDword(TweakDefinition def)
     {
         int? value = _registry.GetDword(def.Hive ?? "HKLM", def.SubKey ?? string.Empty, def.ValueName);
-        return value is { } v ? (v != def.ExpectedDefaultDword, $"{v} (0x{v:X})") : (false, NotSet);
+        return value is { } v ? (def.IsTweakedValue?.Invoke(v) ?? v != def.ExpectedDefaultDword, $"{v} (0x{v:X})") : (false, NotSet);
     }
 
     /// <summary>Found when any of the three values is there and differs from what TweakUndo restores.</summary>

@@ -55,4 +55,15 @@ public class TweakTests
         Assert.False(Status("tcp-ack-frequency").IsDetected);
         Assert.False(Status("mmcss-games-priority").IsDetected);
     }
+
+    [Fact]
+    public void Spectre_override_is_found_only_when_it_turns_a_protection_off()
+    {
+        const string memory = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management";
+        _registry.SetDword("HKLM", memory, "FeatureSettingsOverride", 72);
+        Assert.False(Status("spectre-meltdown-off").IsDetected);
+
+        _registry.SetDword("HKLM", memory, "FeatureSettingsOverride", 3);
+        Assert.True(Status("spectre-meltdown-off").IsDetected);
+    }
 }
