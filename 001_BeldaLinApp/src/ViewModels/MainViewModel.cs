@@ -869,7 +869,7 @@ namespace BeldaLin.App.ViewModels
             }
         }
 
-        private bool _restWhileGaming;
+        private bool _restWhileGaming = true;
         public bool RestWhileGaming
         {
             get => _restWhileGaming;
