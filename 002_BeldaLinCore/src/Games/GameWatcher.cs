@@ -39,6 +39,9 @@ namespace BeldaLin.Core.Games
         /// <summary>When the last game process was seen (UTC).</summary>
         private DateTime? _lastSeenUtc;
 
+        /// <summary>When a game process was last seen (UTC); kept through GameStopped, so its handlers know when the game ended.</summary>
+        public DateTime? LastSeenUtc { get; private set; }
+
         /// <summary>
         /// Previous-tick candidate game exe names. A game only becomes IsGameRunning once the
         /// SAME candidate set is seen on two consecutive ticks (2-tick debounce), so a one-poll
@@ -82,7 +85,7 @@ namespace BeldaLin.Core.Games
 
             if (gameProcesses.Count > 0)
             {
-                _lastSeenUtc = _clock.UtcNow;
+                LastSeenUtc = _lastSeenUtc = _clock.UtcNow;
                 // A fresh set is built and the reference is swapped in one write. A reader on
                 // another thread sees either the old set or the new one, never one that is
                 // half-filled.

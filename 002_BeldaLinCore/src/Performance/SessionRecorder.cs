@@ -415,11 +415,11 @@ public class SessionRecorder : IDisposable
     /// if the segment is long enough. Shared by the mid-game segment switch
     /// and the end-of-game finalize. Assumes _lock is already held.
     /// </summary>
-    private SessionRecord? CloseSegment()
+    private SessionRecord? CloseSegment(DateTimeOffset? endAt = null)
     {
         // Assumes the caller has already drained frames. Anything still waiting in the source is
         // left out of this record.
-        var end = _clock.UtcNow;
+        var end = endAt ?? _clock.UtcNow;
         var durationSeconds = (end - _segmentStart).TotalSeconds;
 
         // Nothing is saved when the report is off, even if frames were gathered for live tracking.
@@ -463,7 +463,7 @@ public class SessionRecorder : IDisposable
     /// Returns the closed segment's record, or null if nothing was saved.
     /// Assumes _lock is already held. Does nothing if the state has not changed.
     /// </summary>
-    private SessionRecord? SwitchSegmentIfStateChanged()
+    private SessionRecord? SwitchSegmentIfStateChanged(DateTimeOffset? end = null)
     {
         // Compares against the state captured by BeginSegment. Any difference in either flag
         // closes the segment.
@@ -471,7 +471,7 @@ public class SessionRecorder : IDisposable
         var currentWindowsGameModeOn = ReadWindowsGameMode();
         if (currentGameModeOn == _segmentGameModeOn && currentWindowsGameModeOn == _segmentWindowsGameModeOn) return null;
 
-        var closedRecord = CloseSegment();
+        var closedRecord = CloseSegment(end);
         // BeginSegment clears _segmentFrames, so CloseSegment has to run first or the closed
         // segment's frames are lost.
         BeginSegment();
@@ -521,7 +521,9 @@ public class SessionRecorder : IDisposable
 
             // Measured before any segment switch. The TooShort status below therefore reflects the
             // segment that was current when the game stopped.
-            var hadSegment = (_clock.UtcNow - _segmentStart).TotalSeconds;
+            // The game ended when the watcher last saw it, not when its grace period ran out.
+            var end = _watcher.LastSeenUtc ?? _clock.UtcNow;
+            var hadSegment = (end - _segmentStart).TotalSeconds;
             _sessionActive = false;
 
             // The sources are stopped before the final drain, so frames that arrive during
@@ -532,10 +534,10 @@ public class SessionRecorder : IDisposable
 
             // If the tweak state changed since the segment started, close the
             // old segment first, then close whatever segment is current.
-            var interim = SwitchSegmentIfStateChanged();
+            var interim = SwitchSegmentIfStateChanged(end);
             if (interim != null) toSave.Add(interim);
 
-            var final = CloseSegment();
+            var final = CloseSegment(end);
             if (final != null) toSave.Add(final);
 
             _segmentFrames.Clear();
