@@ -39,8 +39,8 @@ public sealed class RealSystemSampler : ISystemSampler
     {
         var cpu = Rates("Processor Information", "% Processor Utility");
         double? cpuTotal = cpu.TryGetValue("_Total", out var total) ? Math.Min(100, total) : null;
-        // Core instances are "group,index"; "group,_Total" rows are sums.
-        var cores = cpu.Where(kv => !kv.Key.Contains("_Total"))
+        // Core instances are "group,index"; "_Total" and "group,_Total" rows, which Windows returns lowercased, are sums.
+        var cores = cpu.Where(kv => !kv.Key.Contains("_Total", StringComparison.OrdinalIgnoreCase))
             .OrderBy(kv => kv.Key.Split(',') is [var g, var i] && int.TryParse(g, out var gi) && int.TryParse(i, out var ii) ? gi * 1000 + ii : 0)
             .Select(kv => Math.Min(100, kv.Value)).ToList();
 
