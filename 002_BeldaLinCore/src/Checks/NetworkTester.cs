@@ -278,6 +278,12 @@ public class NetworkTester
             return NetworkTestResult.Blocked("Stopped: a game started");
         }
 
+        // A refused or failed download put no load on the line, so there is nothing to grade.
+        if (!loadResult.Success)
+        {
+            return NetworkTestResult.Blocked("Stopped: the test download failed" + (loadResult.ErrorMessage is { } error ? $" ({error})" : "."));
+        }
+
         progress?.Report(new NetworkTestProgress("Analyzing network results...", 100));
 
         var loadedStats = ComputePingStats(loadedRtts, loadedLost);

@@ -40,4 +40,16 @@ public class NetworkTesterTests
         Assert.Equal(NetworkGrade.F, result.Grade);
         Assert.Empty(_pinger.Hosts);
     }
+
+    [Fact]
+    public async Task A_failed_download_ends_the_test_as_failed_not_graded()
+    {
+        _load.Error = "Connection refused";
+
+        var result = await Tester().RunTestAsync();
+
+        Assert.True(result.IsBlocked);
+        Assert.Equal(NetworkGrade.F, result.Grade);
+        Assert.Contains("Connection refused", result.BlockedReason);
+    }
 }
