@@ -10,7 +10,8 @@ public class ShaderCachePurgeTests
     [Fact]
     public void After_a_driver_change_the_purge_removes_only_shader_cache_files_and_records_the_new_driver()
     {
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        // Created when missing: on Linux the service finds no LocalApplicationData without $HOME/.local/share.
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         string At(params string[] parts) => Path.Combine(parts.Prepend(local).ToArray());
         var files = new FakeCleanerFileSystem { Locked = { At("NVIDIA", "DXCache", "in-use.bin") } };
         files.Add(At("D3DSCache", "a.bin"), 100);
