@@ -20,6 +20,8 @@ public class NetworkTesterTests
         var calm = await Tester().RunTestAsync();
 
         _pinger.Reply = _ => new PingResult(true, _load.Running ? 90 : 10);
+        // Long enough for the ping loop to start on a busy thread pool.
+        _load.Duration = TimeSpan.FromMilliseconds(500);
         var bloated = await Tester().RunTestAsync();
 
         Assert.Equal(NetworkGrade.A, calm.Grade);
