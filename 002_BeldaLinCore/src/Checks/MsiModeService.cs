@@ -143,7 +143,9 @@ namespace BeldaLin.Core.Checks
                 return false;
             }
 
-            var name = friendlyName.ToLowerInvariant();
+            // Windows names its EHCI controller "Standard Enhanced PCI to USB Host Controller": its
+            // service (usbehci, usbohci, usbuhci) says what it is.
+            var name = (friendlyName + " " + service).ToLowerInvariant();
             if (name.Contains("ehci") || name.Contains("ohci") || name.Contains("uhci"))
             {
                 return false;

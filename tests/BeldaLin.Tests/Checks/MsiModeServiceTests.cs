@@ -58,4 +58,14 @@ public class MsiModeServiceTests
         Assert.Equal(MsiRecommendation.NotRecommended,
             Service().GetDevices(includeAll: true).Single(d => d.InstanceId == Sata).Recommendation);
     }
+
+    [Fact]
+    public void An_ehci_controller_known_only_by_its_service_is_not_recommended()
+    {
+        const string Ehci = @"PCI\VEN_8086&DEV_1E2D\3&4";
+        _devices.Devices.Add(new PciDeviceInfo(Ehci, "Standard Enhanced PCI to USB Host Controller", "USB", Service: "usbehci"));
+
+        Assert.Equal(MsiRecommendation.NotRecommended,
+            Service().GetDevices(includeAll: true).Single(d => d.InstanceId == Ehci).Recommendation);
+    }
 }
