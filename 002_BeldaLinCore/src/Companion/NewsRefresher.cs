@@ -224,8 +224,8 @@ public class NewsRefresher : IDisposable
 
             // Every visited key gets an entry, even empty, so BuildSnapshot and DigestFromCache
             // can tell "fetched, nothing" from "not fetched".
-            newsMap[key] = news ?? Array.Empty<NewsStory>();
-            patchMap[key] = patches ?? Array.Empty<NewsStory>();
+            newsMap[key] = TagWithTitle(news, game.Title);
+            patchMap[key] = TagWithTitle(patches, game.Title);
 
             news = null;
             patches = null;
@@ -302,7 +302,7 @@ public class NewsRefresher : IDisposable
             }
         }
 
-        return NewsStore.BuildDigest(game, settings.GetLastPlayed(game.Title), news, patches);
+        return NewsStore.BuildDigest(game, settings.GetLastPlayed(game.Title), TagWithTitle(news, game.Title), TagWithTitle(patches, game.Title));
     }
 
     /// <summary>
@@ -350,6 +350,21 @@ public class NewsRefresher : IDisposable
         {
             return new List<DetectedGame>(_library);
         }
+    }
+
+    /// <summary>
+    /// SiteApi tags a site file's stories with the file's key; mutes and cards go by the library
+    /// game's title, so the stories fetched for a game carry its title.
+    /// </summary>
+    private static IReadOnlyList<NewsStory> TagWithTitle(IReadOnlyList<NewsStory>? stories, string title)
+    {
+        stories ??= Array.Empty<NewsStory>();
+        foreach (var story in stories)
+        {
+            story.GameTitle = title;
+        }
+
+        return stories;
     }
 
     private bool MayFetchFile(string fileName)

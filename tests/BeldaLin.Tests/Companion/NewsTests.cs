@@ -44,6 +44,26 @@ public class NewsTests
     }
 
     [Fact]
+    public async Task A_muted_library_games_stories_carry_its_title_and_stay_out_of_the_headlines()
+    {
+        var http = new FakeHttpText();
+        var data = new FakeAppDataStore();
+        var settings = new CompanionSettingsStore(data, new FakeSecretProtector());
+        settings.Update(s => s.SetGameMuted("Dota 2", true));
+        var news = new NewsRefresher(new SiteApi(http), data, settings, new FakeGameActivity(),
+            () => new List<DetectedGame> { new() { Title = "Dota 2" } });
+        var key = SiteKeys.KeyForTitle("Dota 2");
+        http.Reply($"{Site}/data/news-{key}.json",
+            $"{{\"items\":[{{\"title\":\"New hero Kez arrives\",\"url\":\"https://news.example/kez\",\"timestamp\":{DateTimeOffset.UtcNow.AddHours(-5).ToUnixTimeSeconds()}}}]}}");
+        http.Reply($"{Site}/data/calendar.json", "{\"games\":[]}");
+
+        var snap = await news.RefreshNowAsync();
+
+        Assert.Equal("Dota 2", Assert.Single(snap.NewsByKey[key!]).GameTitle);
+        Assert.Empty(snap.Headlines);
+    }
+
+    [Fact]
     public async Task Nothing_is_fetched_while_a_game_runs()
     {
         var http = new FakeHttpText();
