@@ -179,8 +179,8 @@ public class NewsRefresher : IDisposable
             IReadOnlyList<NewsStory>? news = null;
             IReadOnlyList<NewsStory>? patches = null;
 
-            // A failed fetch puts that file on a 6-hour back-off, so a game with no site file is
-            // not requested every 30 minutes.
+            // A failed fetch that the site answered puts that file on a 6-hour back-off, so a game
+            // with no site file is not requested every 30 minutes.
             if (MayFetchFile(newsFile))
             {
                 var result = await _siteApi.GetNewsAsync(key, cancellationToken).ConfigureAwait(false);
@@ -188,7 +188,7 @@ public class NewsRefresher : IDisposable
                 {
                     news = result.Stories;
                 }
-                else
+                else if (SiteAnswered(result))
                 {
                     RecordMissingFile(newsFile);
                 }
@@ -201,7 +201,7 @@ public class NewsRefresher : IDisposable
                 {
                     patches = result.Stories;
                 }
-                else
+                else if (SiteAnswered(result))
                 {
                     RecordMissingFile(patchFile);
                 }
@@ -366,6 +366,14 @@ public class NewsRefresher : IDisposable
 
         return stories;
     }
+
+    /// <summary>
+    /// SiteApi codes a failure the site answered "http_&lt;status&gt;" or "token_revoked"; a request
+    /// that got no answer (status 0) carries "http_0" or the connection's own message.
+    /// </summary>
+    private static bool SiteAnswered(NewsApiResult result) =>
+        result.Error == "token_revoked"
+        || (result.Error is { } error && error.StartsWith("http_", StringComparison.Ordinal) && error != "http_0");
 
     private bool MayFetchFile(string fileName)
     {

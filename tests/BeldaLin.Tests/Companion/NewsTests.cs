@@ -10,7 +10,7 @@ public class NewsTests
     private const string Site = SiteApi.DefaultSiteUrl;
 
     [Fact]
-    public async Task A_refresh_turns_the_site_files_into_headlines_patch_notes_and_releases_and_keeps_them_offline()
+    public async Task A_refresh_turns_the_site_files_into_headlines_patch_notes_and_releases_keeps_them_offline_and_fetches_again_once_back()
     {
         var http = new FakeHttpText();
         var data = new FakeAppDataStore();
@@ -35,12 +35,17 @@ public class NewsTests
         Assert.False(snap.Offline);
         Assert.True(data.Exists(NewsRefresher.CacheFileName));
 
+        var replies = http.Responses.ToList();
         http.Responses.Clear();
         var offline = await news.RefreshNowAsync();
 
         Assert.True(offline.Offline);
         Assert.Equal(2, offline.Headlines.Count);
         Assert.Equal(snap.RefreshedAt, offline.RefreshedAt);
+
+        // A fetch that got no answer puts no file on the back-off.
+        foreach (var (url, reply) in replies) http.Responses[url] = reply;
+        Assert.Equal(2, (await news.RefreshNowAsync()).Headlines.Count);
     }
 
     [Fact]
