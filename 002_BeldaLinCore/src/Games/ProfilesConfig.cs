@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace BeldaLin.Core.Games
 {
@@ -14,6 +15,8 @@ namespace BeldaLin.Core.Games
         public bool AutoGameModeExplanationShown { get; set; }
 
         /// <summary>Game profiles keyed by exe name (case-insensitive).</summary>
+        /// <remarks>Loading fills this dictionary rather than a new one, so the comparer stays.</remarks>
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
         public Dictionary<string, GameProfile> Profiles { get; set; } = new Dictionary<string, GameProfile>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>

@@ -303,9 +303,9 @@ public class GameModeTests
     {
         using var rig = new Rig();
         rig.RunServices("SysMain", "WSearch");
-        var profiles = new ProfileStore(rig.Store);
-        profiles.SetProfile(GameProfile.FromConfig("hero.exe", "Hero", Rig.Config("WSearch")));
-        _ = new AutoGameMode(rig.Watcher, rig.Engine, profiles, () => Rig.Config("SysMain"), rig.Guard, rig.Log) { IsEnabled = true };
+        new ProfileStore(rig.Store).SetProfile(GameProfile.FromConfig("Hero.exe", "Hero", Rig.Config("WSearch")));
+        // A new store, as after a restart, still finds the profile in another case.
+        _ = new AutoGameMode(rig.Watcher, rig.Engine, new ProfileStore(rig.Store), () => Rig.Config("SysMain"), rig.Guard, rig.Log) { IsEnabled = true };
         void Play(bool running)
         {
             rig.Snapshot.Processes.Clear();
