@@ -4,6 +4,7 @@ using BeldaLin.Core.Display;
 using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Platform;
 using BeldaLin.Core.Protection;
+using BeldaLin.Core.Watch;
 
 namespace BeldaLin.App;
 
@@ -26,10 +27,11 @@ internal static class RestoreOnlyHost
             // The engine is built inside the try so a failure while wiring the real services also
             // lands in the fail-soft catch.
             var engine = CreateEngine(store);
+            var watcherPidFile = new WatchPidFile(store, new RealProcessStartTimeQuery(new RealProcessSnapshot()));
             return RestoreOnly.Run(
                 isGameModeOn: () => engine.IsActive,
                 turnOffForUninstall: () => engine.TurnOffForUninstall(),
-                isOtherHubRunning: HubRunningDetector.IsInstalledHubRunning).ExitCode;
+                isOtherHubRunning: () => HubRunningDetector.IsInstalledHubRunning(watcherPidFile.ReadLivePid())).ExitCode;
         }
         catch
         {

@@ -10,14 +10,15 @@ public static class HubRunningDetector
 {
     public const string ProcessName = "BeldaLin";
 
-    public static bool IsInstalledHubRunning()
+    /// <param name="watcherPid">The background watcher (WatchPidFile): the same image started with --watcher, not a hub.</param>
+    public static bool IsInstalledHubRunning(int? watcherPid = null)
     {
         var ownPath = Environment.ProcessPath;
         foreach (var process in Process.GetProcessesByName(ProcessName))
         {
             using (process)
             {
-                if (process.Id == Environment.ProcessId) continue;
+                if (process.Id == Environment.ProcessId || process.Id == watcherPid) continue;
                 var path = ProcessImagePath.TryGet(process.Id);
                 // A hub whose path can't be read counts, since it may be the installed one.
                 if (path is null || ownPath is null || PathMatcher.SamePath(path, ownPath)) return true;
