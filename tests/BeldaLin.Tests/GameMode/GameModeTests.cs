@@ -29,9 +29,12 @@ internal sealed class Rig : IDisposable
     public GameGuard Guard { get; }
     public GameModeEngine Engine { get; private set; }
     private readonly GameLibraryLocator _locator;
+    private readonly TimeSpan _enforcerInterval;
 
-    public Rig()
+    /// <param name="enforcerInterval">How often the engine's cage enforcer runs; an hour keeps it out of the way.</param>
+    public Rig(TimeSpan? enforcerInterval = null)
     {
+        _enforcerInterval = enforcerInterval ?? TimeSpan.FromHours(1);
         ServiceQuery = new FakeServiceQuery(Services);
         var fs = new FakeFileSystem();
         _locator = new GameLibraryLocator(fs, Registry);
@@ -50,7 +53,7 @@ internal sealed class Rig : IDisposable
             policy.SetGameExeNames(GameIndex.ExeNames);
             return policy;
         },
-        enforcerInterval: TimeSpan.FromHours(1), gameGuard: Guard, gameExeIndex: GameIndex, processSnapshot: Snapshot,
+        enforcerInterval: _enforcerInterval, gameGuard: Guard, gameExeIndex: GameIndex, processSnapshot: Snapshot,
         gameWatcher: Watcher, timerResolution: Timer, registry: Registry, powerSettings: new FakePowerSettings(Power));
 
     /// <summary>The program ends without turning Game Mode off and starts again.</summary>
@@ -161,29 +164,26 @@ public class GameModeTests
     }
 
     [Fact]
-    public void The_cage_enforcer_cages_a_cage_app_started_later_until_Game_Mode_is_off()
+    public void The_engines_cage_enforcer_cages_a_cage_app_started_later_until_Game_Mode_is_off()
     {
-        using var rig = new Rig();
+        var interval = TimeSpan.FromMilliseconds(100);
+        using var rig = new Rig(interval);
         rig.Proc(40, Rig.Web);
         var config = Rig.Config();
         config.CageEnabled = true;
         config.CageMask = 0xF0;
         config.Selections.CageApps.Add(new CageAppSelection { Path = Rig.Web });
         rig.Engine.TurnOn(config);
+        // The enforcer's first pass comes one interval after Game Mode is on.
         rig.Proc(41, Rig.Web);
-        var store = rig.Engine.RestoreStore;
-        using var enforcer = new CageEnforcer(config, new FakeProcessLister(rig.Processes),
-            new ProtectionPolicy(Array.Empty<string>(), 9000, 9001), rig.Processes, store.Load()!, store, rig.Log, gameGuard: rig.Guard);
 
-        enforcer.Tick();
-        enforcer.Tick();
-
-        Assert.Equal(0xF0, rig.Processes.Procs[41].Affinity);
-        Assert.Equal(2, store.Load()!.CagedProcesses.Count);
+        Assert.True(SpinWait.SpinUntil(() => rig.Processes.Procs[41].Affinity == 0xF0, TimeSpan.FromSeconds(5)));
+        Thread.Sleep(interval * 3);
+        Assert.Equal(2, rig.Engine.RestoreStore.Load()!.CagedProcesses.Count);
         Assert.True(rig.Engine.TurnOff().Success);
         Assert.Equal(0xFF, rig.Processes.Procs[41].Affinity);
         rig.Proc(42, Rig.Web);
-        enforcer.Tick();
+        Thread.Sleep(interval * 3);
         Assert.Equal(0xFF, rig.Processes.Procs[42].Affinity);
     }
 
