@@ -29,14 +29,12 @@ public static class CageStep
 
         foreach (var app in cageApps)
         {
-            // A row without a path is a running process whose path could not be read: it matches by name.
-            var byPath = !string.IsNullOrWhiteSpace(app.Path);
-            if (byPath ? policy.IsProtectedPath(app.Path) : string.IsNullOrWhiteSpace(app.Name) || policy.IsProtectedName(app.Name)) continue;
+            if (string.IsNullOrWhiteSpace(app.Path) || policy.IsProtectedPath(app.Path)) continue;
             var priority = ConfigBuilder.NormalizePriority(app.Priority);
 
             foreach (var p in running)
             {
-                if (!(byPath ? PathMatcher.SamePath(p.Path, app.Path) : SameName(p.Name, app.Name))) continue;
+                if (!PathMatcher.SamePath(p.Path, app.Path)) continue;
                 if (p.Pid <= 0 || !p.StartTime.HasValue || string.IsNullOrWhiteSpace(p.Path)) continue;
                 if (protectedPids.Contains(p.Pid) || policy.IsProtected(p, out _)) continue;
                 var start = p.StartTime.Value;
@@ -116,11 +114,5 @@ public static class CageStep
                 log.Log("Info", $"Uncaged process {entry.Pid} ({entry.Path}).");
         }
         return failed;
-    }
-
-    private static bool SameName(string name, string wanted)
-    {
-        static string Bare(string n) => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n[..^4] : n;
-        return string.Equals(Bare(name), Bare(wanted), StringComparison.OrdinalIgnoreCase);
     }
 }
