@@ -14,9 +14,6 @@ namespace BeldaLin.Core.Companion.Updates;
 /// </summary>
 public class UpdateDetector
 {
-    /// <summary>A check without <c>forceProbe</c> inside this window keeps the last list.</summary>
-    public static readonly TimeSpan ProbeEvery = TimeSpan.FromMinutes(15);
-
     private static readonly Regex KeyValue = new("\"(\\w+)\"\\s+\"([^\"]*)\"",
         RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250));
 
@@ -49,10 +46,10 @@ public class UpdateDetector
 
     public static string FormatSize(long bytes) => MonitorFormat.Bytes(bytes);
 
+    /// <param name="forceProbe">Every check probes afresh; the callers ask for it by this name.</param>
     public async Task CheckAsync(bool forceProbe = false, CancellationToken ct = default)
     {
         if (_gameActivity.IsGameOrGameModeActive) return;
-        if (!forceProbe && LastCheckAt.HasValue && DateTime.UtcNow - LastCheckAt.Value < ProbeEvery) return;
 
         List<WaitingUpdate> found;
         try
