@@ -179,8 +179,8 @@ public class NewsRefresher : IDisposable
             IReadOnlyList<NewsStory>? news = null;
             IReadOnlyList<NewsStory>? patches = null;
 
-            // A failed fetch puts that file on a 6-hour back-off, so a game with no site file is
-            // not requested every 30 minutes.
+            // A failed fetch that the site answered puts that file on a 6-hour back-off, so a game
+            // with no site file is not requested every 30 minutes.
             if (MayFetchFile(newsFile))
             {
                 var result = await _siteApi.GetNewsAsync(key, cancellationToken).ConfigureAwait(false);
@@ -188,7 +188,7 @@ public class NewsRefresher : IDisposable
                 {
                     news = result.Stories;
                 }
-                else
+                else if (SiteAnswered(result))
                 {
                     RecordMissingFile(newsFile);
                 }
@@ -201,7 +201,7 @@ public class NewsRefresher : IDisposable
                 {
                     patches = result.Stories;
                 }
-                else
+                else if (SiteAnswered(result))
                 {
                     RecordMissingFile(patchFile);
                 }
@@ -224,8 +224,8 @@ public class NewsRefresher : IDisposable
 
             // Every visited key gets an entry, even empty, so BuildSnapshot and DigestFromCache
             // can tell "fetched, nothing" from "not fetched".
-            newsMap[key] = news ?? Array.Empty<NewsStory>();
-            patchMap[key] = patches ?? Array.Empty<NewsStory>();
+            newsMap[key] = TagWithTitle(news, game.Title);
+            patchMap[key] = TagWithTitle(patches, game.Title);
 
             news = null;
             patches = null;
@@ -302,7 +302,7 @@ public class NewsRefresher : IDisposable
             }
         }
 
-        return NewsStore.BuildDigest(game, settings.GetLastPlayed(game.Title), news, patches);
+        return NewsStore.BuildDigest(game, settings.GetLastPlayed(game.Title), TagWithTitle(news, game.Title), TagWithTitle(patches, game.Title));
     }
 
     /// <summary>
@@ -351,6 +351,29 @@ public class NewsRefresher : IDisposable
             return new List<DetectedGame>(_library);
         }
     }
+
+    /// <summary>
+    /// SiteApi tags a site file's stories with the file's key; mutes and cards go by the library
+    /// game's title, so the stories fetched for a game carry its title.
+    /// </summary>
+    private static IReadOnlyList<NewsStory> TagWithTitle(IReadOnlyList<NewsStory>? stories, string title)
+    {
+        stories ??= Array.Empty<NewsStory>();
+        foreach (var story in stories)
+        {
+            story.GameTitle = title;
+        }
+
+        return stories;
+    }
+
+    /// <summary>
+    /// SiteApi codes a failure the site answered "http_&lt;status&gt;" or "token_revoked"; a request
+    /// that got no answer (status 0) carries "http_0" or the connection's own message.
+    /// </summary>
+    private static bool SiteAnswered(NewsApiResult result) =>
+        result.Error == "token_revoked"
+        || (result.Error is { } error && error.StartsWith("http_", StringComparison.Ordinal) && error != "http_0");
 
     private bool MayFetchFile(string fileName)
     {

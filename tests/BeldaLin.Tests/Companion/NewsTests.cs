@@ -10,7 +10,7 @@ public class NewsTests
     private const string Site = SiteApi.DefaultSiteUrl;
 
     [Fact]
-    public async Task A_refresh_turns_the_site_files_into_headlines_patch_notes_and_releases_and_keeps_them_offline()
+    public async Task A_refresh_turns_the_site_files_into_headlines_patch_notes_and_releases_keeps_them_offline_and_fetches_again_once_back()
     {
         var http = new FakeHttpText();
         var data = new FakeAppDataStore();
@@ -35,12 +35,37 @@ public class NewsTests
         Assert.False(snap.Offline);
         Assert.True(data.Exists(NewsRefresher.CacheFileName));
 
+        var replies = http.Responses.ToList();
         http.Responses.Clear();
         var offline = await news.RefreshNowAsync();
 
         Assert.True(offline.Offline);
         Assert.Equal(2, offline.Headlines.Count);
         Assert.Equal(snap.RefreshedAt, offline.RefreshedAt);
+
+        // A fetch that got no answer puts no file on the back-off.
+        foreach (var (url, reply) in replies) http.Responses[url] = reply;
+        Assert.Equal(2, (await news.RefreshNowAsync()).Headlines.Count);
+    }
+
+    [Fact]
+    public async Task A_muted_library_games_stories_carry_its_title_and_stay_out_of_the_headlines()
+    {
+        var http = new FakeHttpText();
+        var data = new FakeAppDataStore();
+        var settings = new CompanionSettingsStore(data, new FakeSecretProtector());
+        settings.Update(s => s.SetGameMuted("Dota 2", true));
+        var news = new NewsRefresher(new SiteApi(http), data, settings, new FakeGameActivity(),
+            () => new List<DetectedGame> { new() { Title = "Dota 2" } });
+        var key = SiteKeys.KeyForTitle("Dota 2");
+        http.Reply($"{Site}/data/news-{key}.json",
+            $"{{\"items\":[{{\"title\":\"New hero Kez arrives\",\"url\":\"https://news.example/kez\",\"timestamp\":{DateTimeOffset.UtcNow.AddHours(-5).ToUnixTimeSeconds()}}}]}}");
+        http.Reply($"{Site}/data/calendar.json", "{\"games\":[]}");
+
+        var snap = await news.RefreshNowAsync();
+
+        Assert.Equal("Dota 2", Assert.Single(snap.NewsByKey[key!]).GameTitle);
+        Assert.Empty(snap.Headlines);
     }
 
     [Fact]
