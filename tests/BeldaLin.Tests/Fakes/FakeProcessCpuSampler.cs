@@ -5,7 +5,6 @@ namespace BeldaLin.Tests.Fakes;
 public sealed class FakeProcessCpuSampler : IProcessCpuSampler
 {
     public TopProcess? Top { get; set; }
-    public TopPager? LastTopPager { get; set; }
     public void Open() { }
     public void Close() { }
     public TopProcess? SampleTopConsumer(Func<string, int, bool> isExcluded) => Top;
