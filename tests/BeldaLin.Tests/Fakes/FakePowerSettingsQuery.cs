@@ -8,6 +8,7 @@ public sealed class FakePowerSettingsQuery : IPowerSettingsQuery
     public PowerPlanInfo? GetActivePlan() => ActivePlan;
     /// <summary>Setting values by "subgroup/setting/ac|dc".</summary>
     public Dictionary<string, uint> Values { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public static string Key(string subgroup, string setting, bool ac) => $"{subgroup}/{setting}/{(ac ? "ac" : "dc")}";
     public uint? ReadValue(string subgroupGuid, string settingGuid, bool ac) =>
-        Values.TryGetValue($"{subgroupGuid}/{settingGuid}/{(ac ? "ac" : "dc")}", out var v) ? v : null;
+        Values.TryGetValue(Key(subgroupGuid, settingGuid, ac), out var v) ? v : null;
 }

@@ -15,15 +15,13 @@ public class HealthTests
     private Dictionary<string, (string Status, string? FixId)> Check() =>
         new HealthChecker(_registry, _powerQuery, _probe).CheckAll().ToDictionary(c => c.Name, c => (c.Status, c.FixId));
 
-    private static string Key(string subgroup, string setting) => $"{subgroup}/{setting}/ac";
-
     [Fact]
     public void Checks_report_good_or_a_fixable_problem_from_the_registry_and_power_values()
     {
         _registry.Set("HKCU", HealthChecker.GameConfigStoreKey, HealthChecker.GameDvrValue, 0);
         _registry.Set("HKLM", HealthChecker.GraphicsDriversKey, HealthChecker.HagsValue, 1);
         _powerQuery.ActivePlan = new PowerPlanInfo(HealthChecker.PowerSaverGuid, "Power saver", true);
-        _powerQuery.Values[Key(HealthChecker.UsbSubgroup, HealthChecker.UsbSelectiveSuspendSetting)] = 1;
+        _powerQuery.Values[FakePowerSettingsQuery.Key(HealthChecker.UsbSubgroup, HealthChecker.UsbSelectiveSuspendSetting, ac: true)] = 1;
         _probe.Memory = new MemoryProbeResult(2400, 3600, 2, true);
         _probe.Storage = new StorageSpaceAndTrimProbeResult(true,
             [new DriveSpaceProbeItem(@"C:\", 500_000_000_000, 20_000_000_000, true, false)]);
