@@ -17,6 +17,7 @@ internal sealed class Rig : IDisposable
     public FakeClock Clock { get; } = new();
     public FakeLogSink Log { get; } = new();
     public FakeRegistry Registry { get; } = new();
+    public FakeFileSystem FileSystem { get; } = new();
     public FakeProcessControl Processes { get; } = new();
     public FakeProcessSnapshot Snapshot { get; } = new();
     public FakeServiceControl Services { get; } = new();
@@ -28,7 +29,7 @@ internal sealed class Rig : IDisposable
     public GameWatcher Watcher { get; }
     public GameGuard Guard { get; }
     public GameModeEngine Engine { get; private set; }
-    private readonly GameLibraryLocator _locator;
+    public GameLibraryLocator Locator { get; }
     private readonly TimeSpan _enforcerInterval;
 
     /// <param name="enforcerInterval">How often the engine's cage enforcer runs; an hour keeps it out of the way.</param>
@@ -36,9 +37,8 @@ internal sealed class Rig : IDisposable
     {
         _enforcerInterval = enforcerInterval ?? TimeSpan.FromHours(1);
         ServiceQuery = new FakeServiceQuery(Services);
-        var fs = new FakeFileSystem();
-        _locator = new GameLibraryLocator(fs, Registry);
-        GameIndex = new GameExeIndex(fs, _locator, Store);
+        Locator = new GameLibraryLocator(FileSystem, Registry);
+        GameIndex = new GameExeIndex(FileSystem, Locator, Store);
         GameIndex.AddUserGame(Hero);
         Watcher = new GameWatcher(Snapshot, GameIndex, Clock);
         Guard = new GameGuard(Snapshot, GameIndex, Watcher);
@@ -49,7 +49,7 @@ internal sealed class Rig : IDisposable
         Power, Starter, Store, Clock, Log,
         policyFactory: () =>
         {
-            var policy = new ProtectionPolicy(_locator.FindLibraryFolders(), 9000, 9001);
+            var policy = new ProtectionPolicy(Locator.FindLibraryFolders(), 9000, 9001);
             policy.SetGameExeNames(GameIndex.ExeNames);
             return policy;
         },

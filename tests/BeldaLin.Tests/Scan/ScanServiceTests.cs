@@ -1,7 +1,6 @@
-using BeldaLin.Core.Games;
-using BeldaLin.Core.Protection;
 using BeldaLin.Core.Scan;
 using BeldaLin.Tests.Fakes;
+using BeldaLin.Tests.GameMode;
 using Xunit;
 
 namespace BeldaLin.Tests.Scan;
@@ -11,31 +10,21 @@ public class ScanServiceTests
     [Fact]
     public void The_scan_offers_catalogued_apps_and_safe_services_but_never_a_game_or_a_protected_process()
     {
-        var fs = new FakeFileSystem();
-        var registry = new FakeRegistry();
-        var snapshot = new FakeProcessSnapshot();
-        var processes = new FakeProcessControl();
-        var services = new FakeServiceControl();
-        var serviceQuery = new FakeServiceQuery(services) { Installed = { "SysMain", "Audiosrv", "Fax" } };
-        services.Running.UnionWith(new[] { "SysMain", "Audiosrv" });
-        void Proc(int pid, string path, int parent = 1) =>
-            snapshot.Processes.Add(new(pid, parent, processes.Add(pid, path, parent).Row.Name, processes.Procs[pid].Row.StartTime));
-        Proc(20, @"C:\Apps\Dropbox\Dropbox.exe");
-        Proc(21, @"C:\Apps\Chrome\chrome.exe");
-        Proc(50, @"C:\Games\Hero\hero.exe");
-        Proc(51, @"C:\Games\Hero\Spotify.exe", parent: 50);   // a running game's child
-        Proc(70, @"C:\Apps\Discord\Discord.exe");
-        Proc(71, @"C:\Apps\Discord\Slack.exe", parent: 70);   // a protected app's child
+        using var rig = new Rig();   // the hero game is in its index
+        rig.RunServices("SysMain", "Audiosrv");
+        rig.ServiceQuery.Installed.Add("Fax");
+        rig.Proc(20, @"C:\Apps\Dropbox\Dropbox.exe");
+        rig.Proc(21, @"C:\Apps\Chrome\chrome.exe");
+        rig.Proc(50, Rig.Hero);
+        rig.Proc(51, @"C:\Games\Hero\Spotify.exe", parentPid: 50);   // a running game's child
+        rig.Proc(70, @"C:\Apps\Discord\Discord.exe");
+        rig.Proc(71, @"C:\Apps\Discord\Slack.exe", parentPid: 70);   // a protected app's child
 
         // Built as AppServices builds it.
-        var locator = new GameLibraryLocator(fs, registry);
-        var index = new GameExeIndex(fs, locator, new FakeAppDataStore());
-        index.AddUserGame(@"C:\Games\Hero\hero.exe");
-        var watcher = new GameWatcher(snapshot, index, new FakeClock());
-        var scan = new ScanService(new FakeCpuTopologyReader(), new FakeProcessLister(processes), serviceQuery,
-            new FakePowerQuery(), new FakePowerSettingsQuery(), registry, fs, knownAppsCatalogue: null, safeServicesCatalogue: null,
-            gameLibraryLocator: locator, ownPid: 9000, parentPid: 9001, gameExeIndex: index, processSnapshot: snapshot,
-            gameWatcher: watcher, gameGuard: new GameGuard(snapshot, index, watcher), healthProbe: new FakeSystemHealthProbe());
+        var scan = new ScanService(new FakeCpuTopologyReader(), new FakeProcessLister(rig.Processes), rig.ServiceQuery,
+            new FakePowerQuery(), new FakePowerSettingsQuery(), rig.Registry, rig.FileSystem, knownAppsCatalogue: null, safeServicesCatalogue: null,
+            gameLibraryLocator: rig.Locator, ownPid: 9000, parentPid: 9001, gameExeIndex: rig.GameIndex, processSnapshot: rig.Snapshot,
+            gameWatcher: rig.Watcher, gameGuard: rig.Guard, healthProbe: new FakeSystemHealthProbe());
 
         var result = scan.Run();
 
