@@ -115,7 +115,6 @@ public sealed class RealSystemSampler : ISystemSampler
     private (IReadOnlyList<ProcessUsage> ByCpu, IReadOnlyList<ProcessUsage> ByRam) TopProcesses()
     {
         var now = DateTime.UtcNow;
-        double elapsedMs = (now - _cpuTimesAt).TotalMilliseconds;
         var times = new Dictionary<int, TimeSpan>();
         var rows = new List<ProcessUsage>();
         foreach (var p in Process.GetProcesses())
@@ -130,8 +129,8 @@ public sealed class RealSystemSampler : ISystemSampler
                     {
                         var used = p.TotalProcessorTime;
                         times[p.Id] = used;
-                        if (_cpuTimes.TryGetValue(p.Id, out var before) && elapsedMs > 0)
-                            cpu = (used - before).TotalMilliseconds / elapsedMs / Environment.ProcessorCount * 100;
+                        if (_cpuTimes.TryGetValue(p.Id, out var before))
+                            cpu = MonitorFormat.CpuPercent(used - before, now - _cpuTimesAt, Environment.ProcessorCount);
                     }
                     catch { } // protected processes hide their CPU time
                     rows.Add(new ProcessUsage(p.ProcessName, p.Id, cpu, p.WorkingSet64));
@@ -141,7 +140,7 @@ public sealed class RealSystemSampler : ISystemSampler
         }
         _cpuTimes = times;
         _cpuTimesAt = now;
-        return (rows.OrderByDescending(x => x.CpuPercent).Take(TopCount).ToList(),
-                rows.OrderByDescending(x => x.WorkingSetBytes).Take(TopCount).ToList());
+        return (MonitorFormat.TopN(rows, x => x.CpuPercent, x => x.Name, TopCount),
+                MonitorFormat.TopN(rows, x => x.WorkingSetBytes, x => x.Name, TopCount));
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.Performance;
+using BeldaLin.Core.SystemMonitor;
 
 namespace BeldaLin.Core.Watch;
 
@@ -69,7 +70,7 @@ public sealed class WatcherLoop
         var used = self.TotalProcessorTime;
         var now = _clock.UtcNow;
         double? cpu = _lastCpuTime is { } last && now > _lastCpuAt
-            ? (used - last).TotalMilliseconds / (now - _lastCpuAt).TotalMilliseconds / Environment.ProcessorCount * 100
+            ? MonitorFormat.CpuPercent(used - last, now - _lastCpuAt, Environment.ProcessorCount)
             : null;
         _lastCpuTime = used;
         _lastCpuAt = now;
