@@ -37,7 +37,7 @@ public sealed class RealSystemSampler : ISystemSampler
 
     public SystemSnapshot Sample()
     {
-        var cpu = Rates("Processor Information", "% Processor Utility");
+        var cpu = Rates("Processor Information", "% Processor Utility")[0];
         double? cpuTotal = cpu.TryGetValue("_Total", out var total) ? Math.Min(100, total) : null;
         // Core instances are "group,index"; "_Total" and "group,_Total" rows, which Windows returns lowercased, are sums.
         var cores = cpu.Where(kv => !kv.Key.Contains("_Total", StringComparison.OrdinalIgnoreCase))
@@ -54,15 +54,15 @@ public sealed class RealSystemSampler : ISystemSampler
         catch { }
         var vram = _video.GetPrimaryGamingAdapter();
 
-        var reads = Rates("PhysicalDisk", "Disk Read Bytes/sec");
-        var writes = Rates("PhysicalDisk", "Disk Write Bytes/sec");
+        var disk = Rates("PhysicalDisk", "Disk Read Bytes/sec", "Disk Write Bytes/sec");
+        var (reads, writes) = (disk[0], disk[1]);
         double? read = reads.TryGetValue("_Total", out var r) ? r : null;
         double? write = writes.TryGetValue("_Total", out var w) ? w : null;
         var drives = Drives(reads, writes);
         var systemRoot = Path.GetPathRoot(Environment.SystemDirectory)?.TrimEnd('\\');
         var system = drives.FirstOrDefault(d => string.Equals(d.Name, systemRoot, StringComparison.OrdinalIgnoreCase));
 
-        var net = Rates("Network Interface", "Bytes Total/sec");
+        var net = Rates("Network Interface", "Bytes Total/sec")[0];
         var (byCpu, byRam) = TopProcesses();
 
         return new SystemSnapshot(cpuTotal, cores, ramUsed, ramTotal, _gpu.ReadPercent(),
@@ -73,25 +73,28 @@ public sealed class RealSystemSampler : ISystemSampler
             null, byCpu, byRam, drives, read, write);
     }
 
-    /// <summary>The counter's per-instance values since the previous call (none on the first).</summary>
-    private Dictionary<string, double> Rates(string category, string counter)
+    /// <summary>Each counter's per-instance values since the previous call (none on the first), from one read of the category.</summary>
+    private Dictionary<string, double>[] Rates(string category, params string[] counters)
     {
-        var result = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        var results = counters.Select(_ => new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)).ToArray();
         try
         {
             var data = new PerformanceCounterCategory(category).ReadCategory();
-            if (!data.Contains(counter)) return result;
-            var samples = data[counter];
-            foreach (string instance in samples.Keys)
+            for (int c = 0; c < counters.Length; c++)
             {
-                var sample = samples[instance].Sample;
-                var key = $"{category}|{counter}|{instance}";
-                if (_previous.TryGetValue(key, out var before)) result[instance] = CounterSample.Calculate(before, sample);
-                _previous[key] = sample;
+                if (!data.Contains(counters[c])) continue;
+                var samples = data[counters[c]];
+                foreach (string instance in samples.Keys)
+                {
+                    var sample = samples[instance].Sample;
+                    var key = $"{category}|{counters[c]}|{instance}";
+                    if (_previous.TryGetValue(key, out var before)) results[c][instance] = CounterSample.Calculate(before, sample);
+                    _previous[key] = sample;
+                }
             }
         }
         catch { }
-        return result;
+        return results;
     }
 
     private static List<DriveUsage> Drives(Dictionary<string, double> reads, Dictionary<string, double> writes)
