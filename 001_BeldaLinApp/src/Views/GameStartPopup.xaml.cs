@@ -1,8 +1,8 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using BeldaLin.Core.Companion;
 using BeldaLin.Core.Companion.PlayLinks;
 using BeldaLin.Core.Models;
+using BeldaLin.Core.Sleep;
 
 namespace BeldaLin.App.Views;
 
@@ -103,23 +103,10 @@ public partial class GameStartPopup : Window
     /// <summary>A window of one of the running games covers its whole monitor.</summary>
     private bool IsGameFullScreen()
     {
-        var hwnd = GetForegroundWindow();
-        if (hwnd == IntPtr.Zero || !GetWindowRect(hwnd, out var r)) return false;
-        GetWindowThreadProcessId(hwnd, out var pid);
-        var m = System.Windows.Forms.Screen.FromHandle(hwnd).Bounds;
-        return PopupDecision.IsFullScreen((int)pid, _services.GameWatcher.CurrentGamePids,
-            new RectI(r.Left, r.Top, r.Right, r.Bottom), new RectI(m.Left, m.Top, m.Right, m.Bottom));
+        // No window to read (hidden, minimised, or its process gone) is not full screen.
+        if (new RealForegroundProbe(_services.ProcessSnapshot).Get() is not { } fg) return false;
+        return PopupDecision.IsFullScreen(fg.Pid, _services.GameWatcher.CurrentGamePids,
+            new RectI(fg.Window.Left, fg.Window.Top, fg.Window.Right, fg.Window.Bottom),
+            new RectI(fg.Monitor.Left, fg.Monitor.Top, fg.Monitor.Right, fg.Monitor.Bottom));
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeRect { public int Left, Top, Right, Bottom; }
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    private static extern bool GetWindowRect(IntPtr hWnd, out NativeRect rect);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 }
