@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Scan;
 
 namespace BeldaLin.Core.Health;
@@ -27,8 +28,8 @@ public class HealthFixer
             new("HKCU", HealthChecker.AppCaptureKey, HealthChecker.AppCaptureValue, null, null, 0),
         ],
         ["HAGS"] = [new("HKLM", HealthChecker.GraphicsDriversKey, HealthChecker.HagsValue, null, null, 2)],
-        ["UsbSelectiveSuspend"] = [new(null, null, null, HealthChecker.UsbSubgroup, HealthChecker.UsbSelectiveSuspendSetting, 0)],
-        ["PcieLinkState"] = [new(null, null, null, HealthChecker.PcieSubgroup, HealthChecker.PcieLinkStateSetting, 0)],
+        ["UsbSelectiveSuspend"] = [new(null, null, null, PowerStep.UsbSubgroup, PowerStep.UsbSelectiveSuspend, 0)],
+        ["PcieLinkState"] = [new(null, null, null, PowerStep.PcieSubgroup, PowerStep.PcieLinkState, 0)],
     };
 
     private readonly IRegistry _registry;

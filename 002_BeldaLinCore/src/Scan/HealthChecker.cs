@@ -1,4 +1,5 @@
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Models;
 using BeldaLin.Core.Platform;
 
@@ -19,10 +20,6 @@ public class HealthChecker
     public const string GraphicsDriversKey = @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers";
     /// <summary>HAGS: 2 is on, 1 is off; absent when the driver does not offer it.</summary>
     public const string HagsValue = "HwSchMode";
-    public const string UsbSubgroup = "2a737441-1930-4402-8d77-b2bebba308a3";
-    public const string UsbSelectiveSuspendSetting = "48e6b7a6-50f5-4782-a5d4-53bb8f07e226";
-    public const string PcieSubgroup = "501a4d13-42af-4429-9fd1-a8218c268e20";
-    public const string PcieLinkStateSetting = "ee12f906-d277-404b-b6da-e5fa1a576df5";
     public const string PowerSaverGuid = "a1841308-3541-4fab-bc81-f71556f20b4a";
 
     private readonly IRegistry _registry;
@@ -69,7 +66,7 @@ public class HealthChecker
                 ? Problem("Power plan", plan.Name, "Power saver holds the CPU back in games.")
                 : Good("Power plan", plan.Name, "The plan lets the CPU run at full speed."));
 
-        var usb = _powerSettings.ReadValue(UsbSubgroup, UsbSelectiveSuspendSetting, ac: true);
+        var usb = _powerSettings.ReadValue(PowerStep.UsbSubgroup, PowerStep.UsbSelectiveSuspend, ac: true);
         checks.Add(usb switch
         {
             null => Info("USB selective suspend", "Not in this plan", "The active plan has no USB suspend setting."),
@@ -77,7 +74,7 @@ public class HealthChecker
             _ => Problem("USB selective suspend", "On", "A sleeping USB mouse or headset can stutter or drop out.", "UsbSelectiveSuspend"),
         });
 
-        var pcie = _powerSettings.ReadValue(PcieSubgroup, PcieLinkStateSetting, ac: true);
+        var pcie = _powerSettings.ReadValue(PowerStep.PcieSubgroup, PowerStep.PcieLinkState, ac: true);
         checks.Add(pcie switch
         {
             null => Info("PCIe link state power management", "Not in this plan", "The active plan has no PCIe power setting."),

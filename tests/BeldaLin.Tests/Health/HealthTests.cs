@@ -1,4 +1,5 @@
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.GameMode;
 using BeldaLin.Core.Health;
 using BeldaLin.Core.Scan;
 using BeldaLin.Tests.Fakes;
@@ -23,7 +24,7 @@ public class HealthTests
         _registry.Set("HKCU", HealthChecker.GameConfigStoreKey, HealthChecker.GameDvrValue, 0);
         _registry.Set("HKLM", HealthChecker.GraphicsDriversKey, HealthChecker.HagsValue, 1);
         _powerQuery.ActivePlan = new PowerPlanInfo(HealthChecker.PowerSaverGuid, "Power saver", true);
-        _powerQuery.Values[Key(HealthChecker.UsbSubgroup, HealthChecker.UsbSelectiveSuspendSetting)] = 1;
+        _powerQuery.Values[Key(PowerStep.UsbSubgroup, PowerStep.UsbSelectiveSuspend)] = 1;
         _probe.Memory = new MemoryProbeResult(2400, 3600, 2, true);
         _probe.Storage = new StorageSpaceAndTrimProbeResult(true,
             [new DriveSpaceProbeItem(@"C:\", 500_000_000_000, 20_000_000_000, true, false)]);
@@ -53,7 +54,7 @@ public class HealthTests
     public void A_fix_and_its_undo_put_the_values_back_even_when_fixed_twice()
     {
         var power = new FakePowerControl();
-        var usb = FakePowerControl.Key(power.Active!, HealthChecker.UsbSelectiveSuspendSetting, ac: true);
+        var usb = FakePowerControl.Key(power.Active!, PowerStep.UsbSelectiveSuspend, ac: true);
         power.Values[usb] = 1;
         _registry.Set("HKCU", HealthChecker.GameConfigStoreKey, HealthChecker.GameDvrValue, 1);
         var appData = new FakeAppDataStore();
