@@ -45,9 +45,6 @@ public class ServicePresetsCatalogue
         }
     }
 
-    public static ServicePresetsCatalogue FromJson(string json)
-        => new(JsonSerializer.Deserialize<ServicePresetsDocument>(json, JsonOptions) ?? new ServicePresetsDocument(new(), new()));
-
     /// <summary>A service name without its per-user suffix ("cbdhsvc_3a7f1" is "cbdhsvc").</summary>
     public static string NormalizeName(string? name) => ProtectionPolicy.StripLuidSuffix(name?.Trim());
 
