@@ -5,8 +5,6 @@ namespace BeldaLin.Core.GameMode;
 /// </summary>
 public interface IRestoreStateOwner
 {
-    bool IsActive { get; }
-
     /// <summary>
     /// Changes the saved state unless an operation holds it; the Action saves partial progress.
     /// False when refused.
