@@ -11,7 +11,6 @@ namespace BeldaLin.Core.GameMode;
 /// </summary>
 public static class CageStep
 {
-    /// <param name="checkPid">Also re-read each process's start time before changing it, skipping a pid reused since the listing.</param>
     /// <param name="saveOnChange">Called with each record after it is added and before the process changes; a throw stops the pass.</param>
     public static void Apply(
         IReadOnlyList<CageAppSelection> cageApps,
@@ -35,11 +34,10 @@ public static class CageStep
             foreach (var p in running)
             {
                 if (!PathMatcher.SamePath(p.Path, app.Path)) continue;
-                if (p.Pid <= 0 || !p.StartTime.HasValue || string.IsNullOrWhiteSpace(p.Path)) continue;
+                if (p.Pid <= 0 || !p.StartTime.HasValue) continue;
                 if (protectedPids.Contains(p.Pid) || policy.IsProtected(p, out _)) continue;
                 var start = p.StartTime.Value;
                 if (state.CagedProcesses.Any(c => c.Pid == p.Pid && ProcessIdentity.SameStart(c.StartTimeUtc, start))) continue;
-                if (checkPid && (!processControl.TryGetStartTime(p.Pid, out var now) || !ProcessIdentity.SameStart(now, start))) continue;
                 if (!processControl.TryGetAffinity(p.Pid, out var affinity))
                 {
                     log.Log("Warn", $"Could not read the affinity of process {p.Pid} ({p.Path}); not caging it.");
