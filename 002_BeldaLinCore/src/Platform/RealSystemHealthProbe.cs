@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 using BeldaLin.Core.Abstractions;
+using BeldaLin.Core.Checks;
 using BeldaLin.Core.Protection;
 using BeldaLin.Core.Scan;
 
@@ -121,7 +122,7 @@ public sealed class RealSystemHealthProbe : ISystemHealthProbe
     public DiskReliabilityProbeResult? GetDiskReliability()
     {
         // HealthStatus 0 is Healthy; 1 Warning, 2 Unhealthy, 5 Unknown.
-        var disks = Wmi(@"root\Microsoft\Windows\Storage", "SELECT FriendlyName, HealthStatus FROM MSFT_PhysicalDisk");
+        var disks = Wmi(DriveHealthChecker.StorageScope, "SELECT FriendlyName, HealthStatus FROM MSFT_PhysicalDisk");
         if (disks.Count == 0) return null;
         var unhealthy = disks.Where(d => ToUInt(d, "HealthStatus") != 0)
             .Select(d => d.GetValueOrDefault("FriendlyName")?.ToString() ?? "Disk").ToList();
