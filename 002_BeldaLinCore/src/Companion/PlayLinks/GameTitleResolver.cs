@@ -17,9 +17,7 @@ public static class GameTitleResolver
     public static DetectedGame? Resolve(string? exeName, IReadOnlyList<DetectedGame>? games)
     {
         if (string.IsNullOrWhiteSpace(exeName) || games == null) return null;
-        var file = exeName.Trim();
-        file = file[(file.LastIndexOfAny(new[] { '\\', '/' }) + 1)..];
-        var stem = file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? file[..^4] : file;
+        var stem = Stem(exeName);
 
         foreach (var g in games)
         {
@@ -40,10 +38,15 @@ public static class GameTitleResolver
     private static bool SameExe(string? pathOrName, string stem)
     {
         if (string.IsNullOrWhiteSpace(pathOrName)) return false;
+        return string.Equals(Stem(pathOrName), stem, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>The file name without its folder and ".exe".</summary>
+    private static string Stem(string pathOrName)
+    {
         var name = pathOrName.Trim();
         name = name[(name.LastIndexOfAny(new[] { '\\', '/' }) + 1)..];
-        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
-        return string.Equals(name, stem, StringComparison.OrdinalIgnoreCase);
+        return name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
     }
 
     private static string Loose(string? s)
