@@ -306,7 +306,7 @@ public class LibraryPageVm : ViewModelBase
         {
             var cleanSearch = _searchQuery.Trim();
             query = query.Where(g => g.Title.Contains(cleanSearch, StringComparison.OrdinalIgnoreCase) ||
-                                     g.Launcher.Contains(cleanSearch, StringComparison.OrdinalIgnoreCase));
+                                     (g.Launcher?.Contains(cleanSearch, StringComparison.OrdinalIgnoreCase) ?? false));
         }
 
         foreach (var g in query)
