@@ -711,7 +711,7 @@ namespace BeldaLin.App.ViewModels.Companion
                 image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                 image.EndInit();
                 // Freezing makes the bitmap immutable, so it can be shared across threads.
-                image.Freeze();
+                if (image.CanFreeze) image.Freeze();
                 return image;
             }
             catch
