@@ -46,6 +46,7 @@ public class DisplayItemVm : ViewModelBase
     public bool HdrSupported { get; set; }
 
     private bool _hdrEnabled;
+    private bool _currentHdrEnabled;
     public bool HdrEnabled
     {
         get => _hdrEnabled;
@@ -66,6 +67,7 @@ public class DisplayItemVm : ViewModelBase
         AvailableModes = info.AvailableModes ?? [];
         HdrSupported = info.HdrSupported;
         HdrEnabled = info.HdrEnabled;
+        _currentHdrEnabled = info.HdrEnabled;
 
         // A zero width means the current mode is unknown; showing "0 x 0 @ 0 Hz" would look like a
         // real mode.
@@ -147,7 +149,7 @@ public class DisplayItemVm : ViewModelBase
         }
         if (HdrSupported)
         {
-            HdrEnabled = CurrentMode != null && HdrEnabled;
+            HdrEnabled = CurrentMode != null && _currentHdrEnabled;
         }
     }
 
