@@ -615,7 +615,7 @@ public partial class MainViewModel : ViewModelBase
                 IsExcluded = excluded,
                 HasCustomProfile = hasCustom,
                 ProfileSummary = summary,
-                IsRunning = _services.GameWatcher.IsGameRunning && _services.GameWatcher.CurrentGamePids.Count > 0 && _services.GameExeIndex.Contains(exeName)
+                IsRunning = _services.GameWatcher.IsGameRunning && _services.GameWatcher.CurrentGamePids.Count > 0 && string.Equals(_services.GameWatcher.CurrentGameExe, exeName, StringComparison.OrdinalIgnoreCase)
             };
             item.ExcludeCommand = new RelayCommand(() => ToggleExcludeGame(item));
             item.SaveProfileCommand = new RelayCommand(() => SaveGameProfile(item));
