@@ -138,9 +138,9 @@ public class ProcessItemVm : ViewModelBase
             {
                 if (string.Equals(Mode, "Ignore", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Example: SuggestedBucket "Freeze" restores Freeze. If it is null or empty,
+                    // Example: SuggestedBucket "Freeze" restores Freeze. If it is null, empty or Ignore,
                     // the row falls back to Close.
-                    var restore = !string.IsNullOrEmpty(SuggestedBucket) ? SuggestedBucket : "Close";
+                    var restore = !string.IsNullOrEmpty(SuggestedBucket) && !string.Equals(SuggestedBucket, "Ignore", StringComparison.OrdinalIgnoreCase) ? SuggestedBucket : "Close";
                     // Re-check Cage eligibility — the row may have lost background-app detection since it was set (BL-66).
                     if (string.Equals(restore, "Cage", StringComparison.OrdinalIgnoreCase) && !CageEligible)
                         restore = "Close";
