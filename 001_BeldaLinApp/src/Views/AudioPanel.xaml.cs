@@ -92,9 +92,22 @@ public partial class AudioPanel : UserControl
         Card.BorderBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xB3, 0x5C));
         Glow.Visibility = Visibility.Visible;
 
-        // Registered only in room mode; Loaded bubbles from every ComboBox inside the panel to
-        // this handler.
-        AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(ComboLoaded_RoomMode));
+        // Registered only in room mode; every ComboBox inside the panel gets this handler on its
+        // own Loaded event, or right away if it is already loaded.
+        HookCombos(this);
+    }
+
+    private static void HookCombos(DependencyObject d)
+    {
+        foreach (var child in LogicalTreeHelper.GetChildren(d))
+        {
+            if (child is ComboBox cb)
+            {
+                if (cb.IsLoaded) ComboLoaded_RoomMode(cb, new RoutedEventArgs(FrameworkElement.LoadedEvent, cb));
+                else cb.Loaded += ComboLoaded_RoomMode;
+            }
+            if (child is DependencyObject c) HookCombos(c);
+        }
     }
 
     /// <summary>
