@@ -165,7 +165,6 @@ public partial class RoomView : System.Windows.Controls.UserControl
             ScreenOpened?.Invoke(this, EventArgs.Empty);
             return;
         }
-        Timeline finishes;
         if (_newsScreen)
         {
             // News: the picture opens from a thin line (scaleY .012 held to 200ms, then
@@ -187,21 +186,20 @@ public partial class RoomView : System.Windows.Controls.UserControl
             crush.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(750.0))));
             ScreenScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, open);
             ScreenLine.BeginAnimation(System.Windows.UIElement.OpacityProperty, line);
+            crush.Completed += (_, _) => ScreenOpened?.Invoke(this, EventArgs.Empty);
             ScreenFlash.BeginAnimation(System.Windows.UIElement.OpacityProperty, crush);
-            finishes = crush;
         }
         else
         {
             // A white flash fading from 1 to 0 over 650ms.
             ScreenFlash.Fill = System.Windows.Media.Brushes.White;
             var crush = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(650)) { FillBehavior = FillBehavior.Stop, EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+            crush.Completed += (_, _) => ScreenOpened?.Invoke(this, EventArgs.Empty);
             ScreenFlash.BeginAnimation(System.Windows.UIElement.OpacityProperty, crush);
-            finishes = crush;
         }
         // Only one timeline is used to signal completion. On the news screen that is the flash,
         // because at 750 ms it outlasts the open (650 ms) and the line (560 ms), so ScreenOpened
         // fires after every part has finished.
-        finishes.Completed += (_, _) => ScreenOpened?.Invoke(this, EventArgs.Empty);
     }
 
 
