@@ -82,9 +82,9 @@ public sealed class TelemetryEngineService : IDisposable
     {
         _counters = counters; _procs = procs; _pinger = pinger; _power = power;
         _clock = clock; _mono = mono;
-        // With no predicate every process counts as excluded, whatever SampleTopConsumer makes of
+        // With no predicate no process counts as excluded, whatever SampleTopConsumer makes of
         // that.
-        _isExcluded = isExcluded ?? ((_, _) => true);
+        _isExcluded = isExcluded ?? ((_, _) => false);
         _useTimers = useTimers;
     }
 
