@@ -244,7 +244,9 @@ namespace BeldaLin.Core.Beta
             // "mic" and "dac" are short and match inside longer words, so some unrelated names
             // land here; note the ordering with gaming checks.
             var audioCaptureNames = new[] { "audio", "microphone", "mic", "headset", "dac", "soundcard", "scarlett", "yeti", "quadcast", "rode", "elgato wave", "capture card", "game capture", "avermedia", "hd60" };
-            if (audioCaptureNames.Any(k => name.Contains(k, StringComparison.OrdinalIgnoreCase)))
+            if (!string.Equals(pnpClass, "Keyboard", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(pnpClass, "Mouse", StringComparison.OrdinalIgnoreCase) &&
+                audioCaptureNames.Any(k => name.Contains(k, StringComparison.OrdinalIgnoreCase)))
             {
                 reason = "USB audio or capture device";
                 return true;

@@ -17,6 +17,7 @@ public class UsbAuditTests
         query.Devices.Add(new UsbRawDevice(@"USB\VID_046D&PID_085E\1", "Brio 4K webcam", "Camera", "usbvideo", Hub1));
         query.Devices.Add(new UsbRawDevice(@"HID\VID_1532\1", "Gaming keyboard", "Keyboard", "kbdhid", Hub2));
         query.Devices.Add(new UsbRawDevice(@"USB\VID_1234\1", "Generic USB Hub", "USB", "usbhub", Hub2));
+        query.Devices.Add(new UsbRawDevice(@"HID\VID_045E\1", "Microsoft Wired Keyboard", "Keyboard", "kbdhid", Hub2));   // "mic" in the maker's name
 
         var result = await new UsbTopologyAuditorService(query, new FakeLogSink()).AuditAsync();
 
