@@ -218,17 +218,17 @@ public class KnownAppsCatalogue
     {
         foreach (var entry in entries)
         {
-            if (entry.Match.FileNames is { } names
-                && names.Any(fn =>
+            if (entry.Match.FileNames is { Count: > 0 } names
+                && !names.Any(fn =>
                     string.Equals(
                         NormalizeExeFileName(fn),
                         fileName,
                         StringComparison.OrdinalIgnoreCase)))
-                return (entry.Bucket, entry.Reason);
+                continue;
 
             bool hasPub = entry.Match.Publishers != null && entry.Match.Publishers.Count > 0;
             bool hasProd = entry.Match.Products != null && entry.Match.Products.Count > 0;
-            if (!hasPub && !hasProd)
+            if (!hasPub && !hasProd && entry.Match.FileNames is not { Count: > 0 })
                 continue;
 
             bool pubOk = !hasPub

@@ -21,10 +21,10 @@ public sealed class FakeProcessControl : IProcessControl
     public List<(string Op, int Pid)> Calls { get; } = new();
     public int? Foreground { get; set; }
 
-    public Proc Add(int pid, string path, int parentPid = 1)
+    public Proc Add(int pid, string path, int parentPid = 1, string publisher = "Vendor")
     {
         var name = path[(path.LastIndexOf('\\') + 1)..];
-        var row = new RunningProcess(pid, parentPid, name, path, new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc).AddSeconds(pid), 100, 10, 1, "Vendor", "Product");
+        var row = new RunningProcess(pid, parentPid, name, path, new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc).AddSeconds(pid), 100, 10, 1, publisher, "Product");
         return Procs[pid] = new Proc { Row = row };
     }
 

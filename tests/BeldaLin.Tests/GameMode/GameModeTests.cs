@@ -64,9 +64,9 @@ internal sealed class Rig : IDisposable
         Engine = NewEngine();
     }
 
-    public void Proc(int pid, string path, int parentPid = 1)
+    public void Proc(int pid, string path, int parentPid = 1, string publisher = "Vendor")
     {
-        var p = Processes.Add(pid, path, parentPid);
+        var p = Processes.Add(pid, path, parentPid, publisher);
         Snapshot.Processes.Add(new(pid, parentPid, p.Row.Name, p.Row.StartTime));
     }
 

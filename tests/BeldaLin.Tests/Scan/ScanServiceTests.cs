@@ -13,8 +13,9 @@ public class ScanServiceTests
         using var rig = new Rig();   // the hero game is in its index
         rig.RunServices("SysMain", "Audiosrv");
         rig.ServiceQuery.Installed.Add("Fax");
-        rig.Proc(20, @"C:\Apps\Dropbox\Dropbox.exe");
-        rig.Proc(21, @"C:\Apps\Chrome\chrome.exe");
+        rig.Proc(20, @"C:\Apps\Dropbox\Dropbox.exe", publisher: "Dropbox, Inc.");
+        rig.Proc(21, @"C:\Apps\Chrome\chrome.exe", publisher: "Google LLC");
+        rig.Proc(22, @"C:\Apps\Google\GoogleUpdate.exe", publisher: "Google LLC");   // a vendor's other exe
         rig.Proc(50, Rig.Hero);
         rig.Proc(51, @"C:\Games\Hero\Spotify.exe", parentPid: 50);   // a running game's child
         rig.Proc(70, @"C:\Apps\Discord\Discord.exe");
