@@ -287,6 +287,10 @@ public class NetworkTester
         progress?.Report(new NetworkTestProgress("Analyzing network results...", 100));
 
         var loadedStats = ComputePingStats(loadedRtts, loadedLost);
+        if (loadedStats.TotalPings == 0)
+        {
+            return NetworkTestResult.Blocked("Latency under load could not be measured.");
+        }
 
         // Clamped at zero so a loaded average below the baseline counts as no added delay rather
         // than a negative one. For example, 42 ms loaded against 20 ms baseline gives 22 ms, which

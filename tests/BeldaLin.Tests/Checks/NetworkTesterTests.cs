@@ -17,11 +17,11 @@ public class NetworkTesterTests
     [Fact]
     public async Task Grades_a_calm_link_apart_from_a_bloated_one()
     {
+        // Long enough for the ping loop to start on a busy thread pool.
+        _load.Duration = TimeSpan.FromMilliseconds(500);
         var calm = await Tester().RunTestAsync();
 
         _pinger.Reply = _ => new PingResult(true, _load.Running ? 90 : 10);
-        // Long enough for the ping loop to start on a busy thread pool.
-        _load.Duration = TimeSpan.FromMilliseconds(500);
         var bloated = await Tester().RunTestAsync();
 
         Assert.Equal(NetworkGrade.A, calm.Grade);
@@ -41,6 +41,17 @@ public class NetworkTesterTests
         Assert.True(result.IsBlocked);
         Assert.Equal(NetworkGrade.F, result.Grade);
         Assert.Empty(_pinger.Hosts);
+    }
+
+    [Fact]
+    public async Task A_download_over_before_any_loaded_ping_is_not_graded()
+    {
+        _load.Duration = TimeSpan.Zero;
+
+        var result = await Tester().RunTestAsync();
+
+        Assert.True(result.IsBlocked);
+        Assert.Equal(NetworkGrade.F, result.Grade);
     }
 
     [Fact]
