@@ -73,7 +73,7 @@ public class BattleNetScanner : ILauncherScanner
             {
                 // Codes are checked in dictionary order, and each title is emitted at most once.
                 if (seenTitles.Contains(title)) continue;
-                if (!content.Contains(code, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!ContainsCode(content, code)) continue;
                 seenTitles.Add(title);
                 games.Add(new LibraryGame
                 {
@@ -86,6 +86,16 @@ public class BattleNetScanner : ILauncherScanner
             }
         }
         catch { /* best-effort */ }
+    }
+
+    private static bool ContainsCode(string content, string code)
+    {
+        foreach (var other in ProductTitles.Keys)
+        {
+            if (other.Length > code.Length && other.Contains(code, StringComparison.OrdinalIgnoreCase))
+                content = content.Replace(other, string.Empty, StringComparison.OrdinalIgnoreCase);
+        }
+        return content.Contains(code, StringComparison.OrdinalIgnoreCase);
     }
 
     private void ScanUninstallRegistry(List<LibraryGame> games, HashSet<string> seenTitles)
@@ -126,15 +136,16 @@ public class BattleNetScanner : ILauncherScanner
                     seenTitles.Add(displayName);
 
                     var productCode = "unknown";
-                    // The first title contained in the display name wins. Dictionary order decides
+                    var matchedLength = 0;
+                    // The longest title contained in the display name wins. Length decides
                     // between overlapping titles, such as "World of Warcraft" and "World of
                     // Warcraft Classic".
                     foreach (var (code, title) in ProductTitles)
                     {
-                        if (displayName.Contains(title, StringComparison.OrdinalIgnoreCase))
+                        if (title.Length > matchedLength && displayName.Contains(title, StringComparison.OrdinalIgnoreCase))
                         {
                             productCode = code;
-                            break;
+                            matchedLength = title.Length;
                         }
                     }
 
