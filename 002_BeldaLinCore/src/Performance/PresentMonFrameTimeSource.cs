@@ -35,6 +35,7 @@ namespace BeldaLin.Core.Performance
         public IReadOnlyList<double> TargetFrameTimes => _rawFrameTimes;
 
         private IProcessHandle? _runningProcess;
+        private IReadOnlySet<int> _targetPids = new HashSet<int>();
         private readonly object _lock = new object();
         private bool _isDisposed;
 
@@ -182,6 +183,7 @@ namespace BeldaLin.Core.Performance
                 _timestamps.Clear();
                 _rawFrameTimes.Clear();
                 SelectedTarget = null;
+                _targetPids = targetPids ?? new HashSet<int>();
                 IsAvailable = true;
                 ErrorMessage = null;
                 // Status must be Recording before the launch, because StopInternal parses the CSV
@@ -332,6 +334,13 @@ namespace BeldaLin.Core.Performance
                         {
                             var groupedFrames = PresentMonCsvParser.Parse(reader);
                             var selected = SelectTarget(groupedFrames, DetectedGameExe, _ownExeName);
+                            string? gameExe = DetectedGameExe;
+                            bool gameMatched = !string.IsNullOrWhiteSpace(gameExe) && groupedFrames.Any(kvp => MatchesExeName(kvp.Key.processName ?? "", gameExe.Trim()));
+                            var pidFrames = groupedFrames.Where(kvp => _targetPids.Contains(kvp.Key.processId)).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+                            if (!gameMatched && pidFrames.Count > 0)
+                            {
+                                selected = SelectTarget(pidFrames, gameExe, _ownExeName) ?? selected;
+                            }
 
                             if (selected != null && groupedFrames.TryGetValue(selected.Value, out var frameTimes) && frameTimes.Count > 0)
                             {
