@@ -501,7 +501,7 @@ public class RealProcessControl : IProcessControl
         }
         // Protection is checked only after the identity test, so a protected pid whose original
         // has exited still reports true.
-        if (IsProtectedForChange(pid)) return false;
+        if (ClassifyProtection(pid) == Verdict.Protected) return false;
         IntPtr handle = NativeMethods.OpenProcess(NativeMethods.SYNCHRONIZE, false, pid);
         if (handle == IntPtr.Zero)
         {
