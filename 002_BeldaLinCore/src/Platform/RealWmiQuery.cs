@@ -55,8 +55,8 @@ public class RealWmiQuery : IWmiQuery
         TimeSpan? timeout = null,
         CancellationToken cancellationToken = default)
     {
-        // The check runs on the caller's raw string; the connection below uses only its trimmed
-        // form, so a scope with slashes passes here yet connects with them unchanged.
+        // The check runs on the caller's raw string; the connection below uses the same normalised
+        // form that the check accepted, so slashes or leading separators cannot name a server.
         if (!IsAllowedScope(scope))
         {
             // An unknown scope is rejected rather than widened, so no item can
@@ -77,7 +77,7 @@ public class RealWmiQuery : IWmiQuery
         {
             var results = new List<IReadOnlyDictionary<string, object?>>();
 
-            var mgmtScope = new ManagementScope(scope.Trim());
+            var mgmtScope = new ManagementScope(scope.Trim().Replace('/', '\\').TrimStart('\\'));
             mgmtScope.Connect();
 
             // ReturnImmediately makes results stream as they arrive, so a slow provider is noticed
