@@ -25,7 +25,10 @@ public class TweakDetector
 
     public IReadOnlyList<TweakStatus> DetectAll()
     {
-        var records = _undoStore.Load().Records;
+        // An undo file that cannot be read shows no backups here; the file is kept as it is.
+        IReadOnlyDictionary<string, TweakUndoRecord> records;
+        try { records = _undoStore.Load().Records; }
+        catch { records = new Dictionary<string, TweakUndoRecord>(); }
         return _catalogue.Tweaks.Select(def =>
         {
             var (detected, current) = def.Kind switch

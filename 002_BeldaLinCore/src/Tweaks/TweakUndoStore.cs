@@ -72,29 +72,22 @@ namespace BeldaLin.Core.Tweaks
                 return new TweakUndoData();
             }
 
-            try
-            {
-                var text = _appDataStore.ReadText(FileName);
-                if (string.IsNullOrWhiteSpace(text))
-                {
-                    return new TweakUndoData();
-                }
-
-                // Property names match without regard to case, and a JSON literal null yields an
-                // empty store.
-                return JsonSerializer.Deserialize<TweakUndoData>(text, JsonOptions) ?? new TweakUndoData();
-            }
-            catch
+            var text = _appDataStore.ReadText(FileName);
+            if (string.IsNullOrWhiteSpace(text))
             {
                 return new TweakUndoData();
             }
+
+            // Property names match without regard to case, and a JSON literal null yields an
+            // empty store. A file that cannot be read or parsed throws, so no save replaces it.
+            return JsonSerializer.Deserialize<TweakUndoData>(text, JsonOptions) ?? new TweakUndoData();
         }
 
         public void Save(TweakUndoData data)
         {
             var json = JsonSerializer.Serialize(data, JsonOptions);
             // Written atomically so a crash mid-save cannot leave half a file that Load would then
-            // discard.
+            // fail to read.
             _appDataStore.WriteTextAtomic(FileName, json);
         }
 

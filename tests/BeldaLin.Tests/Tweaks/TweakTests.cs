@@ -40,6 +40,18 @@ public class TweakTests
     }
 
     [Fact]
+    public void An_unreadable_undo_file_is_kept_and_no_default_is_written_without_its_backup()
+    {
+        _appData.WriteTextAtomic(TweakUndoStore.FileName, "{ not json");
+        _registry.SetDword("HKLM", Profile, "NetworkThrottlingIndex", -1);
+        Assert.True(Status("network-throttling-index") is { IsDetected: true, HasBackup: false });
+
+        Assert.ThrowsAny<Exception>(() => _undo.RestoreDefault("network-throttling-index"));
+        Assert.Equal(-1, _registry.GetDword("HKLM", Profile, "NetworkThrottlingIndex"));
+        Assert.Equal("{ not json", _appData.ReadText(TweakUndoStore.FileName));
+    }
+
+    [Fact]
     public void Adapter_and_MMCSS_tweaks_are_found_when_set_and_gone_once_reset()
     {
         _registry.SetDword("HKLM", Interfaces + @"\{11111111-2222-3333-4444-555555555555}", "TcpAckFrequency", 1);
