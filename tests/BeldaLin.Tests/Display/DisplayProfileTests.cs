@@ -21,7 +21,7 @@ public class DisplayProfileTests
         AvailableModes = { Native, Low },
     });
 
-    /// <summary>Built as MainViewModel.6.cs builds it: Game Mode blocks it, the revert file in app data.</summary>
+    /// <summary>Built as MainViewModel.Checks.cs builds it: Game Mode blocks it, the revert file in app data.</summary>
     private DisplayProfileService NewService(bool gameModeOn = false) =>
         new(_display, new DisplayProfileStore(_store), _timer, _log, () => gameModeOn, _store);
 

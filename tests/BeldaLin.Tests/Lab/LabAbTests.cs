@@ -10,7 +10,7 @@ public class LabAbTests
 {
     private static readonly TimeSpan Interval = TimeSpan.FromMinutes(1);
 
-    /// <summary>Built as MainViewModel.3.cs builds it.</summary>
+    /// <summary>Built as MainViewModel.Scan.cs builds it.</summary>
     private static LabAbCoordinator NewLab(Rig rig) => new(rig.Engine,
         setting => new StepAbSwitch(setting, rig.Engine, rig.Timer, rig.Registry, new FakePowerSettings(rig.Power), rig.Log),
         m => rig.Log.Log("Warn", m));
