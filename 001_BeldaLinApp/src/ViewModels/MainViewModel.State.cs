@@ -719,7 +719,7 @@ namespace BeldaLin.App.ViewModels
 
         #endregion
 
-        #region MSI Mode card (Stage 3)
+        #region MSI Mode card
 
         /// <summary>
         /// A locally held service takes precedence over the one in the services bundle. This

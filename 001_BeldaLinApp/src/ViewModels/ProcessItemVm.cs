@@ -35,7 +35,7 @@ public class ProcessItemVm : ViewModelBase
 
     /// <summary>
     /// Optional hook that lets the host (MainViewModel) prompt-and-confirm a warning before warning+Close/Freeze finalizes
-    /// (PRD-03 #1 layer 2). Set by MainViewModel when constructing rows; null in unit-test / standalone-construction paths, in
+    /// Set by MainViewModel when constructing rows; null in unit-test / standalone-construction paths, in
     /// which case warning is treated as not-blocking and the original Warning setter behavior is preserved.
     /// </summary>
     public Func<ProcessItemVm, string, bool>? ConfirmWarning { get; set; }
@@ -43,7 +43,7 @@ public class ProcessItemVm : ViewModelBase
     private string _name = string.Empty;
     private string _publisher = string.Empty;
     private string _path = string.Empty;
-    private int _processCount = 1; // BL-17
+    private int _processCount = 1;
 
     /// <summary>
     /// Invoked after Mode changes (IsSelected/IsSuggestedSafe stay aligned for aggregate views). Set by
@@ -70,14 +70,14 @@ public class ProcessItemVm : ViewModelBase
             // A locked row rejects every Mode change, including a change back to Ignore. The
             // IsLocked setter already forces Ignore.
             if (IsLocked) return;
-            // Cage requires CageEligible; ignore programmatic/UI sets that bypass the guard (BL-66).
+            // Cage requires CageEligible; ignore programmatic/UI sets that bypass the guard.
             if (string.Equals(value, "Cage", StringComparison.OrdinalIgnoreCase) && !CageEligible)
                 return;
             // Case-sensitive compare, so "close" and "Close" count as different values and both
             // get stored.
             if (_mode == value) return;
 
-            // PRD-03 #1 (FR-BR-03, rule 3) layer 2: a Close/Freeze/Cage change on a warning-flagged row must be
+            // A Close/Freeze/Cage change on a warning-flagged row must be
             // confirmed before the value is accepted; decline (or no wired prompt) leaves Mode unchanged.
             if (!string.IsNullOrWhiteSpace(Warning)
                 && !string.Equals(value, "Ignore", StringComparison.OrdinalIgnoreCase)
@@ -141,7 +141,7 @@ public class ProcessItemVm : ViewModelBase
                     // Example: SuggestedBucket "Freeze" restores Freeze. If it is null, empty or Ignore,
                     // the row falls back to Close.
                     var restore = !string.IsNullOrEmpty(SuggestedBucket) && !string.Equals(SuggestedBucket, "Ignore", StringComparison.OrdinalIgnoreCase) ? SuggestedBucket : "Close";
-                    // Re-check Cage eligibility — the row may have lost background-app detection since it was set (BL-66).
+                    // Re-check Cage eligibility — the row may have lost background-app detection since it was set.
                     if (string.Equals(restore, "Cage", StringComparison.OrdinalIgnoreCase) && !CageEligible)
                         restore = "Close";
                     // Goes through the Mode setter, so a warning row can still be declined here
@@ -177,7 +177,7 @@ public class ProcessItemVm : ViewModelBase
         // Uses the field, not Suggested, so the label can be rebuilt from the raw scanner value
         // whenever CageEligible flips.
         var suggestedText = _suggestedBucket;
-        // Don't label a row "Cage" suggestion if it's no longer Cage-eligible (BL-66).
+        // Don't label a row "Cage" suggestion if it's no longer Cage-eligible.
         if (!CageEligible && string.Equals(suggestedText, "Cage", StringComparison.OrdinalIgnoreCase))
             suggestedText = null;
         // Ignore and empty both produce no label. Example: "Freeze" gives "Suggested: Freeze".
@@ -235,7 +235,7 @@ public class ProcessItemVm : ViewModelBase
     public bool IsSystem { get => _isSystem; set => SetProperty(ref _isSystem, value); }
     public bool IsProtected { get => _isProtected; set => SetProperty(ref _isProtected, value); }
 
-    // BL-66: refresh the available Mode menu + Suggested label when cage eligibility flips for a row,
+    // Refresh the available Mode menu + Suggested label when cage eligibility flips for a row,
     // since UpdateModeOptions() and UpdateSuggestedText() consume CageEligible but would otherwise stay stale.
     public bool CageEligible
     {

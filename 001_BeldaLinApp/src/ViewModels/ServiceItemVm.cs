@@ -99,7 +99,7 @@ public class ServiceItemVm : ViewModelBase
 
     public bool IsThirdParty { get => _isThirdParty; set => SetProperty(ref _isThirdParty, value); }
 
-    /// <summary>Second chip beside Tier: "Microsoft" or "Third-party" (BL-17).</summary>
+    /// <summary>Second chip beside Tier: "Microsoft" or "Third-party".</summary>
     public string PublisherKindText => IsMicrosoft ? "Microsoft" : "Third-party";
     public string KindText => PublisherKindText; // legacy alias; same string
 

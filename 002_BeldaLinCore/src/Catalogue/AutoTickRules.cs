@@ -3,21 +3,20 @@ using System.Text.RegularExpressions;
 namespace BeldaLin.Core.Catalogue;
 
 /// <summary>
-/// THE fail-closed auto-tick boundary (docs/PRD-bundled-intelligence.md §8.3,
-/// § 7 rollout gate). Game Mode's safest action is highly automated, so every
+/// THE fail-closed auto-tick boundary. Game Mode's safest action is highly automated, so every
 /// rule here is conservative.
 ///
 /// Only two buckets may ever be auto-ticked, and only inside a reviewed root:
 ///   - Cage:   requires an exact file name + PUBLISHER + rooted path.
 ///   - Close:  requires an exact file name + PUBLISHER + rooted path.
 /// Every other bucket (Freeze included) is NEVER auto-ticked — human judgment only.
-/// Lean's empty-publisher exception (PRD §8.3 --fix-paths) is Cage-only and
+/// Lean's empty-publisher exception (--fix-paths) is Cage-only and
 /// limited to %ProgramFiles%.
 /// </summary>
 public static class AutoTickRules
 {
     /// <summary>The environment-relative vendor install roots an entry's path
-    /// must sit under — never C:\Windows\System32 (PRD §8.3).</summary>
+    /// must sit under — never C:\Windows\System32.</summary>
     private static readonly string[] AllowedRootVariables =
     [
         "%ProgramFiles%", "%ProgramFiles(x86)%", "%LocalAppData%",
@@ -71,7 +70,7 @@ public static class AutoTickRules
     ];
 
     /// <summary>Vendors trusted for peripheral-software auto-tick (Corsair =
-    /// user decision, v0.3.3). These bypass ONLY the peripheral-vector
+    /// user decision). These bypass ONLY the peripheral-vector
     /// forbidden flag — never audio/vpn/gpu/launcher identity.</summary>
     public static readonly IReadOnlyList<string> PeripheralAllowList = ["Corsair"];
 
@@ -236,8 +235,8 @@ public static class AutoTickRules
         if (e.AutoTickAllowEmptyPublisher)
         {
             // Lean is Cage-only and its empty-publisher exception is admin-only
-            // under %ProgramFiles% — refused ANYWHERE else (PRD security-model
-            // M7): a leanclient.exe dropped in %LocalAppData% must never ride it.
+            // under %ProgramFiles% — refused ANYWHERE else:
+            // a leanclient.exe dropped in %LocalAppData% must never ride it.
             if (bucket != "Cage")
             {
                 issues.Add("an empty publisher is only allowed for Cage");

@@ -7,14 +7,14 @@ using BeldaLin.Core.Models;
 namespace BeldaLin.Core.Catalogue;
 
 /// <summary>
-/// Bundled, version-controlled app-kind intelligence (PRD §11). Loads the
+/// Bundled, version-controlled app-kind intelligence. Loads the
 /// embedded <c>known-apps.json</c> and matches it against running processes.
 /// The catalogue is DATA: each entry names executable file names plus
 /// publisher / product fragments and the bucket it maps to, so adding support
-/// needs no code change. Merged online lists (§15) are appended as separate
+/// needs no code change. Merged online lists are appended as separate
 /// entries.
 ///
-/// ALSO the single fix-up engine (PRD §8.3, ASP-196): <see cref="AutoTickBucket"/>
+/// ALSO the single fix-up engine: <see cref="AutoTickBucket"/>
 /// gives the quick-fix dialog and the app's startup auto-tick identical,
 /// testable eligibility over this SAME catalogue, behind the
 /// <see cref="AutoTickRules"/> fail-closed boundary.
@@ -59,7 +59,7 @@ public class KnownAppsCatalogue
         [JsonPropertyName("reason")]
         public string Reason { get; set; } = string.Empty;
 
-        // Fix-up engine fields (v0.3.3, PRD §8.3/§8.6): entries eligible for
+        // Fix-up engine fields: entries eligible for
         // AUTO-tick (onboarding / --fix-paths).
         [JsonPropertyName("autoTick")]
         public bool AutoTick { get; set; }
@@ -75,7 +75,7 @@ public class KnownAppsCatalogue
         [JsonPropertyName("autoTickPathRoots")]
         public List<string> AutoTickPathRoots { get; set; } = new();
 
-        /// <summary>Lean ONLY (ASP-198 b2): accept an EMPTY publisher when the
+        /// <summary>Lean ONLY: accept an EMPTY publisher when the
         /// exe sits under an allow-listed root of an ADMIN-ONLY folder
         /// (%ProgramFiles%) — only admins can plant there. Still requires an
         /// exact file name + valid roots; never unblocks any other entry.</summary>
@@ -140,7 +140,7 @@ public class KnownAppsCatalogue
         => new(JsonSerializer.Deserialize<List<CatalogueEntry>>(json, JsonOptions) ?? new List<CatalogueEntry>());
 
     /// <summary>
-    /// The fix-up engine (PRD §8.3, ASP-196): ONE quiet auto-tickable bucket
+    /// The fix-up engine: ONE quiet auto-tickable bucket
     /// for a running exe — a reviewed <c>autoTick</c> entry whose file name,
     /// publisher AND path root ALL match — or null. THE single code path for
     /// the quick-fix dialog getting its "Suggested:" hints and the app's
@@ -159,7 +159,7 @@ public class KnownAppsCatalogue
 
         string publisher = (p.Publisher ?? string.Empty).Trim();
         string fileName = NormalizeExeFileName(p.Name);
-        // A-graduation (PRD §7): built-in ONLY — a compromised/malicious
+        // Built-in ONLY — a compromised/malicious
         // catalogue update must never be able to cage a new exe name.
         foreach (CatalogueEntry e in _builtInEntries)
         {
@@ -175,7 +175,7 @@ public class KnownAppsCatalogue
                 continue;
             }
 
-            // Lean's exception (ASP-198 b2): empty-publisher entries match on
+            // Lean's exception: empty-publisher entries match on
             // file name + an ADMIN-ONLY root (%ProgramFiles%) alone — holding
             // PathIsUnderRoots is what proves the folder really is one.
             if ((publisher.Length == 0

@@ -10,7 +10,7 @@ using BeldaLin.Core.Platform;
 namespace BeldaLin.Core.Catalogue;
 
 /// <summary>
-/// The online safe list (spec G.1). Download, validation and caching happen here; feature
+/// The online safe list. Download, validation and caching happen here; feature
 /// catalogues consume only the returned/read values.
 /// </summary>
 public class OnlineSafeList
@@ -158,7 +158,7 @@ public class OnlineSafeList
     }
 
     /// <summary>
-    /// Load, validate, and return the cached list (spec G.8) — the synchronous "read the last
+    /// Load, validate, and return the cached list — the synchronous "read the last
     /// good cached online list at construction" path. Any failure (missing file, bad JSON) yields
     /// <c>null</c>, i.e. "use only the built-in catalogue".
     /// </summary>
@@ -184,7 +184,7 @@ public class OnlineSafeList
     }
 
     /// <summary>
-    /// Validation rules of spec B.2: version must be 1 and the service and app counts are bounded;
+    /// Validation rules: version must be 1 and the service and app counts are bounded;
     /// every service name and reason must be non-blank and within its length limit; every app
     /// needs a matcher, a known bucket, a bounded reason, at least one file name, and non-blank,
     /// bounded matcher values. Any violation, or input that is not valid JSON, rejects the whole

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace BeldaLin.Core.Catalogue;
 
 /// <summary>
-/// Versioned online safe-list document (server contract, PRD §5.3).
+/// Versioned online safe-list document (server contract).
 /// </summary>
 public class OnlineSafeListData
 {

@@ -9,10 +9,9 @@ namespace BeldaLin.Core.Catalogue;
 
 /// <summary>
 /// Read-only access to the App Trimmer's built-in "close it for you" service catalogue
-/// (embedded safe-services.json), optionally merged with the online safe list (spec G.8:
-/// override by name, the built-in entry wins a name collision). The class holds only in-memory
+/// (embedded safe-services.json), optionally merged with the online safe list (override by name, the built-in entry wins a name collision). The class holds only in-memory
 /// Dictionaries: it never writes files or the registry, and the online side arrives as an
-/// already-validated <see cref="OnlineSafeListData"/> injected by its caller (spec G.13 step 4).
+/// already-validated <see cref="OnlineSafeListData"/> injected by its caller.
 /// </summary>
 public class SafeServicesCatalogue
 {
@@ -21,7 +20,7 @@ public class SafeServicesCatalogue
     /// <summary>
     /// Kept separate from <see cref="_services"/> so a built-in/online name collision can never
     /// be resolved toward the online entry, even if a future caller mutates the merged view;
-    /// the containment test against this copy is the in-process enforcement of spec B.2.
+    /// the containment test against this copy is the in-process enforcement of that rule.
     /// </summary>
     private readonly Dictionary<string, string> _builtInServices;
 
@@ -35,7 +34,7 @@ public class SafeServicesCatalogue
 
     /// <summary>
     /// Built-ins merged with an already-validated online document (null = built-ins only).
-    /// Built-in entries win any name collision — spec B.2 hard rule — under a
+    /// Built-in entries win any name collision, a hard rule, under a
     /// case-insensitive name comparison.
     /// </summary>
     public SafeServicesCatalogue(OnlineSafeListData? online)
@@ -85,7 +84,7 @@ public class SafeServicesCatalogue
 
     /// <summary>
     /// Same merge rule as the constructor, applied to an existing catalogue — the shape the
-    /// one-shot refresh will feed it (spec G.15 risk 1): keep the shared built-ins, merge the
+    /// one-shot refresh will feed it: keep the shared built-ins, merge the
     /// freshly fetched list.
     /// </summary>
     public SafeServicesCatalogue WithOnline(IDictionary<string, string> onlineServices)
@@ -104,7 +103,7 @@ public class SafeServicesCatalogue
     /// <summary>
     /// True when <paramref name="serviceName"/> is one of the shipped built-ins — stays true
     /// even if an online list adds a lookalike name, so callers can always tell starter from
-    /// synced entries apart (spec B.2: the built-in Reason always wins).
+    /// synced entries apart (the built-in Reason always wins).
     /// </summary>
     public bool IsBuiltIn(string? serviceName)
     {
@@ -112,7 +111,7 @@ public class SafeServicesCatalogue
     }
 
     /// <summary>
-    /// Static-style merge named to match the plan (G.13 step 4): built-ins win on collision,
+    /// Static-style merge: built-ins win on collision,
     /// as in <see cref="WithOnline(IDictionary{string, string})"/>.
     /// </summary>
     public static SafeServicesCatalogue Merge(
@@ -120,7 +119,7 @@ public class SafeServicesCatalogue
         IDictionary<string, string>? onlineServices)
         => builtIn.WithOnline(onlineServices);
 
-    /// <summary>Static-style merge named to match the plan (G.13 step 4).</summary>
+    /// <summary>Static-style merge.</summary>
     public static SafeServicesCatalogue Merge(SafeServicesCatalogue builtIn, OnlineSafeListData? online)
         => builtIn.WithOnline(online?.Services);
 

@@ -4,7 +4,7 @@ using BeldaLin.Core.Abstractions;
 using BeldaLin.Core.SystemMonitor;
 
 /// <summary>
-/// FrameTimeSource con failover (adversarial #1 etapa 3 · FR-M-48-50 · R-8):
+/// FrameTimeSource con failover:
 /// el primario (PresentMon, ETW) se usa cuando está disponible; si no arranca
 /// (proceso desaparece, ETW rechazado por una sesión preexistente), arranca el
 /// fallback sobre la MISMA lista de PIDs. Puro — primario y fallback se inyectan.
@@ -26,13 +26,13 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
     private DateTime _lastGateCheck = DateTime.MinValue;
 
     /// <summary>
-    /// #1 etapa 4 · FR-PM-01-04: gate evaluado en <see cref="Start"/> y cada ≥3 s
+    /// Gate evaluado en <see cref="Start"/> y cada ≥3 s
     /// durante Drain — si bloquea, la captura se detiene y la fuente queda inerte.
     /// null = sin gate (tests puros).
     /// </summary>
     public Func<GateDecision>? Gate { get; set; }
 
-    /// <summary>FR-PM-03: decisión vigente del gate (null sin gate) — consumida por los consumidores de FrameTimeSource.</summary>
+    /// <summary>Decisión vigente del gate (null sin gate) — consumida por los consumidores de FrameTimeSource.</summary>
     public bool IsBlocked { get { lock (_lock) return _blocked; } }
 
     public FallbackFrameTimeSource(IFrameTimeSource primary, IFrameTimeSource fallback)
@@ -47,12 +47,12 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
     public string? ErrorMessage { get { lock (_lock) return _blocked ? _blockedReason : _active.ErrorMessage; } }
     public CaptureStatus Status { get { lock (_lock) return _blocked ? CaptureStatus.NotStarted : _active.Status; } }
 
-    /// <summary>Seam de diagnóstico (FR-M-57 logging §7): fuente activa actual.</summary>
+    /// <summary>Seam de diagnóstico: fuente activa actual.</summary>
     public IFrameTimeSource ActiveSource { get { lock (_lock) return _active; } }
     public IFrameTimeSource Primary => _primary;
     public IFrameTimeSource Fallback => _fallback;
 
-    /// <summary>FR-PresentMon-scope-05: forwarding al primario ETW.</summary>
+    /// <summary>Forwarding al primario ETW.</summary>
     public string? DetectedGameExe
     {
         get { lock (_lock) return (_primary as PresentMonFrameTimeSource)?.DetectedGameExe; }
@@ -70,7 +70,7 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
             _lastGateCheck = DateTime.UtcNow;
             if (decision != GateDecision.Allow)
             {
-                // FR-PM-03: bloqueado — contrato inerte (cero trazas, IsAvailable false).
+                // Bloqueado — contrato inerte (cero trazas, IsAvailable false).
                 StopActive();
                 _blocked = true; _blockedReason = PresentMonGate.Reason(decision);
                 _running = false;
@@ -112,7 +112,7 @@ public sealed class FallbackFrameTimeSource : IFrameTimeSource, IDisposable
         {
             // Blocked stays inert: it stops again and yields no samples until the next Start.
             if (_blocked) { StopActive(); return Array.Empty<double>(); }
-            // FR-PM-03: re-evaluación periódica (cada ≥3 s) durante el drenado.
+            // Re-evaluación periódica (cada ≥3 s) durante el drenado.
             if (_running && Gate != null && DateTime.UtcNow - _lastGateCheck >= TimeSpan.FromSeconds(GateRecheckIntervalSeconds))
             {
                 _lastGateCheck = DateTime.UtcNow;

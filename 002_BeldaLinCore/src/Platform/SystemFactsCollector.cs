@@ -117,7 +117,7 @@ public sealed class SystemFactsCollector
         }
 
         // Never overwrite a cache that knows more than this full-budget refresh managed
-        // (D-ZZ-1 · a cold first collection under concurrent startup load times out more
+        // (a cold first collection under concurrent startup load times out more
         // than a warm one — clobbering a fuller cache with the emptier snapshot would
         // destroy exactly what the contract promises: "As of <last time>"). A complete
         // refresh always writes.
@@ -135,7 +135,7 @@ public sealed class SystemFactsCollector
 
     // The work runs off-thread and fills its OWN SystemFacts; Task.WhenAny can out-race
     // any reader of a shared instance, so the merge drops stragglers whole (a late result
-    // must not be able to write into a snapshot it was timed out of). D-ZZ-1.
+    // must not be able to write into a snapshot it was timed out of).
     private static Task<SystemFacts> RunPart(Func<SystemFacts, Task> work)
         => Task.Run(async () => { var own = new SystemFacts(); await work(own).ConfigureAwait(false); return own; });
 
@@ -269,7 +269,7 @@ public sealed class SystemFactsCollector
     }
 
     /// <summary>
-    /// Rule-of-thumb judgment (apps/system-cross-game.md §36 · explicitly approximate,
+    /// Rule-of-thumb judgment (explicitly approximate,
     /// never asserted as "is XMP on/off" — the probe field is misnamed for exactly this
     /// reason): configured &lt; rated means the RAM isn't running at its advertised
     /// speed. null when both aren't known (no opinion).

@@ -1,7 +1,7 @@
 namespace BeldaLin.Core.Platform;
 
 /// <summary>
-/// D-ZZ-3 · WindowFrame FR-CM-71a pure logic, kept in Core so the test suite can own
+/// WindowFrame pure logic, kept in Core so the test suite can own
 /// the rule: the decision lives in Core, the UI gathers the inputs.
 /// </summary>
 public readonly record struct PixelRect(int Left, int Top, int Width, int Height)

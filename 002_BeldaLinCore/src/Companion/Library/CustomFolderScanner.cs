@@ -45,7 +45,7 @@ public class CustomFolderScanner : ILauncherScanner
         @"unins|setup|install|redist|vc_?redist|dxweb|directx|dotnet|crash|report|helper|updater|update|patcher|config|settings|benchmark|editor|server|dedicated|anticheat|easyanticheat|battleye|be_service|eac|cefprocess|webhelper|ue4prereq|prereq|touchup|quicksfv|7z|winrar",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, RegexTimeout);
     /// <summary>Product names that are a runtime / launcher / middleware, not a real
-    /// game title (s5b: Unreal Engine projects report these as ProductName). A title
+    /// game title (Unreal Engine projects report these as ProductName). A title
     /// equal to one of these is untrustworthy → fall back to the position heuristic.</summary>
     private static readonly Regex GenericProduct = new(
         @"^(unreal engine.*|ue4|ue5|unity( player)?|unityplayer|bootstrap.*|game|launcher|application|microsoft.*|windows.*|steam.*|godot.*|nw\.js|electron|cryengine|source engine)$",
@@ -187,12 +187,12 @@ public class CustomFolderScanner : ILauncherScanner
             if (string.IsNullOrEmpty(folderName)) return null;
 
             // Gather every candidate .exe up to 3 levels deep, INCLUDING inside
-            // vendor sub-dirs (Unity *_Data, UE Binaries) the old walk skipped (s5b).
+            // vendor sub-dirs (Unity *_Data, UE Binaries) the old walk skipped.
             var exes = FindExes(dir, depth: 3, budget);
             if (exes.Count == 0) return null;
 
             // Score each candidate and pick the most game-like; strong Unreal
-            // Shipping bonus so the real binary wins the tie (§5.6 / s5b).
+            // Shipping bonus so the real binary wins the tie.
             string? best = null;
             // Scores are weighted so that the bits act as separate ranks. Shipping (2^32)
             // outweighs launcher (-2^30), which outweighs sitting shallow (2^20). "GameShipping"
@@ -246,7 +246,7 @@ public class CustomFolderScanner : ILauncherScanner
     /// <summary>Collect candidate .exe paths in <paramref name="dir"/> and
     /// recursively within game-like sub-dirs up to <paramref name="depth"/> levels
     /// (bounded; skips engine/vendor noise). Unity+UE layouts bury the real binary
-    /// in a Binaries/ subdir the old single-level walk never saw (s5b).</summary>
+    /// in a Binaries/ subdir the old single-level walk never saw.</summary>
     private List<string> FindExes(string dir, int depth, Budget budget)
     {
         var found = new List<string>();
@@ -284,7 +284,7 @@ public class CustomFolderScanner : ILauncherScanner
         return found;
     }
 
-    /// <summary>TIER-1 title chain (s5b): FileVersionInfo ProductName / FileDescription,
+    /// <summary>TIER-1 title chain: FileVersionInfo ProductName / FileDescription,
     /// then the chosen exe's file name, then the game folder. Never invent "Unreal"
     /// / "Unity" — a missing value falls through; the folder name is the last resort.</summary>
     public static string TitleFromExe(string exePath, string gameDir, string folderName)
@@ -303,7 +303,7 @@ public class CustomFolderScanner : ILauncherScanner
                 // ProductName = the marketing title. But Unreal/Unity/middleware
                 // projects publish a GENERIC ProductName ("Unreal Engine",
                 // "Unity Player", "Bootstrap Package"), so a generic/too-short one
-                // falls through to the exe/folder name (s5b).
+                // falls through to the exe/folder name.
                 var product = CleanTitle(info.ProductName);
                 if (IsUsefulTitle(product)) return product;
 
@@ -314,7 +314,7 @@ public class CustomFolderScanner : ILauncherScanner
         }
 
         // Prefer an exe name that carries a real product (multi-word/spaced —
-        // "MORTAL KOMBAT 1") over a concatenated folder token (3703204120). (s5b)
+        // "MORTAL KOMBAT 1") over a concatenated folder token (3703204120).
         var fromExe = TitleFromFileName(Path.GetFileNameWithoutExtension(exePath));
         // The title fallbacks run in a fixed order. A name with spaces from the exe comes first,
         // then a name with spaces from the folder, then any useful exe name, then the cleaned
@@ -333,7 +333,7 @@ public class CustomFolderScanner : ILauncherScanner
     }
 
     /// <summary>Strip launcher/platform tails and decamelize an exe name:
-    /// "MortalKombat1Shipping" → "Mortal Kombat 1", "Hades_x64" → "Hades" (s5b).</summary>
+    /// "MortalKombat1Shipping" → "Mortal Kombat 1", "Hades_x64" → "Hades".</summary>
     public static string? TitleFromFileName(string? name)
     {
         if (string.IsNullOrEmpty(name)) return null;
@@ -363,7 +363,7 @@ public class CustomFolderScanner : ILauncherScanner
     private static readonly Regex Spaces = new(@"\s+", RegexOptions.None, RegexTimeout);
 
     /// <summary>Strip ™ ® ©, a word-launcher tail, and collapse whitespace
-    /// ("Tekken 8 Launcher" → "Tekken 8") (s5b).</summary>
+    /// ("Tekken 8 Launcher" → "Tekken 8").</summary>
     public static string? CleanTitle(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
@@ -371,7 +371,7 @@ public class CustomFolderScanner : ILauncherScanner
         {
         s = Cap(s).Replace("™", "").Replace("®", "").Replace("©", "");
         // "Launcher"/"Game" may be a clean DROP only when something of the title
-        // remains ("Tekken 8 Launcher" → "Tekken 8", s5b) — alone in the tree
+        // remains ("Tekken 8 Launcher" → "Tekken 8") — alone in the tree
         // that names no game, so the folder name takes over.
         s = TitleTail.Replace(s, "");
         s = Spaces.Replace(s, " ").Trim();
@@ -384,7 +384,7 @@ public class CustomFolderScanner : ILauncherScanner
         RegexOptions.None, RegexTimeout);
 
     /// <summary>A title worth using: long enough, NOT a generic product/runtime
-    /// name, and not a purely-numeric build hash (s5b).</summary>
+    /// name, and not a purely-numeric build hash.</summary>
     public static bool IsUsefulTitle(string? t)
     {
         // Titles from 2 to 80 characters are allowed. Anything longer is rejected rather than

@@ -81,9 +81,9 @@ public class EaScanner : ILauncherScanner
         }
 
         // Fallback: LocalContent folders, the games the Origin/EA client installs
-        // without writing the registry (s5b). A folder qualifies when it holds an
+        // without writing the registry. A folder qualifies when it holds an
         // installed *.mfst manifest; the title prefers the manifest's
-        // "title=…" query param over the raw folder name (s5b).
+        // "title=…" query param over the raw folder name.
         ScanLocalContent(games, seenIds);
 
         return games;
