@@ -335,7 +335,7 @@ namespace BeldaLin.Core.Performance
                             var groupedFrames = PresentMonCsvParser.Parse(reader);
                             var selected = SelectTarget(groupedFrames, DetectedGameExe, _ownExeName);
                             string? gameExe = DetectedGameExe;
-                            bool gameMatched = !string.IsNullOrWhiteSpace(gameExe) && groupedFrames.Any(kvp => MatchesExeName(kvp.Key.processName ?? "", gameExe.Trim()));
+                            bool gameMatched = selected is { } pick && !string.IsNullOrWhiteSpace(gameExe) && MatchesExeName(pick.App, gameExe.Trim());
                             var pidFrames = groupedFrames.Where(kvp => _targetPids.Contains(kvp.Key.processId)).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
                             if (!gameMatched && pidFrames.Count > 0)
                             {
